@@ -512,7 +512,9 @@ public sealed class ValneRoService
             // Rejected, Slice or single pass is decided from the audio length, the adaptive
             // per-slice cap and a hard total cap. The hard cap defaults to 180 minutes when the
             // policy gives 0 or less.
-            var (path, rejectReason) = Meeting.MeetingSlicePolicy.ResolveInferencePath(audio.Seconds, policy.SliceCapMinutes, meetingHardCap);
+            var (path, rejectReason) = req.UseSlice is bool useSlice
+                ? Meeting.MeetingSlicePolicy.ResolveInferencePath(audio.Seconds, useSlice)
+                : Meeting.MeetingSlicePolicy.ResolveInferencePath(audio.Seconds, policy.SliceCapMinutes, meetingHardCap);
             if (path == Meeting.MeetingInferencePath.Rejected)
             {
                 AppLog.Log($"[Meeting] 任务 {e.ID} 拒绝：{rejectReason}");
@@ -525,9 +527,9 @@ public sealed class ValneRoService
                 // 说话人靠语音样本注册表跨片统一，切片数 = 管线真实切片数。
                 var capSec = policy.SliceCapMinutes * 60;
                 var sliceOptions = new Meeting.MeetingSliceOptions(
-                    MaxSliceSeconds: capSec,
-                    MinSliceSeconds: capSec + 60,
-                    OverlapMinSeconds: 0.8	
+                    TargetSeconds: capSec,
+                    MaxSeconds: capSec + 60,
+                    SilenceBreakSeconds: 0.8	
                 );
                 AppLog.Log($"[Meeting] 任务 {e.ID} 自适应分流至切片管线" +
                     $"（音频 {audio.Seconds / 60.0:F1} 分钟 > 单片上限 {policy.SliceCapMinutes} 分钟，" +
@@ -821,7 +823,7 @@ public sealed class ValneRoService
                 modelId: ModelId,
                 hotwords: req.Hotwords,
                 language: req.Language,
-                maxNewTokens: req.MaxNewTokens,
+                requestedMaxNewTokens: req.MaxNewTokens,
                 authToken: authToken,
                 authTokenProvider: () => License?.GenerateEngineAuthToken(),
                 onProgress: (progress, stage) =>

@@ -7,7 +7,7 @@ using ValneRo.Config;
 namespace ValneRo.Backend;
 
 // BackendRequest 是发给后端引擎的识别请求。
-public sealed class BackendRequest
+public sealed record BackendRequest
 {
     public string? WAVPath { get; set; }
     public double AudioSeconds { get; set; }
@@ -16,7 +16,7 @@ public sealed class BackendRequest
     public int MaxNewTokens { get; set; }
     public bool ChunkedHint { get; set; }
     public string? AuthToken { get; set; }
-    public Func<string>? AuthTokenProvider { get; set; }
+    public Func<string?>? AuthTokenProvider { get; set; }
     public string? KvType { get; set; }
     public Action<double, string>? OnProgress { get; set; }
     public Action? OnTokenLimitReached { get; set; }

@@ -586,7 +586,7 @@ public sealed partial class HttpApiServer
             case "srt":
                 ctx.Response.ContentType = "application/x-subrip; charset=utf-8";
                 ctx.Response.Headers.ContentDisposition = AttachmentHeader(baseName, "srt");
-                await ctx.Response.WriteAsync(SrtExporter.ToSrt(sentences, includeSpeaker: true), Encoding.UTF8);
+                await ctx.Response.WriteAsync(SrtExporter.ToSrt(sentences, showSpeaker: true), Encoding.UTF8);
                 break;
             case "txt":
                 ctx.Response.ContentType = "text/plain; charset=utf-8";

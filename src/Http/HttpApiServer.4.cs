@@ -368,7 +368,7 @@ public sealed partial class HttpApiServer {
 		// 重置错误状态
 		_summarizingErrors.TryRemove(id, out _);
 
-		var task = _activeSummarizingTasks.GetOrAdd(id, _ =>
+		var task = _activeSummarizingTasks.GetOrAdd(id, key =>
 			Task.Run(async () => {
 				try {
 					var summary = await _llm.GenerateSummaryAsync(detail, null);
@@ -422,7 +422,7 @@ public sealed partial class HttpApiServer {
 		// 重置错误状态
 		_extractingReqErrors.TryRemove(id, out _);
 
-		var task = _activeExtractingReqTasks.GetOrAdd(id, _ =>
+		var task = _activeExtractingReqTasks.GetOrAdd(id, key =>
 			Task.Run(async () => {
 				try {
 					var spec = await _llm.ExtractRequirementSpecAsync(detail, null);

@@ -30,12 +30,12 @@ public sealed partial class HttpApiServer
             ? Path.GetFullPath(PathResolver.Resolve(_cfg.DocsDir))
             : Path.GetFullPath(Path.Combine(resolvedData, "docs"));
 
-        long dataTotal = GetDiskFreeSpace(resolvedData, out int dataFree);
+        long dataTotal = GetDiskSpace(resolvedData, out long dataFree);
 
-        long meetingsTotal = GetDiskFreeSpace(meetings, out int meetingsFree);
-        long callsTotal = GetDiskFreeSpace(calls, out int callsFree);
-        long outTotal = GetDiskFreeSpace(outp, out int outFree);
-        long docsTotal = GetDiskFreeSpace(docs, out int docsFree);
+        long meetingsTotal = GetDiskSpace(meetings, out long meetingsFree);
+        long callsTotal = GetDiskSpace(calls, out long callsFree);
+        long outTotal = GetDiskSpace(outp, out long outFree);
+        long docsTotal = GetDiskSpace(docs, out long docsFree);
 
         await WriteJson(ctx, 200, new
         {
@@ -146,12 +146,12 @@ public sealed partial class HttpApiServer
             string effO = o ?? Path.GetFullPath(Path.Combine(resolvedData, "out"));
             string effD = d;
 
-            long dataTotal = GetDiskSpace(resolvedData, out int dataFree);
+            long dataTotal = GetDiskSpace(resolvedData, out long dataFree);
 
-            long meetingsTotal = GetDiskSpace(effM, out int meetingsFree);
-            long callsTotal = GetDiskSpace(effC, out int callsFree);
-            long outTotal = GetDiskSpace(effO, out int outFree);
-            long docsTotal = GetDiskSpace(effD, out int docsFree);
+            long meetingsTotal = GetDiskSpace(effM, out long meetingsFree);
+            long callsTotal = GetDiskSpace(effC, out long callsFree);
+            long outTotal = GetDiskSpace(effO, out long outFree);
+            long docsTotal = GetDiskSpace(effD, out long docsFree);
 
             await WriteJson(ctx, 200, new
             {
@@ -567,7 +567,7 @@ public sealed partial class HttpApiServer
 
         var recordingLimits = GetCurrentRecordingLimits();
         _autoRecorder.MaxMeetingSeconds = ValneRo.Meeting.MeetingSlicePolicy.ResolveMeetingCapSeconds(
-            recordingLimits.MeetingMaxMinutes, estimate: null);
+            recordingLimits.MeetingMaxMinutes, recordingLimits.DeviceMode);
         if (_autoRecorder.MaxMeetingSeconds != recordingLimits.MeetingMaxMinutes * 60)
         {
             ValneRo.App.AppLog.Log($"[Meeting] 会议时长上限按切片管线统一为 {_autoRecorder.MaxMeetingSeconds / 60} 分钟" +

@@ -19,8 +19,11 @@ public sealed partial class HttpApiServer
 
     private async Task MapBackendSettingsApi()
     {
-        _app!.MapPost("/api/backend/settings", async (HttpContext ctx) =>
-        {
+        _app!.MapPost("/api/backend/settings", HandleApiSystemExecutionMode);
+    }
+
+    private async Task HandleApiSystemExecutionMode(HttpContext ctx)
+    {
             using var reader = new StreamReader(ctx.Request.Body, Encoding.UTF8);
             var raw_body = await reader.ReadToEndAsync(ctx.RequestAborted);
             
@@ -126,7 +129,6 @@ public sealed partial class HttpApiServer
                 device_warning,
                 hardware_info = hw
             });
-        });
     }
 
     private async Task MapQueueApi()
@@ -155,32 +157,23 @@ public sealed partial class HttpApiServer
                 var name = disp?.Name.Value?.Trim('"') ?? "";
                 if (disp is not null && disp.FileName.HasValue && disp.FileName.Value != "")
                 {
-                    entry = TaskEntry.CreateFromHttpRequest(
-                        source: TaskSource.Http,
-                        data_dir: DataDir,
-                        log_paths: EntryLogPaths,
-                        client_ip: ip,
-                        user_agent: user_agent,
-                        mode: form.TryGetValue("mode", out var m) ? m : "text",
-                        title: form.TryGetValue("title", out var t) ? t : "",
-                        topic: form.TryGetValue("topic", out var tp) ? tp : "",
-                        project: form.TryGetValue("project", out var pj) ? pj : "",
-                        language: form.TryGetValue("language", out var lg) ? lg : "auto",
-                        user_id: form.TryGetValue("user_id", out var uid) ? uid : "public");
-                    
-                    var temp_path = Path.Combine(
-                        PathResolver.Resolve(Path.Combine(_cfg.WorkDir, "temp")), entry.Request.TaskId);
-                    Directory.CreateDirectory(temp_path);
-                    
-                    entry.SourceName = Path.GetFileName(disp.FileName.Value?.Trim('"')) ?? "unknown";
-                    entry.FilePath = Path.Combine(temp_path, entry.SourceName);
+                    entry = new TaskEntry(Path.GetFileName(disp.FileName.Value?.Trim('"')) ?? "unknown", 0, _backend.ID);
+                    entry.Request.Mode = form.TryGetValue("mode", out var m) ? m : "text";
+                    entry.Request.Title = form.TryGetValue("title", out var ti) ? ti : "";
+                    entry.Request.Topic = form.TryGetValue("topic", out var tp) ? tp : "";
+                    entry.Request.Project = form.TryGetValue("project", out var pj) ? pj : "";
+                    entry.Request.Language = form.TryGetValue("language", out var lg) ? lg : "auto";
+                    entry.Request.UserId = form.TryGetValue("user_id", out var uid) ? uid : "public";
+                    entry.Request.MaxNewTokens = _cfg.MaxNewTokens;
+                    entry.Request.SrcPath = Path.Combine(_store.UploadsDir, entry.StoredName());
 
-                    await using var fs = File.Create(entry.FilePath);
-                    await section.Body.CopyToAsync(fs, ctx.RequestAborted);
-                    written = fs.Length;
+                    await using (var fs = File.Create(entry.Request.SrcPath))
+                    {
+                        await section.Body.CopyToAsync(fs, ctx.RequestAborted);
+                        written = fs.Length;
+                    }
 
-                    await _queue.EnqueueAsync(entry);
-                    PublishEvent("task.enqueued", t => {
+                    entry.Update(t => {
                         t.SizeBytes = written;
                         t.Title = entry.Request.Title;
                         t.UserId = entry.Request.UserId;
@@ -189,6 +182,13 @@ public sealed partial class HttpApiServer
                         t.Project = entry.Request.Project;
                         t.Model = _modelId;
                     });
+                    _store.Put(entry);
+                    if (!_queue.Submit(entry))
+                    {
+                        _store.Delete(entry.ID);
+                        await WriteError(ctx, 429, "queue_full", $"队列已满（{_queue.Pending}），请稍后重试");
+                        return;
+                    }
                     break;
                 }
                 using var sr = new StreamReader(section.Body, Encoding.UTF8);
@@ -206,19 +206,22 @@ public sealed partial class HttpApiServer
             await WriteJson(ctx, 200, new
             {
                 ok = true,
-                task_id = entry.Request.TaskId,
-                display_id = entry.Request.DisplayId,
-                real_id = entry.Request.RealId,
+                task_id = entry.ID,
+                display_id = entry.ID,
+                real_id = entry.ID,
                 size = written.ToString("N0") + " Bytes",
-                file_name = entry.SourceName
+                file_name = entry.Snapshot().Filename
             });
         });
     }
 
     private async Task MapDownloadApi()
     {
-        _app!.MapGet("/api/qr.svg", async (HttpContext ctx) =>
-        {
+        _app!.MapGet("/api/qr.svg", HandleApiSystemConnectQrCode);
+    }
+
+    private async Task HandleApiSystemConnectQrCode(HttpContext ctx)
+    {
             var explicit_ip = ctx.Request.Query["ip"].ToString();
             var port = ResolvePort();
             // ip 优先级：query 参数 > 请求 Host 头 > LAN 挑选。
@@ -256,13 +259,15 @@ public sealed partial class HttpApiServer
             var svg = QrCodeHelper.GenerateSvg(data);
             ctx.Response.ContentType = "image/svg+xml; charset=utf-8";
             await ctx.Response.WriteAsync(svg, Encoding.UTF8);
-        });
     }
 
     private async Task MapApkApi()
     {
-        _app!.MapGet("/api/apk-qr.svg", async (HttpContext ctx) =>
-        {
+        _app!.MapGet("/api/apk-qr.svg", HandleApiSystemDownloadQrCode);
+    }
+
+    private async Task HandleApiSystemDownloadQrCode(HttpContext ctx)
+    {
             var explicit_ip = ctx.Request.Query["ip"].ToString();
             var port = ResolvePort();
             if (string.IsNullOrWhiteSpace(explicit_ip))
@@ -295,6 +300,5 @@ public sealed partial class HttpApiServer
             var svg = QrCodeHelper.GenerateSvg(url);
             ctx.Response.ContentType = "image/svg+xml; charset=utf-8";
             await ctx.Response.WriteAsync(svg, Encoding.UTF8);
-        });
     }
 }

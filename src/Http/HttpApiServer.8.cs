@@ -313,7 +313,7 @@ public sealed partial class HttpApiServer
             }
         }
 
-        entry.Update(t => { t.Filename = entry.Snapshot().Filename; });
+        entry.Update(t => { t.SizeBytes = written; });
         _store.Put(entry);
 
         if (!_queue.Submit(entry))
@@ -344,5 +344,35 @@ public sealed partial class HttpApiServer
         }
 
         await WriteTaskResult(ctx, entry.Snapshot(), fmt);
+    }
+
+    private Task HandleTranscriptions(HttpContext ctx) => HandleTranscriptionAsync(ctx, ctx.RequestAborted);
+
+    // 按 response_format 写出任务结果；失败或取消的任务返回错误。
+    private static async Task WriteTaskResult(HttpContext ctx, TaskInfo info, string fmt)
+    {
+        if (info.Status == "failed")
+        {
+            await WriteError(ctx, 500, "transcription_failed", info.Error ?? "转写失败");
+            return;
+        }
+        if (info.Status == "canceled")
+        {
+            await WriteError(ctx, 409, "task_canceled", info.Error ?? "任务已取消");
+            return;
+        }
+        var result = info.Result ?? new ValneRo.Transcript.Transcription();
+        if (fmt == "text")
+        {
+            ctx.Response.ContentType = "text/plain; charset=utf-8";
+            await ctx.Response.WriteAsync(result.Text, Encoding.UTF8);
+            return;
+        }
+        if (fmt == "json")
+        {
+            await WriteJson(ctx, 200, new { text = result.Text });
+            return;
+        }
+        await WriteJson(ctx, 200, result);
     }
 }

@@ -11,10 +11,14 @@ using System.Threading.Channels;
 using System.Threading.Tasks;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Http;
+using Microsoft.AspNetCore.Hosting;
+using Microsoft.AspNetCore.Hosting.Server;
+using Microsoft.AspNetCore.Hosting.Server.Features;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Logging;
 using ValneRo.Audio;
 using ValneRo.Backend;
 using ValneRo.Config;
-using ValneRo.Device;
 using ValneRo.Memory;
 using ValneRo.Queue;
 using ValneRo.Storage;
@@ -91,6 +95,26 @@ public sealed partial class HttpApiServer
     }
 
     public string? BoundAddress { get; private set; }
+
+    /// <summary>Builds the web host (listen address, upload limit, CORS, token check, every route) and returns once listening.</summary>
+    public async Task StartAsync(CancellationToken ct)
+    {
+        var builder = WebApplication.CreateBuilder();
+        builder.Logging.SetMinimumLevel(LogLevel.Warning);
+        builder.WebHost.ConfigureKestrel(ConfigureKestrel);
+        _app = builder.Build();
+        _app.Use(MakeCORS);
+        _app.Use(MakeTokenAuth);
+        MapRoutes(_app);
+        await MapBackendSettingsApi();
+        await MapQueueApi();
+        await MapDownloadApi();
+        await MapApkApi();
+        await _app.StartAsync(ct);
+        var addresses = _app.Services.GetRequiredService<IServer>().Features.Get<IServerAddressesFeature>()?.Addresses;
+        BoundAddress = NormalizeLoopbackUrl(addresses?.FirstOrDefault());
+        ValneRo.App.AppLog.Log($"HTTP 服务已启动: {BoundAddress}");
+    }
 
     public async Task StopAsync()
     {

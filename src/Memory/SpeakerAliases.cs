@@ -1,5 +1,4 @@
 using System.Text.Json;
-using ValneRo.Services;
 using ValneRo.Util;
 
 namespace ValneRo.Memory;

@@ -1,0 +1,23 @@
+#!/usr/bin/env bash
+# Starts the stand-ins (funasr server, LLM server; the engine is run by the service itself) and
+# then the service, all on loopback, with stubs/server.json. Ctrl+C stops everything.
+set -euo pipefail
+root=$(cd "$(dirname "$0")/.." && pwd)
+cd "$root"
+export VALNERO_HOME="$root"
+
+# Placeholder model weights (over 1 MiB, so the service does not try to download them).
+model=run/models/moss-transcribe-q8_0.gguf
+if [ ! -f "$model" ] || [ "$(stat -c %s "$model")" -le 1048576 ]; then
+  mkdir -p "$(dirname "$model")"
+  head -c 2097152 /dev/zero > "$model"
+fi
+chmod +x stubs/moss_engine.py
+
+python3 stubs/funasr_server.py --port "${FUNASR_PORT:-10095}" &
+funasr=$!
+python3 stubs/llm_server.py --port "${LLM_PORT:-11434}" &
+llm=$!
+trap 'kill $funasr $llm 2>/dev/null || true' EXIT
+
+dotnet run --project src -c Release -- "${1:-stubs/server.json}"
