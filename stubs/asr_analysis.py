@@ -10,8 +10,8 @@
 #            220 Hz -> S03; wide bands keep one voice on one label despite its intonation.
 #            Regions with no periodic frame use half their zero-crossing rate.
 #   text     one syllable per ~0.25 s of region; each syllable is taken from its own stretch:
-#            consonant from its energy (3 dB steps), vowel from its pitch (2-semitone steps),
-#            a coda from its pitch slope; a bridged pause or 3 syllables end a word.
+#            consonant from its mean frame energy (4 dB steps), vowel from its median pitch
+#            (3-semitone steps); a bridged pause inside a stretch or 3 syllables end a word.
 #            Language "zh*" gives one CJK character per syllable instead.
 import array
 import math
@@ -32,10 +32,9 @@ PITCH_WINDOW_S = 0.032
 F0_MIN, F0_MAX = 60.0, 400.0
 BAND_EDGE_HZ, BAND_OCTAVES = 155.0, 0.9
 
-ENERGY_STEP_DB, PITCH_STEP_ST, SLOPE_ST = 3.0, 2.0, 1.5
+ENERGY_STEP_DB, PITCH_STEP_ST = 4.0, 3.0
 CONSONANTS = "bdgklmnprstvz"
 VOWELS = "aeiou"
-CODAS = {1: "n", -1: "s", 0: ""}
 CJK = "的一是在不了有和人这中大为上个国我以要他时来用们生到作地于出就分对成会可主发年动同工也能下过子说"
 
 
@@ -176,20 +175,12 @@ def _semitones(hz):
     return 12.0 * math.log2(hz / 55.0)
 
 
-def _syllable(energy, pitch, slope, cjk):
+def _syllable(energy, pitch, cjk):
     eq = int(math.floor(_db(energy) / ENERGY_STEP_DB))
     pq = int(math.floor(_semitones(pitch) / PITCH_STEP_ST))
     if cjk:
         return CJK[(eq % 8) * 5 + pq % 5]
-    return CONSONANTS[eq % len(CONSONANTS)] + VOWELS[pq % len(VOWELS)] + CODAS[slope]
-
-
-def _slope(pitches):
-    if len(pitches) < 2:
-        return 0
-    half = len(pitches) // 2
-    diff = _semitones(statistics.median(pitches[half:])) - _semitones(statistics.median(pitches[:half]))
-    return 1 if diff > SLOPE_ST else -1 if diff < -SLOPE_ST else 0
+    return CONSONANTS[eq % len(CONSONANTS)] + VOWELS[pq % len(VOWELS)]
 
 
 def analyse(samples, rate, language=None, on_progress=None):
@@ -201,9 +192,9 @@ def analyse(samples, rate, language=None, on_progress=None):
     duration = len(samples) / rate
     segments = []
     for n, (f0, f1) in enumerate(regions):
-        # pitch of every second voiced frame (on the absolute frame grid)
+        # pitch of each voiced frame
         pitch = {}
-        for f in range(f0 + (f0 % 2), f1, 2):
+        for f in range(f0, f1):
             if rms[f] >= VOICE_RMS:
                 p = frame_pitch(samples, f * frame_len + frame_len // 2, rate)
                 if p > 0:
@@ -222,8 +213,7 @@ def analyse(samples, rate, language=None, on_progress=None):
         for a, b in zip(bounds, bounds[1:]):
             part_pitch = [pitch[f] for f in range(a, b) if f in pitch]
             energy = sum(rms[a:b]) / (b - a)
-            syl = _syllable(energy, statistics.median(part_pitch) if part_pitch else region_pitch,
-                            _slope(part_pitch), cjk)
+            syl = _syllable(energy, statistics.median(part_pitch) if part_pitch else region_pitch, cjk)
             paused = min(rms[a:b]) < VOICE_RMS      # a bridged gap inside this stretch
             new_word = in_word == 0 or in_word >= 3 or paused
             in_word = 1 if new_word else in_word + 1

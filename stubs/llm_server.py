@@ -18,7 +18,6 @@ import json
 import math
 import re
 import sys
-import threading
 import time
 import uuid
 from collections import Counter, OrderedDict
@@ -41,7 +40,7 @@ CJK = re.compile(r"[\u3400-\u9fff\uf900-\ufaff]")
 SENT_PUNCT = "，。！？；：,.!?;:、"
 END_PUNCT = set("。！？.!?…；;」』”\"')）】")
 
-RE_DECIDE = re.compile(r"决定|确定|定了|定下|同意|就这么|就按|按这个|敲定|共识|通过|拍板|结论|采用|选定|decid|agree|settled|approve|go with", re.I)
+RE_DECIDE = re.compile(r"决定|确定|定了|定下|同意|就这么|就按|按这个|敲定|共识|通过|拍板|结论|采用|选定|\bdecid\w*|\bagree\w*|\bsettled\b|\bapprov\w*|\bgo with\b", re.I)
 RE_ACTION = re.compile(r"需要|要做|要把|要去|得去|负责|安排|准备|跟进|完成|提交|记得|下周|明天|之前|截止|尽快|回头|will |need|todo|to do|should|must|plan to|let's", re.I)
 RE_QUESTION = re.compile(r"\?|？|吗|是否|怎么|为什么|如何|多少|哪|what|why|how|whether|which", re.I)
 RE_SCOPE_OUT = re.compile(r"不做|不要|不需要|暂不|先不|延后|排除|不包括|以后再|不在|不用|out of scope|won't|not now|later", re.I)
@@ -52,6 +51,9 @@ RE_MEMO = re.compile(r"提醒|记得|别忘|注意|约好|\d+点|\d+号|周[一�
 RE_DUE = re.compile(r"(今天|今晚|明天|后天|大后天|本周[一二三四五六日天]?|下周[一二三四五六日天]?|周[一二三四五六日天]|月底|年底|\d{1,2}月\d{1,2}[日号]|\d{1,2}[日号]|\d{1,2}[点:：]\d{0,2}|tomorrow|today|tonight|next week|by \w+day)", re.I)
 
 STOP_CHARS = set("的了是我你他她它们这那个就在有和也都吧啊呢吗嗯哦呀么还要会说到对把被给让去来上下不没很就好")
+EN_STOP = {"the", "and", "with", "without", "that", "this", "have", "will", "from", "they", "them", "there",
+           "what", "when", "were", "been", "into", "about", "here", "just", "like", "also", "then", "than",
+           "some", "your", "our", "you", "are", "was", "for", "not", "but", "can", "let", "its", "it's"}
 STOP_WORDS = {"大家", "今天", "觉得", "一下", "什么", "没有", "可以", "然后", "就是", "所以", "因为", "现在", "时候", "问题", "首先"}
 
 
@@ -175,6 +177,8 @@ def keywords(lines, n):
     for ln in lines:
         t = ln["text"]
         for w in re.findall(r"[A-Za-z][A-Za-z0-9_+#\-]{2,}", t):
+            if w.lower() in EN_STOP:
+                continue
             counts[w] += 1
             first.setdefault(w, pos)
             pos += 1
@@ -382,7 +386,7 @@ def fill_string(key, tmpl, ctx, item):
         return tl if re.match(r"^[A-Za-z_\-]+$", tl or "") else ("meeting" if ctx.is_meeting else "日常记录")
     if k == "title":
         if "YYYY-MM-DD" in tl:
-            return "%s %s" % (ctx.date, first_words(first["text"], 15) if first else "")
+            return ("%s %s" % (ctx.date, first_words(first["text"], 15) if first else "")).strip()
         if item.get("title"):
             return item["title"]
         return first_words(first["text"], 15) if first else ctx.title()
@@ -399,7 +403,9 @@ def fill_string(key, tmpl, ctx, item):
         d = due_of(first["text"]) if first else None
         return d
     if k in ("time_str",):
-        return fmt_hms(first["start"]) if first and first["start"] is not None else (line_time(first) if first else "00:00:00")
+        if first and first["start"] is not None:
+            return fmt_hms(first["start"])
+        return (line_time(first) if first else "") or fmt_hms(0)
     if k == "time":
         if item.get("clock"):
             return item["clock"]
@@ -623,7 +629,8 @@ def build_markdown(key, tmpl_text, ctx, item):
 
 RE_SEG = re.compile(r"(\[\d+(?:\.\d+)?\]\s*\[[^\]\[]*\])(.*?)(\[\d+(?:\.\d+)?\])", re.S)
 RE_SEG_START = re.compile(r"^\s*\[\d+(?:\.\d+)?\]\s*\[")
-FILLERS = re.compile(r"(嗯+|呃+|啊+)(?=[，,。\s]|$)|那个那个|就是说就是说|然后然后")
+# stand-alone fillers (at the start or after a pause/punctuation, followed by one), and doubled phrases
+FILLERS = re.compile(r"(?<![^\s，,。！？\]])(?:嗯+|呃+|啊+|um+|uh+)(?:[，,、]\s*|\s+|$)|那个那个|就是说就是说|然后然后", re.I)
 
 
 def tidy(text):
@@ -634,11 +641,12 @@ def tidy(text):
     t = re.sub(r"(?<=[\u3400-\u9fff]),\s*", "，", t)
     t2 = FILLERS.sub("", t)
     t2 = re.sub(r"^[，,、\s]+", "", t2)
+    t2 = re.sub(r"(?<=[\s\]])[，,、]\s*", "", t2)
     t2 = re.sub(r"([，,])\s*[，,]+", r"\1", t2).strip()
     if t2:
         t = t2
     # doubled words from stutter, e.g. "我我我们" -> "我们"
-    t = re.sub(r"([\u3400-\u9fff])\1{2,}", r"\1", t)
+    t = re.sub(r"([\u3400-\u9fff])(?<![哈呵嘿嘻])\1{2,}", r"\1", t)
     if t and t[-1] not in END_PUNCT and t[-1] not in "，,、：:":
         t += "。" if CJK.search(t) else "."
     elif t and t[-1] in "，,、：:":

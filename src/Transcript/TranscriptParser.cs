@@ -95,6 +95,7 @@ public static class TranscriptParser
 
                 case StExpectSpeakerOpen:
                     if (ch == '[') { buf.Clear(); st = StReadSpeaker; }
+                    else if (char.IsWhiteSpace(ch)) { }
                     else
                     {
                         st = StReadText;
