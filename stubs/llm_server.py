@@ -340,7 +340,8 @@ class Ctx(object):
 
 
 def allows_empty(tmpl):
-    s = json.dumps(tmpl, ensure_ascii=False)
+    # only notes on the list itself count, not those on an object's fields (e.g. an owner "若无填null")
+    s = json.dumps([e for e in tmpl if not isinstance(e, dict)] if isinstance(tmpl, list) else tmpl, ensure_ascii=False)
     return tmpl == [] or "若无" in s or "空数组" in s
 
 

@@ -743,6 +743,7 @@ public sealed class ValneRoService
                                     AppLog.Log($"[Meeting] 会议任务 {e.ID} 转写完成，开始自动提炼 AI 会议纪要与待办...");
                                     var sumRec = await this.Llm.GenerateSummaryAsync(detail);
                                     await MemoryRepo.SaveSummaryAsync(sumRec);
+                                    detail.Summary = sumRec; // 文档规则按纪要场景匹配
                                     AppLog.Log($"[Meeting] 会议任务 {e.ID} 自动生成会议纪要完成");
                                 }
                                 catch (Exception sumEx)

@@ -157,7 +157,7 @@ public sealed partial class HttpApiServer
         {
             string? mode = Field("mode");
             if (string.IsNullOrEmpty(mode)) mode = Field("record_mode");
-            var (ok, err) = await _storage.CheckQuotaAndPruneAsync(written, mode);
+            var (ok, err) = await _storage.CheckQuotaAndPruneAsync(0, mode); // 文件已落盘并计入用量
             if (!ok)
             {
                 try { File.Delete(srcPath); } catch { }

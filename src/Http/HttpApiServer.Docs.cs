@@ -565,8 +565,8 @@ public sealed partial class HttpApiServer
             proj.Id = existing.Id;
         }
 
-        await _repo.SaveProjectAsync(proj);
         await _memoryFiles.SaveProjectDossierAsync(proj);
+        await _repo.SaveProjectAsync(proj);
 
         // 触发长期记忆文件系统全局索引重建
         _ = Task.Run(async () =>

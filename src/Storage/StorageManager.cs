@@ -66,7 +66,7 @@ public sealed class StorageManager
                 if (used + bytes <= LimitBytes) break;
             }
         }
-        if (freed > 0) AppLog.Log($"[Storage] 存储配额不足（{mode ?? "ambient"}），已自动释放 {freed} 条最早的随身录音频");
+        if (freed > 0) AppLog.Log($"[Storage] 存储配额不足（{(string.IsNullOrEmpty(mode) ? "ambient" : mode)}），已自动释放 {freed} 条最早的随身录音频");
         return used + bytes <= LimitBytes ? (true, null) : (false, QuotaMessage(used, bytes));
     }
 
