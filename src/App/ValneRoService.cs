@@ -386,7 +386,7 @@ public sealed class ValneRoService
     {
         // The queue may hand over an entry that was cancelled or deleted while waiting. Skipping
         // it here means no status is rewritten; CancelTask has already set the terminal state.
-        if (e.IsDeleted || e.Snapshot().Status == "canceled" || ct.IsCancellationRequested)
+        if (e.IsDeleted || e.Snapshot().Status != "queued" || ct.IsCancellationRequested)
         {
             AppLog.Log($"[TaskQueue] 任务 {e.ID} 出队时已被取消或删除，跳过执行");
             return;
@@ -988,6 +988,7 @@ public sealed class ValneRoService
             t.FinishedAt = DateTime.Now;
         });
         Store.Persist(e);
+        e.Done.TrySetResult();
         AppLog.Log($"[TaskCancel] 任务 {taskId} 已手动停止");
 
         return true;

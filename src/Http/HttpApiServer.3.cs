@@ -372,6 +372,7 @@ public sealed partial class HttpApiServer
             t.FinishedAt = DateTime.Now;
         });
         _store.Persist(task);
+        task.Done.TrySetResult();
 
         ValneRo.App.AppLog.Log($"[TaskCancel] 任务 {id} 已手动停止");
         await WriteJson(ctx, StatusCodes.Status200OK, new { ok = true, id, status = "canceled" });
