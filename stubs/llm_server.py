@@ -707,7 +707,6 @@ class Handler(BaseHTTPRequestHandler):
     protocol_version = "HTTP/1.1"
     server_version = "llm-stub/1.0"
     model = DEFAULT_MODEL
-    api_key = ""
     verbose = False
 
     def log_message(self, fmt, *args):
@@ -729,15 +728,6 @@ class Handler(BaseHTTPRequestHandler):
         p = self.path.split("?", 1)[0].rstrip("/")
         return p[3:] if p.startswith("/v1") else p
 
-    def _authorized(self):
-        if not self.api_key:
-            return True
-        got = self.headers.get("Authorization", "")
-        if got.strip() == "Bearer " + self.api_key:
-            return True
-        self._error(401, "invalid api key", "authentication_error")
-        return False
-
     def _read_body(self):
         if "chunked" in (self.headers.get("Transfer-Encoding") or "").lower():
             parts = []
@@ -755,8 +745,6 @@ class Handler(BaseHTTPRequestHandler):
     def do_GET(self):
         p = self._path()
         if p in ("/models",):
-            if not self._authorized():
-                return
             self._send_json(200, {"object": "list", "data": [
                 {"id": self.model, "object": "model", "created": int(time.time()), "owned_by": "llm-stub"}]})
         elif p in ("", "/", "/health"):
@@ -769,8 +757,6 @@ class Handler(BaseHTTPRequestHandler):
         body = self._read_body()
         if p != "/chat/completions":
             self._error(404, "not found: " + self.path)
-            return
-        if not self._authorized():
             return
         try:
             req = json.loads(body.decode("utf-8") or "{}")
@@ -832,11 +818,9 @@ def main(argv=None):
     ap.add_argument("--host", default="127.0.0.1")
     ap.add_argument("--port", type=int, default=11434)
     ap.add_argument("--model", default=DEFAULT_MODEL, help="model id listed by /v1/models")
-    ap.add_argument("--api-key", default="", help="if set, require 'Authorization: Bearer KEY'")
     ap.add_argument("--verbose", action="store_true", help="log requests to stderr")
     args = ap.parse_args(argv)
     Handler.model = args.model
-    Handler.api_key = args.api_key
     Handler.verbose = args.verbose
     srv = ThreadingHTTPServer((args.host, args.port), Handler)
     srv.daemon_threads = True
