@@ -1,6 +1,6 @@
 #!/usr/bin/env bash
 # Starts the stand-ins (funasr server, LLM server; the engine is run by the service itself) and
-# then the service, all on loopback, with stubs/server.json. Ctrl+C stops everything.
+# then the service, all on loopback, with a copy of stubs/server.json (run/server.json). Ctrl+C stops everything.
 set -euo pipefail
 root=$(cd "$(dirname "$0")/.." && pwd)
 cd "$root"
@@ -20,4 +20,7 @@ python3 stubs/llm_server.py --port "${LLM_PORT:-11434}" &
 llm=$!
 trap 'kill $funasr $llm 2>/dev/null || true' EXIT
 
-dotnet run --project src -c Release -- "${1:-stubs/server.json}"
+# Without an argument the config is run/server.json, copied from stubs/server.json at the first start:
+# settings changed through the API are saved into it, not into the checkout.
+[ -n "${1:-}" ] || [ -f run/server.json ] || { mkdir -p run; cp stubs/server.json run/server.json; }
+dotnet run --project src -c Release -- "${1:-run/server.json}"

@@ -208,6 +208,11 @@ public sealed class ValneRoService
             throw new FileNotFoundException($"文件不存在: {filePath}");
         }
 
+        if (License != null && !License.CanTranscribe())
+        {
+            throw new InvalidOperationException("软件未授权或已过期");
+        }
+
         var hotwordList = new List<string>();
         if (!string.IsNullOrWhiteSpace(hotwords))
         {

@@ -551,6 +551,7 @@ public sealed partial class HttpApiServer {
 			await _repo.SetSettingAsync("max_audio_storage_mb", maxMb.ToString());
 			await _repo.SetSettingAsync("delete_audio_after_done", delDone.ToString());
 		}
+		SaveConfigFile("存储设置");
 
 		await WriteJson(ctx, 200, new { ok = true, usage = _storage.GetUsage() });
 	}

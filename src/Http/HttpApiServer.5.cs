@@ -216,8 +216,17 @@ public sealed partial class HttpApiServer
 
             if (_repo != null)
                 await _repo.SetSettingAsync("llm_config", JsonSerializer.Serialize(_cfg.Llm, JsonOptions.Compact));
+            SaveConfigFile("LLM 配置");
         }
         await WriteJson(ctx, 200, new { success = true, config = _cfg.Llm });
+    }
+
+    /// <summary>Writes the running config back to server.json, as the dirs and transcription routes do, so a change outlives a restart.</summary>
+    private void SaveConfigFile(string what)
+    {
+        if (string.IsNullOrWhiteSpace(_configPath) || !File.Exists(_configPath)) return;
+        try { ConfigLoader.Save(_configPath, _cfg); }
+        catch (Exception ex) { ValneRo.App.AppLog.Log($"[Config] 保存{what}至 server.json 失败: " + ex.Message); }
     }
 
     private async Task HandleApiTranscriptionConfigGet(Microsoft.AspNetCore.Http.HttpContext ctx)

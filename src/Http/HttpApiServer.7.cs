@@ -117,6 +117,7 @@ public sealed partial class HttpApiServer
                 if (target_gpu_index.HasValue)
                     await _repo.SetSettingAsync("gpu_index", (chosen_backend?.GpuIndex ?? -1).ToString());
             }
+            SaveConfigFile("执行模式");
 
             var hw = GpuDetector.GetHardwareInfo(exec_mode);
             await WriteJson(ctx, 200, new
@@ -135,6 +136,11 @@ public sealed partial class HttpApiServer
     {
         _app!.MapPost("/api/queue/upload", async (HttpContext ctx) =>
         {
+            if (_license != null && !_license.CanTranscribe())
+            {
+                await WriteError(ctx, 402, "license_expired", "试用期已结束或软件未授权，请前往系统管理激活软件授权后继续使用");
+                return;
+            }
             if (!ctx.Request.HasFormContentType)
             {
                 await WriteError(ctx, 400, "bad_request", "需要 multipart/form-data");
@@ -165,7 +171,8 @@ public sealed partial class HttpApiServer
                     entry.Request.Language = form.TryGetValue("language", out var lg) ? lg : "auto";
                     entry.Request.UserId = form.TryGetValue("user_id", out var uid) ? uid : "public";
                     entry.Request.MaxNewTokens = _cfg.MaxNewTokens;
-                    entry.Request.SrcPath = Path.Combine(_store.UploadsDir, entry.StoredName());
+                    var dir = entry.Request.Mode is "meeting" or "requirement" ? _store.MeetingsDir : entry.Request.Mode == "call" ? _store.CallsDir : _store.UploadsDir;
+                    entry.Request.SrcPath = Path.Combine(dir, entry.StoredName());
 
                     await using (var fs = File.Create(entry.Request.SrcPath))
                     {

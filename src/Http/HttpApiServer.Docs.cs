@@ -540,6 +540,9 @@ public sealed partial class HttpApiServer
             return;
         }
         var recordings = await _repo.ListRecordingsAsync(null, null, 100, 0, null, proj.Name);
+        foreach (var rid in await _repo.GetProjectRecordingIdsAsync(proj.Id))
+            if (recordings.All(r => r.Id != rid) && (await _repo.GetRecordingDetailAsync(rid))?.Recording is { } linked)
+                recordings.Add(linked);
         await WriteJson(ctx, 200, new { project = proj, recordings });
     }
 

@@ -313,7 +313,7 @@ public sealed class MeetingPipeline
             TaskID = taskId,
             Object = "audio.transcription",
             Text = text,
-            RawText = text,
+            RawText = string.Concat(sentences.Select(s => $"[{s.Start / 1000.0:0.00}] [{s.Spk}] {s.Text} [{s.End / 1000.0:0.00}]\n")),
             Timestamp = timestamp,
             SentenceInfo = sentences,
             Duration = totalSeconds,

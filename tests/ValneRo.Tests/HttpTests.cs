@@ -67,6 +67,25 @@ public sealed class HttpTests(ServiceFixture fx)
     }
 
     [Fact]
+    public async Task Api_token_guards_api_routes_and_leaves_page_and_health_open()
+    {
+        fx.Service.Config.ApiToken = "s3cret";
+        try
+        {
+            using var none = await fx.Http.GetAsync("/v1/tasks");
+            Assert.Equal(HttpStatusCode.Unauthorized, none.StatusCode);
+            Assert.Equal("unauthorized", JsonDocument.Parse(await none.Content.ReadAsStringAsync()).RootElement.GetProperty("error").GetProperty("type").GetString());
+            var req = new HttpRequestMessage(HttpMethod.Get, "/v1/tasks");
+            req.Headers.Add("Authorization", "Bearer s3cret");
+            using var ok = await fx.Http.SendAsync(req);
+            Assert.Equal(HttpStatusCode.OK, ok.StatusCode);
+            foreach (var open in new[] { "/healthz", "/" })
+                Assert.Equal(HttpStatusCode.OK, (await fx.Http.GetAsync(open)).StatusCode);
+        }
+        finally { fx.Service.Config.ApiToken = ""; }
+    }
+
+    [Fact]
     public async Task Network_endpoints_list_lan_addresses_and_bound_port()
     {
         var ep = await GetJson("/api/system/network-endpoints");

@@ -38,7 +38,13 @@ public sealed class MeetingTests(ServiceFixture fx)
         var task = await fx.WaitTaskAsync(id, 180);
         Assert.Equal("done", task.GetProperty("status").GetString());
 
+        // The record (with its slice boundaries) is stored just after the task reads done.
         var stored = await fx.Service.MemoryRepo.GetReanalysisInputsAsync(id);
+        for (var i = 0; i < 50 && stored?.SliceBoundariesJson == null; i++)
+        {
+            await Task.Delay(200);
+            stored = await fx.Service.MemoryRepo.GetReanalysisInputsAsync(id);
+        }
         var ends = JsonSerializer.Deserialize<long[]>(stored!.Value.SliceBoundariesJson!)!;
         Assert.Equal(3, ends.Length);
 
@@ -83,6 +89,16 @@ public sealed class MeetingTests(ServiceFixture fx)
         Assert.Equal(new[] { "S01", "S02", "S01", "S02" }, sentences.Select(s => s.Spk));
         Assert.All(sentences, s => Assert.Equal("sample", s.Source));
         Assert.Equal("[480000]", (await fx.Service.MemoryRepo.GetReanalysisInputsAsync(TaskId(body)))!.Value.SliceBoundariesJson);
+        // The sliced result keeps the tagged form, so the LLM refine of the meeting succeeds.
+        JsonElement rec;
+        for (var i = 0; ; i++)
+        {
+            rec = JsonDocument.Parse(await fx.Http.GetStringAsync($"/api/records/{TaskId(body)}")).RootElement.GetProperty("recording");
+            if (rec.GetProperty("refine_status").GetString() is "done" or "failed" || i == 150) break;
+            await Task.Delay(200);
+        }
+        Assert.Equal("done", rec.GetProperty("refine_status").GetString());
+        Assert.StartsWith("[1.00] [S01] ", rec.GetProperty("raw_text").GetString());
 
         var (bad, badBody) = await fx.UploadAsync("/v1/audio/transcriptions", wav, ("mode", "meeting"), ("use_slice", "maybe"));
         Assert.Equal(HttpStatusCode.BadRequest, bad);

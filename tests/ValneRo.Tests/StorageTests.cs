@@ -3,6 +3,7 @@ using System.Text;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using Microsoft.Data.Sqlite;
+using ValneRo.App;
 using ValneRo.Http;
 using ValneRo.License;
 using Xunit;
@@ -56,6 +57,33 @@ public sealed class StorageTests(ServiceFixture fx)
         Assert.Equal(new FileInfo(call).Length, UsedOf(after, "calls") - UsedOf(before, "calls"));
         Assert.Equal(UsedOf(after, "ambient") + UsedOf(after, "meetings") + UsedOf(after, "calls"), after.GetProperty("used_bytes").GetInt64());
         Assert.Equal(before.GetProperty("file_count").GetInt32() + 3, after.GetProperty("file_count").GetInt32());
+    }
+
+    [Fact]
+    public async Task Storage_llm_and_execution_mode_settings_outlive_a_restart()
+    {
+        var quota = (await GetJson("/api/storage")).GetProperty("max_storage_mb").GetInt32();
+        var llm = await fx.Http.GetStringAsync("/api/llm/config");
+        var changed = JsonNode.Parse(llm)!;
+        var active = changed["active_profile_id"]!.GetValue<string>();
+        changed["profiles"]!.AsArray().First(p => p!["id"]!.GetValue<string>() == active)!["model"] = "restart-model";
+        try
+        {
+            Assert.Equal(HttpStatusCode.OK, (await PostJson("/api/storage", "{\"max_audio_storage_mb\":200}")).Status);
+            Assert.Equal(HttpStatusCode.OK, (await PostJson("/api/llm/config", changed.ToJsonString())).Status);
+            Assert.Equal(HttpStatusCode.OK, (await PostJson("/api/system/execution-mode", "{\"mode\":\"cpu_only\"}")).Status);
+            await fx.StopServiceAsync();
+            await fx.StartServiceAsync();
+            Assert.Equal(200, (await GetJson("/api/storage")).GetProperty("max_storage_mb").GetInt32());
+            Assert.Equal("restart-model", fx.Service.Config.Llm.Model);
+            Assert.Equal("cpu_only", (await GetJson("/api/system/hardware")).GetProperty("active_execution_mode").GetString());
+        }
+        finally
+        {
+            await PostJson("/api/storage", $"{{\"max_audio_storage_mb\":{quota}}}");
+            await PostJson("/api/llm/config", llm);
+            await PostJson("/api/system/execution-mode", "{\"mode\":\"auto\"}");
+        }
     }
 
     [Fact]
@@ -184,7 +212,7 @@ public sealed class StorageTests(ServiceFixture fx)
             Assert.Null(license.GenerateEngineAuthToken());
             var tasks = s.Store.List().Count;
             var wav = File.ReadAllBytes(Wav("exp", 2));
-            foreach (var route in new[] { "/v1/audio/transcriptions", "/v1/tasks" })
+            foreach (var route in new[] { "/v1/audio/transcriptions", "/v1/tasks", "/api/queue/upload" })
             {
                 using var form = new MultipartFormDataContent { { new ByteArrayContent(wav), "file", "exp.wav" } };
                 using var resp = await http.PostAsync(route, form);
@@ -197,6 +225,11 @@ public sealed class StorageTests(ServiceFixture fx)
                 Assert.True(st == HttpStatusCode.PaymentRequired, route);
                 Assert.Equal("license_expired", body.GetProperty("error").GetProperty("type").GetString());
             }
+            var licenseProp = typeof(ValneRoService).GetProperty(nameof(ValneRoService.License))!;
+            var trial = s.License;
+            licenseProp.SetValue(s, license);
+            try { Assert.Throws<InvalidOperationException>(() => s.SubmitFile(Wav("exp", 2))); }
+            finally { licenseProp.SetValue(s, trial); }
             Assert.Equal(tasks, s.Store.List().Count);
             Assert.Equal("done", s.Store.Get(id)!.Snapshot().Status);
         }

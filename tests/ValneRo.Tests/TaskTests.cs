@@ -220,6 +220,7 @@ public sealed class TaskTests(ServiceFixture fx)
         Assert.Equal("done", done.GetProperty("status").GetString());
         Assert.Equal("meeting", done.GetProperty("mode").GetString());
         Assert.Equal(2, done.GetProperty("result").GetProperty("sentence_info").GetArrayLength());
+        Assert.True(File.Exists(Path.Combine(fx.Service.Store.MeetingsDir, fx.Service.Store.Get(r.GetProperty("task_id").GetString()!)!.StoredName())));
 
         using var noFile = new MultipartFormDataContent { { new StringContent("x"), "title" } };
         using var nf = await fx.Http.PostAsync("/api/queue/upload", noFile);
