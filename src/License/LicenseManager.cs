@@ -9,9 +9,13 @@ namespace ValneRo.License;
 /// Trial period and activation. State lives in the table _sys_identity of the memory database
 /// (dataDir/valnero.db), rows "secret" (random per-install key), "trial" ("start|last_seen|hmac",
 /// UTC ticks) and "license" (an activation code), plus a witness file dataDir/.sysid ("start|hmac").
-/// The trial starts at the first start and ends after TrialDays. It counts as ended when the rows
-/// are missing or altered while the witness exists, when the witness names another start, or while
-/// the clock is earlier than the last time seen. Deleting the whole data folder starts over.
+/// The start is also kept once per machine user in the local application-data folder,
+/// ValneRo/.sysid ("start|hmac", the HMAC keyed by the Pepper and the machine code): a data folder
+/// takes the earlier of its own start and the machine's, so a new data folder continues the trial.
+/// The trial starts at the first start on the machine and ends after TrialDays. It counts as ended
+/// when the rows are missing or altered while the witness exists, when the witness names another
+/// start, when the machine record is altered, or while the clock is earlier than the last time seen
+/// (or than the machine's start). Deleting the data folder and the machine record starts over.
 /// An activation code is an ECDSA P-256 signature (base64) over "ValneRo|&lt;machine code&gt;", checked
 /// against the public key below; its private key was discarded when it was generated, so no
 /// code made here activates.
@@ -26,6 +30,8 @@ public sealed class LicenseManager
 
     private readonly string _connStr;
     private readonly string _witnessPath;
+    private readonly string _machinePath = Path.Combine(
+        Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.DoNotVerify), "ValneRo", ".sysid");
     private readonly int _trialDays;
     private readonly Func<DateTime> _clock;
     private readonly object _lock = new();
@@ -165,6 +171,13 @@ public sealed class LicenseManager
             while (r.Read()) rows[r.GetString(0)] = r.GetString(1);
         }
         var witness = File.Exists(_witnessPath) ? File.ReadAllText(_witnessPath).Trim() : null;
+        var machine = File.Exists(_machinePath) ? File.ReadAllText(_machinePath).Trim() : null;
+        var machineStart = long.MaxValue;
+        if (machine != null && (!long.TryParse(machine.Split('|')[0], out machineStart) || !FixedEquals(machine, MachineRecord(machineStart))))
+        {
+            Fail("授权记录缺失或被篡改");
+            return;
+        }
 
         if (!rows.ContainsKey("secret") && !rows.ContainsKey("trial") && witness == null)
         {
@@ -173,7 +186,8 @@ public sealed class LicenseManager
             Put("secret", secret);
             PutTrial();
             WriteWitness();
-            AppLog.Log($"[授权] 首次启动，{_trialDays} 天试用期开始，至 {_start.AddDays(_trialDays).ToLocalTime():yyyy-MM-dd}");
+            if (machine == null) AppLog.Log($"[授权] 首次启动，{_trialDays} 天试用期开始，至 {_start.AddDays(_trialDays).ToLocalTime():yyyy-MM-dd}");
+            MergeMachineStart(machineStart);
             return;
         }
 
@@ -198,8 +212,33 @@ public sealed class LicenseManager
             Fail("授权记录缺失或被篡改");
             return;
         }
+        MergeMachineStart(machineStart);
         if (rows.TryGetValue("license", out var code) && VerifyCode(code)) _licenseCode = code;
     }
+
+    /// <summary>
+    /// The earlier start counts; the machine's start is also a time already seen. Writes the machine
+    /// record when it is missing or later.
+    /// </summary>
+    private void MergeMachineStart(long machineStart)
+    {
+        if (machineStart != long.MaxValue && machineStart != _start.Ticks)
+        {
+            _lastSeen = new DateTime(Math.Max(_lastSeen.Ticks, machineStart), DateTimeKind.Utc);
+            _start = new DateTime(Math.Min(_start.Ticks, machineStart), DateTimeKind.Utc);
+            PutTrial();
+            WriteWitness();
+        }
+        if (machineStart > _start.Ticks)
+        {
+            Directory.CreateDirectory(Path.GetDirectoryName(_machinePath)!);
+            File.WriteAllText(_machinePath, MachineRecord(_start.Ticks));
+        }
+    }
+
+    /// <summary>"start|hmac", keyed by HMAC(Pepper, machine code): no key in the data folder.</summary>
+    private string MachineRecord(long start) => $"{start}|{Convert.ToHexString(HMACSHA256.HashData(
+        HMACSHA256.HashData(Encoding.UTF8.GetBytes(Pepper), Encoding.UTF8.GetBytes(_machineCode)), Encoding.UTF8.GetBytes($"machine|{start}")))}";
 
     private void Fail(string reason)
     {

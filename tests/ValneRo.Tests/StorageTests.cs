@@ -227,6 +227,19 @@ public sealed class StorageTests(ServiceFixture fx)
         Assert.False(restarted.CanTranscribe());
         Assert.Null(restarted.GenerateEngineAuthToken());
 
+        // A new data folder takes the machine's start; an edited machine record ends the trial.
+        now = t0.AddDays(10);
+        var other = Directory.CreateDirectory(dir + "-2").FullName;
+        var fresh = new LicenseManager(other, null, null, () => now).GetStatus();
+        Assert.Equal(restarted.GetStatus().TrialStart, fresh.TrialStart);
+        Assert.Equal(20, fresh.DaysLeft);
+        var machine = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "ValneRo", ".sysid");
+        Assert.StartsWith(fx.Home, machine);
+        var record = File.ReadAllText(machine);
+        File.WriteAllText(machine, $"{t0.ToUniversalTime().Ticks}|{record.Split('|')[1]}");
+        try { Assert.Equal("expired", new LicenseManager(other, null, null, () => now).GetStatus().Status); }
+        finally { File.WriteAllText(machine, record); }
+
         // Turning the clock back after the end does not reopen the trial.
         now = t0.AddDays(5);
         var back = new LicenseManager(dir, null, null, () => now).GetStatus();
