@@ -1,10 +1,12 @@
 using System.Net;
 using System.Text;
 using System.Text.Json;
+using System.Text.Json.Nodes;
 using ValneRo.App;
 using ValneRo.Backend;
 using ValneRo.Config;
 using ValneRo.Transcript;
+using ValneRo.Util;
 using Xunit;
 
 namespace ValneRo.Tests;
@@ -24,6 +26,72 @@ public sealed class BackendTests(ServiceFixture fx)
         var r = JsonDocument.Parse(body).RootElement;
         Assert.Equal("moss-cpp-cli", r.GetProperty("backend").GetString());
         AssertRegions(r.GetProperty("sentence_info"));
+    }
+
+    [Fact]
+    public async Task Missing_model_is_downloaded_from_the_next_mirror_then_attached_and_transcribes()
+    {
+        var home = Directory.CreateDirectory(Path.Combine(fx.Home, "dl-" + Guid.NewGuid().ToString("N")[..6])).FullName;
+        var model = Path.Combine(home, "models", "test-weights.gguf");
+        var weights = new byte[(1 << 20) + 4096];
+        Random.Shared.NextBytes(weights);
+        var mirror = new MirrorHandler(weights);
+        File.WriteAllText(Path.Combine(home, "server.json"), new JsonObject
+        {
+            ["listen"] = "127.0.0.1:0",
+            ["data_dir"] = Path.Combine(home, "data"),
+            ["backend"] = "moss-stub",
+            ["open_browser"] = false,
+            ["backends"] = new JsonObject
+            {
+                ["moss-stub"] = new JsonObject
+                {
+                    ["type"] = "moss-cpp-cli",
+                    ["engine"] = Path.Combine(ServiceFixture.RepoRoot, "stubs", "moss_engine.py"),
+                    ["model"] = model,
+                    ["device"] = "cpu",
+                    ["threads"] = 2,
+                },
+            },
+        }.ToJsonString());
+        ModelDownloader.TestHttpMessageHandler = mirror;
+        var svc = await ValneRoService.CreateAsync(Path.Combine(home, "server.json"));
+        await svc.StartAsync(CancellationToken.None);
+        try
+        {
+            using var http = new HttpClient { BaseAddress = new Uri(svc.BoundAddress!) };
+            var state = "downloading";
+            for (var i = 0; i < 100 && state == "downloading"; i++)
+            {
+                await Task.Delay(100);
+                state = JsonDocument.Parse(await http.GetStringAsync("/api/system/model-status")).RootElement.GetProperty("state").GetString();
+            }
+            Assert.Equal("ready", state);
+            Assert.Equal(2, mirror.Requests); // the first mirror fails, the next one serves the file
+            Assert.Equal(weights, File.ReadAllBytes(model));
+            Assert.False(File.Exists(model + ".part"));
+
+            using var form = new MultipartFormDataContent { { new ByteArrayContent(File.ReadAllBytes(Speech.Write(Path.Combine(home, "dl.wav"), 8, Regions))), "file", "dl.wav" } };
+            using var resp = await http.PostAsync("/v1/audio/transcriptions?response_format=verbose_json", form);
+            Assert.Equal(HttpStatusCode.OK, resp.StatusCode);
+            AssertRegions(JsonDocument.Parse(await resp.Content.ReadAsStringAsync()).RootElement.GetProperty("sentence_info"));
+        }
+        finally
+        {
+            await svc.StopAsync();
+            ModelDownloader.TestHttpMessageHandler = null;
+        }
+    }
+
+    /// <summary>Answers the model mirrors: 503 to the first request, the weights to the rest.</summary>
+    private sealed class MirrorHandler(byte[] weights) : HttpMessageHandler
+    {
+        public int Requests;
+
+        protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken ct) =>
+            Task.FromResult(Interlocked.Increment(ref Requests) == 1
+                ? new HttpResponseMessage(HttpStatusCode.ServiceUnavailable)
+                : new HttpResponseMessage(HttpStatusCode.OK) { Content = new ByteArrayContent(weights) });
     }
 
     [Fact]
