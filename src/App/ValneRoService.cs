@@ -1079,6 +1079,9 @@ public sealed class ValneRoService
 
         if (!Queue.Submit(entry))
         {
+            // Not queued after all: the task keeps its earlier ending, so it can be retried again.
+            entry.Update(t => { t.Status = snap.Status; t.Stage = snap.Stage; t.Error = snap.Error; t.FinishedAt = snap.FinishedAt; });
+            Store.Persist(entry);
             throw new InvalidOperationException($"队列已满（{Queue.Pending}），请稍后重试");
         }
 

@@ -468,6 +468,9 @@ public sealed partial class HttpApiServer
 
         if (!_queue.Submit(task))
         {
+            // Not queued after all: the task keeps its earlier ending, so it can be retried again.
+            task.Update(t => { t.Status = snap.Status; t.Stage = snap.Stage; t.Error = snap.Error; t.FinishedAt = snap.FinishedAt; });
+            _store.Persist(task);
             await WriteError(ctx, StatusCodes.Status429TooManyRequests, "queue_full", $"队列已满（{_queue.Pending}），请稍后重试");
             return;
         }
@@ -544,10 +547,12 @@ public sealed partial class HttpApiServer
             }
             else
             {
+                task.Update(t => { t.Status = info.Status; t.Stage = info.Stage; t.Error = info.Error; t.FinishedAt = info.FinishedAt; });
+                _store.Persist(task);
                 errors.Add($"{info.ID}: 队列已满");
-                // Once the queue rejects a task the loop stops, and the remaining tasks are
-                // neither reset nor persisted. The response total counts every candidate, so
-                // resubmitted can be smaller than total.
+                // Once the queue rejects a task it keeps its earlier ending and the loop stops;
+                // the remaining tasks are neither reset nor persisted. The response total counts
+                // every candidate, so resubmitted can be smaller than total.
                 break;
             }
         }

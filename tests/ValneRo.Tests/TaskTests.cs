@@ -170,6 +170,26 @@ public sealed class TaskTests(ServiceFixture fx)
         var id = fx.Service.Store.List().First(t => t.Title == title).ID;
         var first = (await GetTask(id)).GetProperty("finished_at").GetString();
 
+        // With the queue full, the single, batch and service retries leave every task as it was.
+        var longId = fx.Service.SubmitFile(LongWav("task_long3.wav")).ID;
+        try
+        {
+            while (fx.Service.Store.Get(longId)!.Snapshot().Status == "queued") await Task.Delay(50);
+            while (fx.Service.Queue.Submit(new ValneRo.Queue.TaskEntry("filler", 0, "x") { IsDeleted = true })) { }
+            using (var full = await fx.Http.PostAsync($"/v1/tasks/{id}/retry", null))
+                Assert.Equal(HttpStatusCode.TooManyRequests, full.StatusCode);
+            using (var batch = await fx.Http.PostAsync("/v1/tasks/retry-failed", null))
+                Assert.Contains("队列已满", await batch.Content.ReadAsStringAsync());
+            Assert.Throws<InvalidOperationException>(() => fx.Service.RetryTask(id));
+            Assert.Equal("failed", (await GetTask(id)).GetProperty("status").GetString());
+            Assert.DoesNotContain(fx.Service.Store.List(), t => t.Status == "queued");
+        }
+        finally
+        {
+            fx.Service.Store.Delete(longId);
+            while (fx.Service.Queue.Pending > 0) await Task.Delay(50);
+        }
+
         using var resp = await fx.Http.PostAsync("/v1/tasks/retry-failed", null);
         var r = Json(await resp.Content.ReadAsStringAsync());
         Assert.True(r.GetProperty("resubmitted").GetInt32() >= 1);
