@@ -33,6 +33,7 @@ public sealed class ValneRoService
     private AudioNormalizer _normal = null!;
     private HttpApiServer _http = null!;
     private CancellationTokenSource? _cts;
+    private Task? _downloadLoop;
 
     public string ModelId { get; private set; } = "";
 
@@ -182,7 +183,7 @@ public sealed class ValneRoService
         // 后台异步发起模型拉取
         if (ModelStatus.State == "downloading")
         {
-            _ = RunModelDownloadLoopAsync(_cts.Token);
+            _downloadLoop = RunModelDownloadLoopAsync(_cts.Token);
         }
 
         await _http.StartAsync(_cts.Token);
@@ -273,8 +274,9 @@ public sealed class ValneRoService
 
     public async Task RetryModelDownloadAsync(CancellationToken ct = default)
     {
-        // Once the model is ready, retries do nothing, so an attached backend is never replaced.
-        if (ModelStatus.State == "ready")
+        // Once the model is ready, or while a download still runs, retries do nothing, so an
+        // attached backend is never replaced and no second download writes the same file.
+        if (ModelStatus.State == "ready" || _downloadLoop is { IsCompleted: false })
         {
             return;
         }
@@ -285,7 +287,7 @@ public sealed class ValneRoService
 
         // The service's linked token is preferred, so a retried download still stops when the
         // service stops.
-        _ = RunModelDownloadLoopAsync(_cts?.Token ?? ct);
+        _downloadLoop = RunModelDownloadLoopAsync(_cts?.Token ?? ct);
         await Task.CompletedTask;
     }
 
@@ -987,6 +989,8 @@ public sealed class ValneRoService
         // 2. 直接更新状态机为终态：全量取消
         e.Update(t =>
         {
+            // A run that ended meanwhile keeps its ending.
+            if (t.Status != "running" && t.Status != "queued") return;
             t.Status = "canceled";
             t.Stage = "已手动停止";
             t.Error = "已手动停止";
@@ -1276,7 +1280,7 @@ public sealed class ValneRoService
                 try
                 {
                     var projs = await MemoryRepo.ListProjectsAsync();
-                    var digests = await MemoryRepo.ListDailyDigestsAsync("user_default", 14);
+                    var digests = await MemoryRepo.ListDailyDigestsAsync(null, 14);
                     var recs = await MemoryRepo.ListRecordingsAsync(null, "meeting", 10, 0);
                     await MemoryFiles.RebuildIndexAsync(projs, digests, recs);
                 }

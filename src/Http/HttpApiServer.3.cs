@@ -366,6 +366,8 @@ public sealed partial class HttpApiServer
         task.Cancel();
         task.Update(t =>
         {
+            // A run that ended meanwhile keeps its ending.
+            if (t.Status != "running" && t.Status != "queued") return;
             t.Status = "canceled";
             t.Stage  = "已手动停止";
             t.Error  = "已手动停止";
@@ -375,7 +377,7 @@ public sealed partial class HttpApiServer
         task.Done.TrySetResult();
 
         ValneRo.App.AppLog.Log($"[TaskCancel] 任务 {id} 已手动停止");
-        await WriteJson(ctx, StatusCodes.Status200OK, new { ok = true, id, status = "canceled" });
+        await WriteJson(ctx, StatusCodes.Status200OK, new { ok = true, id, status = task.Snapshot().Status });
     }
 
     /// <summary>补做：重新解析原始音频并提交队列。
@@ -618,9 +620,9 @@ public sealed partial class HttpApiServer
     {
         // 防止特殊字符破坏 header
         var safe = $"{baseName}.{ext}";
-        // Characters at or above 128 are dropped from the plain filename, so "会议.srt" becomes
-        // ".srt" there.
-        var ascii = new string(safe.Where(c => c < 128).ToArray());
+        // Control characters, quotes, backslashes and characters at or above 128 are dropped from
+        // the plain filename, so "会议.srt" becomes ".srt" there.
+        var ascii = new string(safe.Where(c => c >= 32 && c < 127 && c != '"' && c != '\\').ToArray());
         if (string.IsNullOrEmpty(ascii)) ascii = "result." + ext;
         // The quoted filename carries only the ASCII characters, and filename* carries the full
         // UTF-8 name percent-encoded, so clients that read filename* get the original name.

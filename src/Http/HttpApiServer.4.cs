@@ -384,6 +384,8 @@ public sealed partial class HttpApiServer {
 					_activeSummarizingTasks.TryRemove(id, out _);
 				}
 			}));
+		// A run that ended before GetOrAdd stored it is removed here, as finally could not.
+		_ = task.ContinueWith(t => _activeSummarizingTasks.TryRemove(KeyValuePair.Create(id, t)));
 
 		if (isAsync) {
 			// 异步模式：立即返回引导响应
@@ -438,6 +440,8 @@ public sealed partial class HttpApiServer {
 					_activeExtractingReqTasks.TryRemove(id, out _);
 				}
 			}));
+		// A run that ended before GetOrAdd stored it is removed here, as finally could not.
+		_ = task.ContinueWith(t => _activeExtractingReqTasks.TryRemove(KeyValuePair.Create(id, t)));
 
 		if (isAsync) {
 			// 异步模式：立即返回引导响应

@@ -190,7 +190,16 @@ public sealed partial class HttpApiServer
     {
         using var sr = new StreamReader(ctx.Request.Body, System.Text.Encoding.UTF8);
         var body = await sr.ReadToEndAsync(ctx.RequestAborted);
-        var newConf = JsonSerializer.Deserialize<LlmConfig>(body, JsonOptions.Compact);
+        LlmConfig? newConf;
+        try
+        {
+            newConf = JsonSerializer.Deserialize<LlmConfig>(body, JsonOptions.Compact);
+        }
+        catch (JsonException ex)
+        {
+            await WriteError(ctx, 400, "invalid_params", "LLM 配置格式错误: " + ex.Message);
+            return;
+        }
         if (newConf != null)
         {
             _cfg.Llm.Enabled = newConf.Enabled;
@@ -320,7 +329,8 @@ public sealed partial class HttpApiServer
                 catch { /* ignore malformed body; use defaults */ }
             }
 
-            tempConf ??= _cfg.Llm;
+            // A copy of the running settings, so the test values never reach them.
+            tempConf ??= JsonSerializer.Deserialize<LlmConfig>(JsonSerializer.Serialize(_cfg.Llm, JsonOptions.Compact), JsonOptions.Compact)!;
 
             if (!string.IsNullOrWhiteSpace(customBaseUrl)) tempConf.BaseUrl = customBaseUrl;
             if (customApiKey != null) tempConf.ApiKey = customApiKey;

@@ -471,6 +471,7 @@ public sealed partial class HttpApiServer
             }
 
             using var cts = new CancellationTokenSource(TimeSpan.FromMinutes(2));
+            cts.Token.Register(() => { try { proc.Kill(true); } catch { } });
             await proc.WaitForExitAsync(cts.Token);
 
             string outStr = await proc.StandardOutput.ReadToEndAsync();

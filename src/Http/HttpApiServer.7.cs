@@ -141,7 +141,7 @@ public sealed partial class HttpApiServer
                 await WriteError(ctx, 402, "license_expired", "试用期已结束或软件未授权，请前往系统管理激活软件授权后继续使用");
                 return;
             }
-            if (!ctx.Request.HasFormContentType)
+            if (!ctx.Request.HasFormContentType || !ctx.Request.ContentType!.StartsWith("multipart/", StringComparison.OrdinalIgnoreCase))
             {
                 await WriteError(ctx, 400, "bad_request", "需要 multipart/form-data");
                 return;

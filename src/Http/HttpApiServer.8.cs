@@ -170,6 +170,7 @@ public sealed partial class HttpApiServer
         if (fmt == "") fmt = "verbose_json";
         if (fmt != "text" && fmt != "json" && fmt != "verbose_json")
         {
+            try { File.Delete(srcPath); } catch { }
             await WriteError(ctx, 400, "bad_request",
                 "response_format 只支持 text|json|verbose_json");
             return;
@@ -188,6 +189,7 @@ public sealed partial class HttpApiServer
         }
         if (hotwords.Count > 0 && !_backend.Capabilities.Hotwords)
         {
+            try { File.Delete(srcPath); } catch { }
             await WriteError(ctx, 501, "hotwords_unsupported",
                 $"当前后端 {_backend.ID} 不支持热词注入（moss-transcribe.cpp CLI 未暴露 prompt 参数）");
             return;

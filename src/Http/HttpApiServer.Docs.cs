@@ -444,8 +444,8 @@ public sealed partial class HttpApiServer
                 try
                 {
                     var projs = await _repo.ListProjectsAsync();
-                    var digests = await _repo.ListDailyDigestsAsync(targetUser, 14);
-                    var recentMeetings = await _repo.ListRecordingsAsync(null, "meeting", 10, 0, targetUser);
+                    var digests = await _repo.ListDailyDigestsAsync(null, 14);
+                    var recentMeetings = await _repo.ListRecordingsAsync(null, "meeting", 10);
                     await _memoryFiles.RebuildIndexAsync(projs, digests, recentMeetings);
                 }
                 catch

@@ -200,8 +200,8 @@ public sealed class AmbientMemoryConsolidator
                 try
                 {
                     var projs = await _repo.ListProjectsAsync();
-                    var digests = await _repo.ListDailyDigestsAsync(userId, 14);
-                    var allRecs = await _repo.ListRecordingsAsync(null, "meeting", 10, 0, userId);
+                    var digests = await _repo.ListDailyDigestsAsync(null, 14);
+                    var allRecs = await _repo.ListRecordingsAsync(null, "meeting", 10, 0);
                     await _files.RebuildIndexAsync(projs, digests, allRecs);
                 }
                 catch { }

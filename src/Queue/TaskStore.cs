@@ -147,13 +147,14 @@ public sealed class TaskStore
     public void Persist(TaskEntry e)
     {
         if (e.IsDeleted) return;
+        var info = e.Snapshot();
+        var json = JsonSerializer.Serialize(info, JsonOptions.Indented);
+        // Checked and written under the lock, so a Delete between the two cannot be undone.
         lock (_lock)
         {
             if (!_entries.ContainsKey(e.ID)) return;
+            File.WriteAllText(Path.Combine(OutDir, info.ID + ".json"), json + "\n");
         }
-        var info = e.Snapshot();
-        var json = JsonSerializer.Serialize(info, JsonOptions.Indented);
-        File.WriteAllText(Path.Combine(OutDir, info.ID + ".json"), json + "\n");
         TaskChanged?.Invoke(this, info);
     }
 
