@@ -69,7 +69,7 @@ public sealed class AudioNormalizer
         // rather than truncated by the cast.
         if (needBytes > int.MaxValue) throw new InvalidDataException("音频数据超出单次内存解码上限 (2GB)");
         var raw = new byte[(int)needBytes];
-        await f.ReadAsync(raw.AsMemory(0, raw.Length), ct);
+        await f.ReadExactlyAsync(raw.AsMemory(0, raw.Length), ct);
         ct.ThrowIfCancellationRequested();
 
         var mono = new double[nFrames];

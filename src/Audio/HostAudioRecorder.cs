@@ -242,6 +242,7 @@ public sealed class HostAudioRecorder : IDisposable
     /// </summary>
     public void Stop()
     {
+        WasapiCapture? capture;
         lock (_lock)
         {
             if (!_isRunning || _capture == null) return;
@@ -259,13 +260,16 @@ public sealed class HostAudioRecorder : IDisposable
 
             // 冲刷最后一段音频分片
             FlushCurrentChunk(force: false);
-            _capture.Dispose();
+            capture = _capture;
             _capture = null;
             _volumeLevel = 0.0;
             _isWaitingForBreak = false;
             _consecutiveSilenceSamples = 0;
             AppLog.Log($"[HostRecorder] 后台自动录音已停止。共产生 {_chunkIndex} 个分片。");
         }
+        // Disposed outside the lock: Dispose joins the capture thread, whose callback may be
+        // waiting for the lock; it finds _capture null and returns.
+        capture.Dispose();
     }
 
     private void OnDataAvailable(object? sender, WaveInEventArgs e)
@@ -565,20 +569,37 @@ public sealed class HostAudioRecorder : IDisposable
             {
                 try { device = enumerator.GetDevice(deviceId); } catch { }
             }
-            device ??= enumerator.GetDefaultAudioEndpoint(DataFlow.Capture, Role.Console);
-            if (device == null)
+            try
             {
-                // The placeholder file already exists at this point, so it is deleted before
-                // throwing to avoid leaving an orphan.
-                CleanupMeetingFile();
-                throw new InvalidOperationException("未找到可用的麦克风硬件输入设备。");
-            }
+                device ??= enumerator.GetDefaultAudioEndpoint(DataFlow.Capture, Role.Console);
+                if (device == null)
+                {
+                    // The placeholder file already exists at this point, so it is deleted before
+                    // throwing to avoid leaving an orphan.
+                    CleanupMeetingFile();
+                    throw new InvalidOperationException("未找到可用的麦克风硬件输入设备。");
+                }
 
-            _meetingDeviceName = device.FriendlyName;
-            _meetingCapture = new WasapiCapture(device);
-            _meetingCapture.DataAvailable += OnMeetingDataAvailable;
-            _meetingCapture.RecordingStopped += OnMeetingRecordingStopped;
-            _meetingCapture.StartRecording();
+                _meetingDeviceName = device.FriendlyName;
+                _meetingCapture = new WasapiCapture(device);
+                _meetingCapture.DataAvailable += OnMeetingDataAvailable;
+                _meetingCapture.RecordingStopped += OnMeetingRecordingStopped;
+                _meetingCapture.StartRecording();
+            }
+            catch
+            {
+                // No device, or the device failed to start: the placeholder file is closed and
+                // deleted so neither the stream nor the file is left behind.
+                _meetingCapture?.Dispose();
+                _meetingCapture = null;
+                _meetingBw.Close();
+                _meetingFs.Close();
+                _meetingBw = null;
+                _meetingFs = null;
+                CleanupMeetingFile();
+                _meetingTempPath = null;
+                throw;
+            }
             _isMeetingRecording = true;
 
             AppLog.Log($"[HostRecorder] 会议底层直录已启动：议题 [{_meetingTopic}], 设备 [{_meetingDeviceName}]");
@@ -674,7 +695,9 @@ public sealed class HostAudioRecorder : IDisposable
                 _meetingCapture.StopRecording();
             }
             catch { }
-            _meetingCapture.Dispose();
+            // Disposed on another thread: Dispose joins the capture thread, whose callback may be
+            // waiting for this lock; once it gets it, it finds _meetingCapture null and returns.
+            _ = Task.Run(_meetingCapture.Dispose);
             _meetingCapture = null;
 
             try
@@ -737,6 +760,7 @@ public sealed class HostAudioRecorder : IDisposable
     /// </summary>
     public void CancelMeeting()
     {
+        WasapiCapture? capture;
         lock (_lock)
         {
             // Calling this when no meeting is recording does nothing, which lets Dispose call it
@@ -749,7 +773,7 @@ public sealed class HostAudioRecorder : IDisposable
                 _meetingCapture?.StopRecording();
             }
             catch { }
-            _meetingCapture?.Dispose();
+            capture = _meetingCapture;
             _meetingCapture = null;
 
             if (_meetingBw != null)
@@ -769,6 +793,8 @@ public sealed class HostAudioRecorder : IDisposable
             _meetingVolumeLevel = 0.0;
             AppLog.Log("[HostRecorder] 会议录音已放弃并删除临时文件。");
         }
+        // Disposed outside the lock, as in Stop.
+        capture?.Dispose();
     }
 
     private void CleanupMeetingFile()

@@ -114,9 +114,8 @@ namespace ValneRo.Backend
             using var healthCts = CancellationTokenSource.CreateLinkedTokenSource(ct);
             // The 3 second limit is linked to the caller's token, so either one cancels the probe.
             healthCts.CancelAfter(TimeSpan.FromSeconds(3));
-            // The response is not disposed here, and connection errors surface as
-            // HttpRequestException.
-            var resp = await _client.GetAsync(_baseUrl + "/docs", healthCts.Token);
+            // Connection errors surface as HttpRequestException.
+            using var resp = await _client.GetAsync(_baseUrl + "/docs", healthCts.Token);
             // Only 5xx counts as unhealthy; a 404 on /docs still passes, showing the server is
             // reachable.
             if ((int)resp.StatusCode >= 500)
@@ -127,7 +126,7 @@ namespace ValneRo.Backend
 
         public Task CloseAsync()
         {
-            // The HttpClient is not disposed here, so the backend holds it for its whole lifetime.
+            _client.Dispose();
             return Task.CompletedTask;
         }
 

@@ -138,8 +138,9 @@ public sealed class MeetingSliceBoundaryTracker
         int maxSamples = isFirstSlice && _firstSliceMaxSamples is int g ? g : _maxSamples;
 
         // Below the target nothing is cut even under long silence, so a slice is never shorter
-        // than the target through Feed alone.
-        if (_sinceBoundarySamples < targetSamples) return false;
+        // than the target through Feed alone, unless the max is lower (a first-slice max given
+        // alone may sit below the regular target) and the max cuts first.
+        if (_sinceBoundarySamples < Math.Min(targetSamples, maxSamples)) return false;
 
         // Example with defaults: 0.8 s is 12,800 samples, so a cut on silence needs 12,800 silent
         // samples in a row once 2,880,000 have built up.

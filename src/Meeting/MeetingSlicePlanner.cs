@@ -73,8 +73,8 @@ public static class MeetingSlicePolicy
         double maxTotal = maxTotalMinutes > 0 ? maxTotalMinutes * 60d : MaxMeetingTotalSeconds;
         if (audioSeconds > maxTotal)
         {
-            // The hour label is added only when the limit is a whole hour or more.
-            var hourLabel = maxTotal / 3600d >= 1 ? $"（{maxTotal / 3600d:F0} 小时）" : "";
+            // The hour label is added only when the limit is a whole number of hours.
+            var hourLabel = maxTotal >= 3600 && maxTotal % 3600 == 0 ? $"（{maxTotal / 3600d:F0} 小时）" : "";
             return (MeetingInferencePath.Rejected,
                 $"音频 {audioSeconds / 60d:F1} 分钟超过会议转写总时长上限 {maxTotal / 60d:F0} 分钟{hourLabel}，无法转写。");
         }

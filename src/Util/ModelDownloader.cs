@@ -229,6 +229,7 @@ public static class ModelDownloader
             existingBytes = 0;
             using var retryReq = new HttpRequestMessage(HttpMethod.Get, url);
             using var retryResp = await client.SendAsync(retryReq, HttpCompletionOption.ResponseHeadersRead, ct).ConfigureAwait(false);
+            retryResp.EnsureSuccessStatusCode();
             return await StreamToPartFileAsync(retryResp, partPath, existingBytes, expectedSize, onProgress, onProgressDetailed, ct).ConfigureAwait(false);
         }
 

@@ -83,6 +83,31 @@ public sealed class BackendTests(ServiceFixture fx)
         }
     }
 
+    [Fact]
+    public async Task Mirror_answering_416_then_404_leaves_no_model_file()
+    {
+        var model = Path.Combine(Directory.CreateDirectory(Path.Combine(fx.Home, "dl416-" + Guid.NewGuid().ToString("N")[..6])).FullName, "other.gguf");
+        File.WriteAllBytes(model + ".part", new byte[100]);
+        ModelDownloader.TestHttpMessageHandler = new RangeThenNotFoundHandler();
+        try
+        {
+            await Assert.ThrowsAsync<InvalidOperationException>(() => ModelDownloader.EnsureModelAsync(model));
+            Assert.False(File.Exists(model));
+        }
+        finally
+        {
+            ModelDownloader.TestHttpMessageHandler = null;
+        }
+    }
+
+    /// <summary>Answers 416 to a range request and 404 with an error page to any other.</summary>
+    private sealed class RangeThenNotFoundHandler : HttpMessageHandler
+    {
+        protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken ct) =>
+            Task.FromResult(new HttpResponseMessage(request.Headers.Range != null ? HttpStatusCode.RequestedRangeNotSatisfiable : HttpStatusCode.NotFound)
+                { Content = new StringContent("<html>Not Found</html>") });
+    }
+
     /// <summary>Answers the model mirrors: 503 to the first request, the weights to the rest.</summary>
     private sealed class MirrorHandler(byte[] weights) : HttpMessageHandler
     {

@@ -139,6 +139,14 @@ public sealed class MeetingTests(ServiceFixture fx)
     }
 
     [Fact]
+    public void First_slice_max_below_the_regular_target_cuts_the_first_slice_at_that_max()
+    {
+        var tracker = new MeetingSliceBoundaryTracker(sliceTargetSeconds: 180, sliceMaxSeconds: 300, firstSliceMaxSeconds: 60);
+        for (var s = 0; s < 400; s++) tracker.Feed(16000, isSilence: false);
+        Assert.Equal(new long[] { 60 * 16000, 360 * 16000 }, tracker.Boundaries);
+    }
+
+    [Fact]
     public async Task Meeting_recording_cap_follows_the_device_mode()
     {
         var limits = JsonDocument.Parse(await fx.Http.GetStringAsync("/api/system/recording-limits")).RootElement;
