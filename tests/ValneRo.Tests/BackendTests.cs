@@ -60,6 +60,9 @@ public sealed class BackendTests(ServiceFixture fx)
         try
         {
             using var http = new HttpClient { BaseAddress = new Uri(svc.BoundAddress!) };
+            // A retry while the download runs starts no second one.
+            (await http.PostAsync("/api/system/model-status/retry", null)).Dispose();
+            mirror.Gate.SetResult();
             var state = "downloading";
             for (var i = 0; i < 100 && state == "downloading"; i++)
             {
@@ -112,11 +115,14 @@ public sealed class BackendTests(ServiceFixture fx)
     private sealed class MirrorHandler(byte[] weights) : HttpMessageHandler
     {
         public int Requests;
+        public readonly TaskCompletionSource Gate = new(); // holds the first answer
 
-        protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken ct) =>
-            Task.FromResult(Interlocked.Increment(ref Requests) == 1
-                ? new HttpResponseMessage(HttpStatusCode.ServiceUnavailable)
-                : new HttpResponseMessage(HttpStatusCode.OK) { Content = new ByteArrayContent(weights) });
+        protected override async Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken ct)
+        {
+            if (Interlocked.Increment(ref Requests) != 1) return new HttpResponseMessage(HttpStatusCode.OK) { Content = new ByteArrayContent(weights) };
+            await Gate.Task;
+            return new HttpResponseMessage(HttpStatusCode.ServiceUnavailable);
+        }
     }
 
     [Fact]
