@@ -219,8 +219,8 @@ public static class MeetingTranscriptMerger
     }
 
     /// <summary>
-    /// 两段的包含比例 = 相交长度 / min(a, b) 的长度。
-    /// 一段瞬时时：瞬时点落在另一段内（含容差）即视为完全包含（1），否则 0。
+    /// 后段 b 被前段 a 包含的比例 = 相交长度 / b 的长度。
+    /// b 瞬时时：瞬时点与 a 重合（含容差）即视为完全包含（1），否则 0。
     /// </summary>
     private static double Containment(MergedMeetingSegment a, MergedMeetingSegment b)
     {
@@ -229,7 +229,7 @@ public static class MeetingTranscriptMerger
         double aLen = a.EndSeconds - a.StartSeconds;
         double bLen = b.EndSeconds - b.StartSeconds;
 
-        if (aLen <= Eps || bLen <= Eps)
+        if (bLen <= Eps)
         {
             // When both are instants, a is taken as the instant and b must lie within
             // PointTolerance of it.
@@ -239,9 +239,8 @@ public static class MeetingTranscriptMerger
 
         double inter = Math.Min(a.EndSeconds, b.EndSeconds) - Math.Max(a.StartSeconds, b.StartSeconds);
         if (inter <= 0) return 0.0;
-        // Dividing by the shorter length means [0, 1] against [0.1, 5] gives 0.9 and counts as a
-        // duplicate even though it covers a small part of the longer one.
-        return inter / Math.Min(aLen, bLen);
+        // Dividing by b's length means a longer later b around a short a keeps its extra speech.
+        return inter / bLen;
     }
 
     /// <summary>段是否覆盖（跨过）某瞬时点：含点容差。</summary>

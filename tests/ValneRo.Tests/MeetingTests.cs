@@ -2,6 +2,7 @@ using System.Net;
 using System.Text.Json;
 using ValneRo.Backend;
 using ValneRo.Meeting;
+using ValneRo.Transcript;
 using Xunit;
 
 namespace ValneRo.Tests;
@@ -136,6 +137,21 @@ public sealed class MeetingTests(ServiceFixture fx)
         var low = GpuDetector.ResolveAdaptiveSliceCap("cpu", 0, 100);
         Assert.False(low.IsAllowed);
         Assert.Contains("100 MB", low.RejectReason);
+    }
+
+    [Fact]
+    public void Merge_keeps_a_longer_later_segment_around_a_short_earlier_one_and_drops_a_repeat()
+    {
+        // Slice 0 is 0-60 s, slice 1 is 55-120 s; "好的" (58-59 s) lies inside slice 1's longer 57.5-64 s
+        // sentence, while slice 1's own "好的" repeats it.
+        var first = new MeetingSliceRange(0, 0, 60 * 16_000);
+        var second = new MeetingSliceRange(1, 55 * 16_000, 120 * 16_000);
+        var merged = MeetingTranscriptMerger.Merge(new (MeetingSliceRange, IReadOnlyList<MergedMeetingSegment>)[]
+        {
+            (first, MeetingTranscriptMerger.Rebase(first, [new RawSegment(10, 20, "S01", "开场"), new RawSegment(58, 59, "S02", "好的")])),
+            (second, MeetingTranscriptMerger.Rebase(second, [new RawSegment(2.5, 9, "S01", "好的我们接着说"), new RawSegment(3.05, 4, "S02", "好的")])),
+        });
+        Assert.Equal(new[] { "开场", "好的我们接着说", "好的" }, merged.Select(s => s.Text));
     }
 
     [Fact]
