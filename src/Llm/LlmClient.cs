@@ -605,7 +605,7 @@ namespace ValneRo.Llm
                 var content = parsed?.Choices?.FirstOrDefault()?.Message?.Content ?? "";
                 return ParseDocDraft(content, rule.Name + " - 随身总结", rule, userId, sourceRecordingId);
             }
-            catch (Exception ex)
+            catch (Exception ex) when (!ct.IsCancellationRequested)
             {
                 AppLog.Log($"[LlmClient] LLM 提炼经验文档请求失败 ({ex.Message})，降级存储基础摘要");
                 return ParseDocDraft(combinedText, rule.Name + " - 随身总结", rule, userId, sourceRecordingId);
@@ -915,7 +915,7 @@ namespace ValneRo.Llm
                 var content = parsed?.Choices?.FirstOrDefault()?.Message?.Content ?? "";
                 return ParseDailyDigest(content, date, userId, recIds);
             }
-            catch (Exception ex)
+            catch (Exception ex) when (!ct.IsCancellationRequested)
             {
                 AppLog.Log($"[LlmClient] LLM 日结提炼请求失败 ({ex.Message})，降级生成基础日结存盘");
                 return ParseDailyDigest(combinedText, date, userId, recIds);
@@ -1325,7 +1325,7 @@ namespace ValneRo.Llm
                         {
                             // A missing or non-numeric start_sec becomes 0. A missing time_str is
                             // then rebuilt from it, for example 3723 s becomes "01:02:03".
-                            double startSec = ch.TryGetProperty("start_sec", out var startEl) && startEl.TryGetDouble(out double secVal) ? secVal : 0.0;
+                            double startSec = ch.TryGetProperty("start_sec", out var startEl) && startEl.ValueKind == JsonValueKind.Number && startEl.TryGetDouble(out double secVal) ? secVal : 0.0;
                             string timeStr = ch.TryGetProperty("time_str", out var tEl) ? (tEl.GetString() ?? "") : "";
                             string title = ch.TryGetProperty("title", out var titleEl) ? (titleEl.GetString() ?? "") : "";
                             string chSummary = ch.TryGetProperty("summary", out var sumEl) ? (sumEl.GetString() ?? "") : "";
@@ -1634,7 +1634,7 @@ namespace ValneRo.Llm
 
                     return refinedClean;
                 }
-                catch (Exception ex) when (!ct.IsCancellationRequested && attempt < maxRetries)
+                catch (Exception ex) when (!ct.IsCancellationRequested)
                 {
                     lastError = ex.Message;
                     AppLog.Log($"[Refine] Chunk 处理异常 (attempt {attempt + 1}): {ex.Message}");
