@@ -88,7 +88,7 @@ public sealed class AmbientMemoryConsolidator
                     var validRecordings = new List<RecordingRecord>();
                     foreach (var r in recs)
                     {
-                        var text = (r.FullText ?? r.RawText ?? "").Trim();
+                        var text = (!string.IsNullOrWhiteSpace(r.FullText) ? r.FullText : r.RawText ?? "").Trim();
                         var isBlank = text.Contains("[BLANK_AUDIO]", StringComparison.OrdinalIgnoreCase) || text.Contains("[空白音频]");
                         // A clip counts as empty when it has no letters or digits (only whitespace
                         // or punctuation) or contains a blank-audio marker anywhere, even
@@ -121,16 +121,17 @@ public sealed class AmbientMemoryConsolidator
                     foreach (var rec in validRecordings)
                     {
                         var detail = await _repo.GetRecordingDetailAsync(rec.Id);
+                        var recText = !string.IsNullOrWhiteSpace(rec.FullText) ? rec.FullText : rec.RawText;
                         if (detail != null && detail.Segments.Count > 0)
                         {
                             details.Add(detail);
                         }
-                        else if (!string.IsNullOrWhiteSpace(rec.FullText))
+                        else if (!string.IsNullOrWhiteSpace(recText))
                         {
                             var synthDetail = new RecordingDetail
                             {
                                 Recording = rec,
-                                Segments = new List<SegmentRecord> { new SegmentRecord { RecordingId = rec.Id, Spk = "S01", DisplaySpk = "说话人", StartMs = 0, EndMs = (long)(rec.DurationSec * 1000), Text = rec.FullText } }
+                                Segments = new List<SegmentRecord> { new SegmentRecord { RecordingId = rec.Id, Spk = "S01", DisplaySpk = "说话人", StartMs = 0, EndMs = (long)(rec.DurationSec * 1000), Text = recText } }
                             };
                             details.Add(synthDetail);
                         }

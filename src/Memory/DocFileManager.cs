@@ -1,4 +1,5 @@
 using System.Text;
+using System.Text.RegularExpressions;
 using ValneRo.Util;
 
 namespace ValneRo.Memory;
@@ -65,7 +66,11 @@ public sealed class DocFileManager
         var fullPath = Path.Combine(subDir, safeName + ".md");
         if (File.Exists(fullPath) && !IsSameFile(fullPath, doc.FilePath))
         {
-            safeName = $"{safeName}_{DateTime.Now:HHmmss}";
+            // 该文档此前已以带时间后缀的同名文件保存在同一目录时，沿用该文件
+            var ownName = Path.GetFileName(doc.FilePath ?? "");
+            safeName = Regex.IsMatch(ownName, "^" + Regex.Escape(safeName) + @"_\d{6}\.md$") && IsSameFile(Path.Combine(subDir, ownName), doc.FilePath)
+                ? ownName[..^3]
+                : $"{safeName}_{DateTime.Now:HHmmss}";
             fullPath = Path.Combine(subDir, safeName + ".md");
         }
 
@@ -184,8 +189,8 @@ public sealed class DocFileManager
     }
 
     /// <summary>转义 YAML 字符串中的特殊字符</summary>
-    private static string EscapeYaml(string s)
+    private static string EscapeYaml(string? s)
     {
-        return s.Replace("\"", "\\\"").Replace("\n", " ");
+        return (s ?? "").Replace("\\", "\\\\").Replace("\"", "\\\"").Replace("\n", " ");
     }
 }

@@ -166,9 +166,7 @@ public sealed class MemoryDb
     CREATE INDEX IF NOT EXISTS idx_docs_status ON docs(status);
     CREATE INDEX IF NOT EXISTS idx_docs_category ON docs(category_path);
     CREATE INDEX IF NOT EXISTS idx_docs_source ON docs(source_recording_id);
-    CREATE INDEX IF NOT EXISTS idx_docs_user ON docs(user_id);
-    CREATE INDEX IF NOT EXISTS idx_recordings_user ON recordings(user_id);
-    CREATE INDEX IF NOT EXISTS idx_recordings_memory_status ON recordings(memory_status);
+    -- user_id / memory_status 列的索引在下方迁移 ALTER 之后创建（旧库可能尚无这些列）
 
     -- 文档 FTS5 全文检索表
     CREATE VIRTUAL TABLE IF NOT EXISTS docs_fts USING fts5(
@@ -196,7 +194,7 @@ public sealed class MemoryDb
 
     -- 每日随身与工作流智能日结（L2 时间流）
     CREATE TABLE IF NOT EXISTS daily_digests (
-        date TEXT PRIMARY KEY,
+        date TEXT NOT NULL,
         user_id TEXT DEFAULT 'user_default',
         title TEXT NOT NULL,
         timeline_json TEXT NOT NULL DEFAULT '[]',
@@ -206,7 +204,8 @@ public sealed class MemoryDb
         recording_ids_json TEXT NOT NULL DEFAULT '[]',
         file_path TEXT,
         created_at TEXT NOT NULL,
-        updated_at TEXT NOT NULL
+        updated_at TEXT NOT NULL,
+        PRIMARY KEY (user_id, date)
     );
 
     CREATE INDEX IF NOT EXISTS idx_daily_digests_user ON daily_digests(user_id);
@@ -354,6 +353,39 @@ public sealed class MemoryDb
         MigrateAddColumn(cmd, "summaries", "speaker_insights_json TEXT DEFAULT '[]'");
         MigrateAddColumn(cmd, "summaries", "ai_insights_json TEXT DEFAULT '[]'");
         MigrateAddColumn(cmd, "summaries", "chapters_json TEXT DEFAULT '[]'");
+
+        // 旧库的 daily_digests 仅以 date 为主键（同日只能有一位用户的日结）：按 (user_id, date) 主键重建，保留已有日结
+        using (var dc = conn.CreateCommand())
+        {
+            dc.CommandText = "SELECT pk FROM pragma_table_info('daily_digests') WHERE name = 'user_id';";
+            if ((long)(dc.ExecuteScalar() ?? 0L) == 0L)
+            {
+                using var tx = conn.BeginTransaction();
+                dc.Transaction = tx;
+                dc.CommandText = @"
+    CREATE TABLE daily_digests_new (
+        date TEXT NOT NULL,
+        user_id TEXT DEFAULT 'user_default',
+        title TEXT NOT NULL,
+        timeline_json TEXT NOT NULL DEFAULT '[]',
+        key_facts_json TEXT NOT NULL DEFAULT '[]',
+        todos_json TEXT NOT NULL DEFAULT '[]',
+        content_md TEXT NOT NULL,
+        recording_ids_json TEXT NOT NULL DEFAULT '[]',
+        file_path TEXT,
+        created_at TEXT NOT NULL,
+        updated_at TEXT NOT NULL,
+        PRIMARY KEY (user_id, date)
+    );
+    INSERT INTO daily_digests_new (date, user_id, title, timeline_json, key_facts_json, todos_json, content_md, recording_ids_json, file_path, created_at, updated_at)
+    SELECT date, user_id, title, timeline_json, key_facts_json, todos_json, content_md, recording_ids_json, file_path, created_at, updated_at FROM daily_digests;
+    DROP TABLE daily_digests;
+    ALTER TABLE daily_digests_new RENAME TO daily_digests;
+    CREATE INDEX IF NOT EXISTS idx_daily_digests_user ON daily_digests(user_id);";
+                dc.ExecuteNonQuery();
+                tx.Commit();
+            }
+        }
 
         // ── 多用户系统 L1 初始化：初始化默认用户 ──────────────────
         InitDefaultUsers(conn);

@@ -57,9 +57,9 @@ public sealed class MemoryFileManager
         sb.AppendLine($"id: digest_{digest.Date.Replace("-", "")}");
         sb.AppendLine($"type: daily_digest");
         sb.AppendLine($"date: {digest.Date}");
-        // Only double quotes are escaped in the quoted YAML title. Backslashes and line breaks in
-        // the title are written through unchanged.
-        sb.AppendLine($"title: \"{digest.Title.Replace("\"", "\\\"")}\"");
+        // Backslashes and double quotes are escaped in the quoted YAML title, and line breaks
+        // become spaces.
+        sb.AppendLine($"title: \"{digest.Title.Replace("\\", "\\\\").Replace("\"", "\\\"").Replace("\n", " ")}\"");
         sb.AppendLine($"user_id: {digest.UserId}");
         sb.AppendLine($"updated_at: {digest.UpdatedAt:yyyy-MM-ddTHH:mm:sszzz}");
         sb.AppendLine("---");

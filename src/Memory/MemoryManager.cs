@@ -19,7 +19,6 @@ public sealed class UserProfile
 
     /// <summary>Hash SHA-256 do PIN; o PIN nunca é guardado em claro.</summary>
     [JsonPropertyName("pin_hash")]
-    [JsonIgnore]
     public string? PinHash { get; set; }
 
     /// <summary>

@@ -2300,7 +2300,7 @@ public sealed class MemoryRepository
             ) VALUES (
                 $date, $user_id, $title, $timeline, $key_facts,
                 $todos, $content, $rec_ids, $file_path, $created_at, $updated_at
-            ) ON CONFLICT(date) DO UPDATE SET
+            ) ON CONFLICT(user_id, date) DO UPDATE SET
                 user_id = excluded.user_id,
                 title = excluded.title,
                 timeline_json = excluded.timeline_json,

@@ -2,8 +2,11 @@ using System.Net;
 using System.Net.Http.Headers;
 using System.Text;
 using System.Text.Json;
+using Microsoft.Data.Sqlite;
 using ValneRo.App;
 using ValneRo.Memory;
+using ValneRo.Queue;
+using ValneRo.Transcript;
 using Xunit;
 
 namespace ValneRo.Tests;
@@ -231,6 +234,31 @@ public sealed class MemoryTests(ServiceFixture fx)
     }
 
     [Fact]
+    public async Task Document_with_backslashes_or_no_category_is_written_and_resaved_in_its_own_file()
+    {
+        var tag = Tag();
+        // Backslashes are escaped in the front matter; a document without a category goes to 未分类.
+        var md = DocFileManager.BuildMarkdownWithFrontMatter(new KnowledgeDoc { Title = @"C:\tmp\" + tag, CategoryPath = @"a\b", Tags = [@"x\"] });
+        Assert.Contains($@"title: ""C:\\tmp\\{tag}""", md);
+        Assert.Contains(@"category: ""a\\b""", md);
+        Assert.Contains(@"tags: [""x\\""]", md);
+        var loose = new KnowledgeDoc { Title = "无类" + tag, CategoryPath = null!, ContentMd = "c" };
+        var loosePath = await fx.Service.DocFiles.SaveDocAsync(loose);
+        Assert.True(File.Exists(Path.Combine(fx.Home, "data", loosePath)));
+        fx.Service.DocFiles.DeleteDocFile(loosePath);
+
+        // A document stored under a suffixed name (another one has its title) keeps that file when approved again.
+        var first = (await SendAsync(HttpMethod.Post, "/api/docs", new { title = "同名" + tag, category_path = "同" + tag, status = "approved", content_md = "一" })).Body.GetProperty("doc");
+        var second = (await SendAsync(HttpMethod.Post, "/api/docs", new { title = "同名" + tag, category_path = "同" + tag, content_md = "二" })).Body.GetProperty("doc").GetProperty("id").GetString()!;
+        var path = (await SendAsync(HttpMethod.Post, $"/api/docs/{second}/approve")).Body.GetProperty("doc").GetProperty("file_path").GetString();
+        await Task.Delay(1100);
+        Assert.Equal(path, (await SendAsync(HttpMethod.Post, $"/api/docs/{second}/approve")).Body.GetProperty("doc").GetProperty("file_path").GetString());
+        Assert.Equal(2, Directory.GetFiles(Path.Combine(fx.Service.DocFiles.BaseDirectory, "同" + tag)).Length);
+        foreach (var d in new[] { first.GetProperty("id").GetString()!, second })
+            await SendAsync(HttpMethod.Delete, $"/api/docs/{d}");
+    }
+
+    [Fact]
     public async Task Rule_added_matched_deleted_and_defaults_reset()
     {
         var kw = "kw" + Tag();
@@ -363,6 +391,69 @@ public sealed class MemoryTests(ServiceFixture fx)
         var none = await GetAsync($"/api/memory/ambient/pending-stats?user_id=x{user}");
         Assert.Equal(0, none.GetProperty("pending_count").GetInt32());
         Assert.Equal(JsonValueKind.Null, none.GetProperty("oldest_date").ValueKind);
+    }
+
+    [Fact]
+    public async Task Ambient_clip_with_only_raw_text_goes_into_the_digest()
+    {
+        var user = "u_raw" + Tag();
+        var entry = new TaskEntry("amb-raw.wav", 0, "moss-stub") { Request = new TaskRequest { Mode = "ambient", UserId = user } };
+        entry.Update(i => { i.Status = "done"; i.FinishedAt = DateTime.Now; i.Result = new Transcription { Text = "", RawText = "明天上午九点交周报" }; });
+        await fx.Service.MemoryRepo.SaveTaskResultAsync(entry);
+
+        AmbientConsolidationResult result;
+        while ((result = await fx.Service.AmbientConsolidator.ConsolidatePendingAsync(user)).InProgress)
+            await Task.Delay(300); // the scheduler's pass at start may hold the lock
+        Assert.Equal((1, 0, 1), (result.AggregatedCount, result.SkippedEmptyCount, result.GeneratedDigests));
+        Assert.Equal("aggregated", (await fx.Service.MemoryRepo.GetRecordingDetailAsync(entry.ID))?.Recording?.MemoryStatus);
+    }
+
+    [Fact]
+    public async Task Daily_digests_of_two_users_on_one_date_are_both_kept_also_in_an_older_database()
+    {
+        // An older database: no user_id or memory_status columns, digests keyed by date alone.
+        var path = Path.Combine(fx.Home, $"old-{Tag()}.db");
+        using (var conn = new SqliteConnection($"Data Source={path};Pooling=false"))
+        {
+            conn.Open();
+            using var cmd = conn.CreateCommand();
+            cmd.CommandText = """
+                CREATE TABLE recordings (id TEXT PRIMARY KEY, filename TEXT NOT NULL, title TEXT NOT NULL, audio_path TEXT, duration_sec REAL DEFAULT 0,
+                    size_bytes INTEGER DEFAULT 0, status TEXT NOT NULL, stage TEXT, error TEXT, is_audio_deleted INTEGER DEFAULT 0, created_at TEXT NOT NULL, finished_at TEXT);
+                CREATE TABLE docs (id TEXT PRIMARY KEY, title TEXT NOT NULL, category_path TEXT NOT NULL, tags_json TEXT NOT NULL DEFAULT '[]', content_md TEXT NOT NULL,
+                    file_path TEXT, source_recording_id TEXT, rule_id TEXT, status TEXT NOT NULL, created_at TEXT NOT NULL, updated_at TEXT NOT NULL);
+                CREATE TABLE daily_digests (date TEXT PRIMARY KEY, user_id TEXT DEFAULT 'user_default', title TEXT NOT NULL, timeline_json TEXT NOT NULL DEFAULT '[]',
+                    key_facts_json TEXT NOT NULL DEFAULT '[]', todos_json TEXT NOT NULL DEFAULT '[]', content_md TEXT NOT NULL, recording_ids_json TEXT NOT NULL DEFAULT '[]',
+                    file_path TEXT, created_at TEXT NOT NULL, updated_at TEXT NOT NULL);
+                INSERT INTO recordings (id, filename, title, status, created_at) VALUES ('r_old', 'old.wav', '旧录音', 'done', '2001-02-03T10:00:00');
+                INSERT INTO daily_digests (date, title, content_md, created_at, updated_at) VALUES ('2001-02-03', '旧日结', '旧', '2001-02-03T10:00:00', '2001-02-03T10:00:00');
+                """;
+            cmd.ExecuteNonQuery();
+        }
+        var old = new MemoryRepository(new MemoryDb(path));
+        var rec = (await old.GetRecordingDetailAsync("r_old"))?.Recording;
+        Assert.Equal(("user_default", "pending"), (rec?.UserId, rec?.MemoryStatus));
+
+        foreach (var repo in new[] { fx.Service.MemoryRepo, old })
+        {
+            var (a, b) = ("ua" + Tag(), "ub" + Tag());
+            await repo.SaveDailyDigestAsync(new DailyDigestRecord { Date = "2001-02-03", UserId = a, Title = "甲", ContentMd = "甲" });
+            await repo.SaveDailyDigestAsync(new DailyDigestRecord { Date = "2001-02-03", UserId = b, Title = "乙", ContentMd = "乙" });
+            await repo.SaveDailyDigestAsync(new DailyDigestRecord { Date = "2001-02-03", UserId = a, Title = "甲二", ContentMd = "甲二" });
+            Assert.Equal("甲二", (await repo.GetDailyDigestAsync("2001-02-03", a))?.Title);
+            Assert.Equal("乙", (await repo.GetDailyDigestAsync("2001-02-03", b))?.Title);
+            Assert.Single(await repo.ListDailyDigestsAsync(a));
+        }
+        Assert.Equal("旧日结", (await old.GetDailyDigestAsync("2001-02-03", "user_default"))?.Title);
+    }
+
+    [Fact]
+    public void User_profile_keeps_its_pin_hash_through_json()
+    {
+        var back = JsonSerializer.Deserialize<UserProfile>(JsonSerializer.Serialize(new UserProfile { Id = "u", Name = "n", PinHash = UserProfile.HashPin("1234") }))!;
+        Assert.True(back.HasPin);
+        Assert.True(back.VerifyPin("1234"));
+        Assert.False(back.VerifyPin("0000"));
     }
 
     [Fact]
