@@ -208,6 +208,12 @@ public sealed class MeetingTests(ServiceFixture fx)
             Assert.Equal(HttpStatusCode.Accepted, status);
             var id = JsonDocument.Parse(body).RootElement.GetProperty("id").GetString()!;
             var task = await fx.WaitTaskAsync(id);
+            // The task is published as done before the ambient check rewrites its stage.
+            for (var i = 0; i < 50 && !task.GetProperty("stage").GetString()!.Contains("已跳过"); i++)
+            {
+                await Task.Delay(100);
+                task = await fx.WaitTaskAsync(id);
+            }
             Assert.Equal("done", task.GetProperty("status").GetString());
             Assert.Contains("已跳过无效切片", task.GetProperty("stage").GetString());
             Assert.Contains(why, task.GetProperty("stage").GetString());
