@@ -22,7 +22,7 @@ public static class GpuDetector
     //  GPU 标准（4~8GB）  4096 MB    20 分钟    240 分钟       15 分钟      90 分钟        512 MB
     //  GPU 高性能（8~12GB）8192 MB   30 分钟    300 分钟       20 分钟     120 分钟        512 MB
     //  GPU 旗舰（≥12GB） 12288 MB    45 分钟    360 分钟       30 分钟     180 分钟        512 MB
-    // CPU 的随身录/会议录音数字即 RecordingLimitsPolicy 的默认值（ShellServerHttp.cs）。
+    // CPU 的随身录/会议录音数字即 RecordingLimitsPolicy 的默认值（HardwareInfo.cs）。
     // 显存未知（非 NVIDIA 卡或探测失败）按 GPU 入门档。可用内存未知（0）时不拦截。
     private sealed record Tier(string Name, long MinVramMb, int SliceCapMinutes, int MeetingMaxTotalMinutes,
         int AmbientMaxMinutes, int MeetingMaxMinutes, long MinPhysMb);
