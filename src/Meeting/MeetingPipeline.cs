@@ -54,7 +54,7 @@ public sealed class MeetingPipeline
         // ── 2. 语音感知的可控切片边界，只用于选窗口，不再参与全局拉链 ──
         var sliceEnds = ComputeBoundaries(wavPath, totalSamples, sliceOptions);
         // The 16 kHz rate is enforced by OpenMono16kPcm, so samples / 16000 is seconds.
-        double totalSeconds = (double)totalSamples / 16_000;
+        double totalSeconds = (double)totalSamples / MeetingSlicePolicy.SampleRate;
         AppLog.Log($"[MeetingPipeline] {taskId}: {totalSeconds:F0}s 音频 → {sliceEnds.Count} 个切片边界");
 
         // ── 3. 逐个切片转写，收集每片的原始段/尾覆盖段 ──
@@ -170,11 +170,11 @@ public sealed class MeetingPipeline
                         // pack or the gap. Clamping its start to packSeconds keeps the shifted
                         // start from going negative. Example: with packSeconds 12.0, a segment
                         // from 11.6 to 15.0 becomes 0.0 to 3.0.
-                        double s0 = Math.Max(seg.Start, packSeconds);     // 夹断：段头可能溢进静音 gap
+                        double bodyStart = Math.Max(seg.Start, packSeconds);     // 夹断：段头可能溢进静音 gap
                         // If the clamped start passes the end, the end is raised to match, so the
                         // segment never has negative length.
-                        double s1 = Math.Max(seg.End, s0);
-                        bodySegments.Add(new RawSegment(s0 - packSeconds, s1 - packSeconds, seg.Speaker, seg.Text));
+                        double bodyEnd = Math.Max(seg.End, bodyStart);
+                        bodySegments.Add(new RawSegment(bodyStart - packSeconds, bodyEnd - packSeconds, seg.Speaker, seg.Text));
                     }
                 }
                 AppLog.Log($"[MeetingPipeline] {taskId}: 切片 #{i} 前置样本 {pack.Samples.Count} 个、"
@@ -232,7 +232,7 @@ public sealed class MeetingPipeline
                         // slices cut the sample directly from the original WAV. Example: a segment
                         // at 3.25s in a slice starting at sample 480000 gives 480000 + 52000 =
                         // 532000.
-                        long bestStart = range.StartSample + (long)Math.Round(best.Segment.Start * 16_000);
+                        long bestStart = range.StartSample + (long)Math.Round(best.Segment.Start * MeetingSlicePolicy.SampleRate);
                         pack.TryAdd(global, bestStart, MeetingSlicePolicy.SecondsToSamples(capped));
                         AppLog.Log($"[MeetingPipeline] {taskId}: 切片 #{i} 新增说话人 {global}，已取样 {capped:F1}s"
                             + (best.Seconds > pack.MaxSampleSeconds ? $"（该人最长段 {best.Seconds:F1}s 超上限，已截断）" : string.Empty));
@@ -357,7 +357,7 @@ public sealed class MeetingPipeline
         {
             unified = mapped;
             bool transient = SpeakerSource.IsTransientId(mapped);
-            provenance = transient ? "x_series" : "sample";
+            provenance = transient ? SpeakerSource.Transient : SpeakerSource.Sample;
             // X IDs carry zero confidence because they are never checked across slices.
             confidence = transient ? 0 : 1;
         }
@@ -365,8 +365,8 @@ public sealed class MeetingPipeline
         {
             // A segment whose local label is not in its slice map, or is empty, gets S00 with zero
             // confidence instead of a real ID.
-            unified = "S00";
-            provenance = "low_confidence";
+            unified = SpeakerSource.UnknownSpeaker;
+            provenance = SpeakerSource.LowConfidence;
             confidence = 0;
         }
 
@@ -408,7 +408,7 @@ public sealed class MeetingPipeline
                 energy += v * v;
             }
             double rms = Math.Sqrt(energy / take);
-            tracker.Feed(take, rms < 0.018);   // 20ms 帧 < 0.018 RMS ≈ 静音
+            tracker.Feed(take, rms < MeetingSlicePolicy.SilenceRmsThreshold);   // 20ms 帧 < 0.018 RMS ≈ 静音
             fed += take; remaining -= take;
         }
         // ReadExactly throws on a short file before this line runs, so this check also guards the

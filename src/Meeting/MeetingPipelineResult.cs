@@ -13,9 +13,9 @@ public sealed record MeetingSliceOptions(
     /// made.
     /// </summary>
     public static MeetingSliceOptions Default => new(
-        TargetSeconds: 180,
-        MaxSeconds: 300,
-        SilenceBreakSeconds: 0.8);
+        TargetSeconds: MeetingSlicePolicy.DefaultSliceTargetSeconds,
+        MaxSeconds: MeetingSlicePolicy.DefaultSliceMaxSeconds,
+        SilenceBreakSeconds: MeetingSlicePolicy.DefaultSilenceBreakSeconds);
 }
 
 /// <summary>

@@ -66,9 +66,9 @@ public sealed class MeetingSliceBoundaryTracker
     /// </param>
     /// <exception cref="ArgumentOutOfRangeException">参数非正或 max &lt; target。</exception>
     public MeetingSliceBoundaryTracker(
-        int sliceTargetSeconds = 180,
-        int sliceMaxSeconds = 300,
-        double silenceBreakSeconds = 0.8,
+        int sliceTargetSeconds = MeetingSlicePolicy.DefaultSliceTargetSeconds,
+        int sliceMaxSeconds = MeetingSlicePolicy.DefaultSliceMaxSeconds,
+        double silenceBreakSeconds = MeetingSlicePolicy.DefaultSilenceBreakSeconds,
         int? firstSliceTargetSeconds = null,
         int? firstSliceMaxSeconds = null)
     {
@@ -134,8 +134,8 @@ public sealed class MeetingSliceBoundaryTracker
 
         // The first-slice limits apply only until the first boundary exists.
         bool isFirstSlice = _boundaries.Count == 0;
-        int targetSamples = isFirstSlice && _firstSliceTargetSamples is int f ? f : _targetSamples;
-        int maxSamples = isFirstSlice && _firstSliceMaxSamples is int g ? g : _maxSamples;
+        int targetSamples = isFirstSlice && _firstSliceTargetSamples is int firstTarget ? firstTarget : _targetSamples;
+        int maxSamples = isFirstSlice && _firstSliceMaxSamples is int firstMax ? firstMax : _maxSamples;
 
         // Below the target nothing is cut even under long silence, so a slice is never shorter
         // than the target through Feed alone, unless the max is lower (a first-slice max given
@@ -144,9 +144,9 @@ public sealed class MeetingSliceBoundaryTracker
 
         // Example with defaults: 0.8 s is 12,800 samples, so a cut on silence needs 12,800 silent
         // samples in a row once 2,880,000 have built up.
-        bool targetReached = _silenceRunSamples >= _silenceBreakSamples;
+        bool silenceBreakReached = _silenceRunSamples >= _silenceBreakSamples;
         bool maxReached = _sinceBoundarySamples >= maxSamples;
-        if (!targetReached && !maxReached) return false;
+        if (!silenceBreakReached && !maxReached) return false;
 
         // The boundary lands after the silent samples, so that silence ends the current slice
         // rather than starting the next.

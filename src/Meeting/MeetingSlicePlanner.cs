@@ -54,7 +54,7 @@ public static class MeetingSlicePolicy
     /// <summary>静音判定的逐样本 RMS 阈值。</summary>
     public const double SilenceRmsThreshold = 0.018d;
 
-    /// <summary>阶段1：≤90 分钟 → FullMode（全量转写，无切片）。</summary>
+    /// <summary>≤90 分钟 → FullMode（全量转写，无切片）。</summary>
     public const double FullAnalysisMaxSeconds = 5400;
 
     /// <summary>FullMode 最大输出 Token 数。</summary>
@@ -63,7 +63,7 @@ public static class MeetingSlicePolicy
     /// <summary>会议转写总时长默认硬上限（3 小时）。</summary>
     public const double MaxMeetingTotalSeconds = 3600 * 3;
 
-    /// <summary>阶段1：根据音频长度、切片阈值和总时长上限决定路径。</summary>
+    /// <summary>根据音频长度、切片阈值和总时长上限决定路径。</summary>
     public static (MeetingInferencePath Path, string? RejectReason) ResolveInferencePath(
         double audioSeconds,
         int sliceCapMinutes = 60,
@@ -86,7 +86,7 @@ public static class MeetingSlicePolicy
         return (MeetingInferencePath.Slice, null);
     }
 
-    /// <summary>阶段1（客户端驱动）：根据客户端意图决定路径。
+    /// <summary>客户端驱动：根据客户端意图决定路径。
     /// - useSlice=true → 直接走 Slice 路径
     /// - useSlice=false → 按 FullAnalysisMaxSeconds 判断：≤90min Full，否则 Rejected</summary>
     public static (MeetingInferencePath Path, string? RejectReason) ResolveInferencePath(
@@ -199,8 +199,8 @@ public static class MeetingSlicePlanner
         {
             MeetingLastSegment? prevLast = null;
             // Slice i uses the last segment recorded for slice i - 1; slice 0 never looks one up.
-            if (lastSegments is not null && lastSegments.TryGetValue(i - 1, out var l))
-                prevLast = l;
+            if (lastSegments is not null && lastSegments.TryGetValue(i - 1, out var last))
+                prevLast = last;
 
             var range = ComputeRange(i, sliceEnds, previous, prevLast);
             ranges.Add(range);
