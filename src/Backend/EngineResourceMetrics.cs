@@ -57,10 +57,10 @@ namespace ValneRo.Backend
 
             // The three branches are checked in order, so more than 3 prefill chunks wins over a
             // large buffer, and the "ideal" advice only applies when neither limit is hit.
-            var isOptimal = EvaluateSliceStrategy();
-            if (!string.IsNullOrEmpty(isOptimal))
+            var advice = EvaluateSliceStrategy();
+            if (!string.IsNullOrEmpty(advice))
             {
-                sb.AppendLine($"  └─ 💡 切片策略诊断: {isOptimal}");
+                sb.AppendLine($"  └─ 💡 切片策略诊断: {advice}");
             }
             else
             {

@@ -36,10 +36,10 @@ namespace ValneRo.Backend
         /// Initialisation fails if the server health probe throws, so the backend is unusable until
         /// the server answers.
         /// </summary>
-        public async Task InitAsync(System.Threading.CancellationToken ct)
+        public async Task InitAsync(CancellationToken ct)
         {
             await HealthAsync(ct);
-            ValneRo.App.AppLog.Log($"[funasr-http] connected: {_baseUrl} (model={_cfg.Model})");
+            AppLog.Log($"[funasr-http] connected: {_baseUrl} (model={_cfg.Model})");
         }
 
         public BackendCapabilities Capabilities => new()
@@ -47,7 +47,7 @@ namespace ValneRo.Backend
             ID = ID, Device = _cfg.Device, Diarization = true, Timestamps = true, Hotwords = false, Streaming = false, MaxConcurrent = 1,
         };
 
-        public async Task<BackendResult> TranscribeAsync(BackendRequest req, System.Threading.CancellationToken ct)
+        public async Task<BackendResult> TranscribeAsync(BackendRequest req, CancellationToken ct)
         {
             if (string.IsNullOrEmpty(req.WAVPath))
             {
@@ -108,7 +108,7 @@ namespace ValneRo.Backend
             };
         }
 
-        public async Task HealthAsync(System.Threading.CancellationToken ct)
+        public async Task HealthAsync(CancellationToken ct)
         {
             // 注意：这里给探活加上独立的 3 秒超时，避免 GET /docs 阻塞主流程。
             using var healthCts = CancellationTokenSource.CreateLinkedTokenSource(ct);

@@ -202,11 +202,11 @@ public static class GpuDetector
             if (p.ExitCode != 0) return list;
             foreach (var line in output.Result.Split('\n', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries))
             {
-                var f = line.Split(',', StringSplitOptions.TrimEntries);
-                if (f.Length < 3 || !int.TryParse(f[0], out var idx)) continue;
-                long.TryParse(f[2], out var vram);
+                var fields = line.Split(',', StringSplitOptions.TrimEntries);
+                if (fields.Length < 3 || !int.TryParse(fields[0], out var idx)) continue;
+                long.TryParse(fields[2], out var vram);
                 // NVIDIA 驱动同时提供 CUDA 与 Vulkan。
-                list.Add(new GpuDeviceInfo { Index = idx, Name = f[1], VramMB = vram, SupportsCuda = true, SupportsVulkan = true });
+                list.Add(new GpuDeviceInfo { Index = idx, Name = fields[1], VramMB = vram, SupportsCuda = true, SupportsVulkan = true });
             }
         }
         catch { /* 不在 PATH 或执行失败：视为无显卡 */ }
