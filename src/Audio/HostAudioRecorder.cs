@@ -287,10 +287,10 @@ public sealed class HostAudioRecorder : IDisposable
             var sampleRate = fmt.SampleRate;
             // This is bytes per interleaved frame (all channels), not per single sample. For
             // example, 16-bit stereo gives 4.
-            var bytesPerSample = fmt.BitsPerSample / 8 * channels;
+            var bytesPerFrame = fmt.BitsPerSample / 8 * channels;
             var buffer = e.Buffer;
             var bytesRecorded = e.BytesRecorded;
-            var frameCount = bytesRecorded / bytesPerSample;
+            var frameCount = bytesRecorded / bytesPerFrame;
 
             if (frameCount <= 0) return;
 
@@ -303,7 +303,7 @@ public sealed class HostAudioRecorder : IDisposable
 
             for (int i = 0; i < frameCount; i++)
             {
-                var offset = i * bytesPerSample;
+                var offset = i * bytesPerFrame;
                 float sampleValue = 0f;
 
                 // 读取原始音频并转换为单声道
@@ -619,10 +619,10 @@ public sealed class HostAudioRecorder : IDisposable
 
             var channels = fmt.Channels;
             var sampleRate = fmt.SampleRate;
-            var bytesPerSample = fmt.BitsPerSample / 8 * channels;
+            var bytesPerFrame = fmt.BitsPerSample / 8 * channels;
             var buffer = e.Buffer;
             var bytesRecorded = e.BytesRecorded;
-            var frameCount = bytesRecorded / bytesPerSample;
+            var frameCount = bytesRecorded / bytesPerFrame;
 
             if (frameCount <= 0) return;
 
@@ -634,7 +634,7 @@ public sealed class HostAudioRecorder : IDisposable
 
             for (int i = 0; i < frameCount; i++)
             {
-                var offset = i * bytesPerSample;
+                var offset = i * bytesPerFrame;
                 float sampleValue = 0f;
 
                 if (fmt.Encoding == WaveFormatEncoding.IeeeFloat || fmt.BitsPerSample == 32)

@@ -10,11 +10,11 @@ public static class WavWriter
     public static void WritePcm16(string path, IReadOnlyList<double> samples, int rate)
     {
         int dataSize = samples.Count * 2;
-        var headerSize = 36 + dataSize; // 44 - 8
+        var riffSize = 36 + dataSize; // 44 - 8
 
         using var ms = new MemoryStream();
         ms.Write(Encoding.ASCII.GetBytes("RIFF"));
-        WriteU32(ms, (uint)headerSize);
+        WriteU32(ms, (uint)riffSize);
         ms.Write(Encoding.ASCII.GetBytes("WAVE"));
         ms.Write(Encoding.ASCII.GetBytes("fmt "));
         WriteU32(ms, 16);
