@@ -315,13 +315,13 @@ public static class ModelDownloader
                 double dlMb = bytesDownloaded / 1048576.0;
                 double totMb = totalBytes > 0 ? totalBytes / 1048576.0 : 0;
 
-                string prog = totalBytes > 0
+                string statusText = totalBytes > 0
                     ? $"[模型下载] {dlMb:F1} / {totMb:F1} MB ({progress * 100.0:F1}%) | 速度: {speedMbPerSec:F2} MB/s | 剩余约 {etaSeconds} 秒"
                     : $"[模型下载] 已下载 {dlMb:F1} MB | 速度: {speedMbPerSec:F2} MB/s";
 
-                AppLog.Log(prog);
+                AppLog.Log(statusText);
 
-                onProgress?.Invoke(progress, prog);
+                onProgress?.Invoke(progress, statusText);
                 onProgressDetailed?.Invoke(new ModelDownloadProgress
                 {
                     Progress = progress,
@@ -329,7 +329,7 @@ public static class ModelDownloader
                     TotalMb = totMb,
                     SpeedMb = speedMbPerSec,
                     EtaSeconds = etaSeconds,
-                    StatusText = prog
+                    StatusText = statusText
                 });
 
                 // 刷新带宽窗口

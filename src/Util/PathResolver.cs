@@ -59,8 +59,7 @@ public static class PathResolver
         if (string.IsNullOrEmpty(path)) return "";
         // Only the alternate separator is replaced; on Windows "a/b" becomes "a\b", and on Unix
         // both chars are '/' so nothing changes.
-        var normalized = path.Replace(Path.AltDirectorySeparatorChar, Path.DirectorySeparatorChar);
-        return normalized;
+        return path.Replace(Path.AltDirectorySeparatorChar, Path.DirectorySeparatorChar);
     }
 
     public static string SanitizeName(string s)
