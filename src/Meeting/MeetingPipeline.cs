@@ -87,8 +87,8 @@ public sealed class MeetingPipeline
             var parts = pack.BuildParts(range.StartSample, range.SampleCount);
             // This is read after BuildParts, because it reflects the pack built for this slice.
             long packSamples = pack.PackSampleCount;       // 可能为 0
-            double packSeconds = packSamples / 16_000.0;
-            double inputSeconds = (packSamples + range.SampleCount) / 16_000.0;
+            double packSeconds = packSamples / (double)MeetingSlicePolicy.SampleRate;
+            double inputSeconds = (packSamples + range.SampleCount) / (double)MeetingSlicePolicy.SampleRate;
             // 输出 token 上限按输入时长计算，与主路径共用同一公式
             int maxTokens = ValneRoService.CalculateEffectiveMaxTokens(inputSeconds, requestedMaxNewTokens, true);
             bool oversized = MeetingSlicePlanner.IsOversized(range);
@@ -392,7 +392,7 @@ public sealed class MeetingPipeline
         _ = OpenMono16kPcm(fs, wavPath);
         var tracker = new MeetingSliceBoundaryTracker(options.TargetSeconds, options.MaxSeconds, options.SilenceBreakSeconds);
         // 16000 samples/s × 2 bytes / 50 = 640 bytes, which is 320 samples or 20 ms per frame.
-        var buffer = new byte[16_000 * 2 / 50];   // 20ms
+        var buffer = new byte[MeetingSlicePolicy.SampleRate * 2 / 50];   // 20ms
         long remaining = totalSamples, fed = 0;
         while (remaining > 0)
         {
@@ -464,7 +464,7 @@ public sealed class MeetingPipeline
         bw.Write(System.Text.Encoding.ASCII.GetBytes("WAVE"));
         bw.Write(System.Text.Encoding.ASCII.GetBytes("fmt ")); bw.Write(16);
         // Format 1 (PCM), 1 channel, 16000 Hz, and a byte rate of 16000 × 2.
-        bw.Write((short)1); bw.Write((short)1); bw.Write(16000); bw.Write(16000 * 2);
+        bw.Write((short)1); bw.Write((short)1); bw.Write(MeetingSlicePolicy.SampleRate); bw.Write(MeetingSlicePolicy.SampleRate * 2);
         // The block align of 2 bytes matches one mono 16-bit sample.
         bw.Write((short)2); bw.Write((short)16);
         bw.Write(System.Text.Encoding.ASCII.GetBytes("data")); bw.Write((int)dataBytes);
@@ -500,7 +500,7 @@ public sealed class MeetingPipeline
         // it is left at the start of the data.
         fs.Seek(0, SeekOrigin.Begin);
         var header = WavReader.ReadHeader(fs);
-        if (header.Channels != 1 || header.Bits != 16 || header.IsFloat || header.SampleRate != 16000)
+        if (header.Channels != 1 || header.Bits != 16 || header.IsFloat || header.SampleRate != MeetingSlicePolicy.SampleRate)
             throw new InvalidDataException($"会议管线要求 16 kHz 单声道 PCM16 WAV，实际 {header.SampleRate}Hz/{header.Channels}ch/{header.Bits}bit：{wavPath}");
         fs.Seek(header.DataOffset, SeekOrigin.Begin);
         return header;

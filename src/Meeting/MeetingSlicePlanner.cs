@@ -49,7 +49,7 @@ public static class MeetingSlicePolicy
     /// <summary>
     /// Equal to FullAnalysisMaxSeconds; IsOversized compares slice length against it.
     /// </summary>
-    public static readonly double MaxSafeSliceSeconds = 5400d;
+    public static readonly double MaxSafeSliceSeconds = FullAnalysisMaxSeconds;
 
     /// <summary>静音判定的逐样本 RMS 阈值。</summary>
     public const double SilenceRmsThreshold = 0.018d;
