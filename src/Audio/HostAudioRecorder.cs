@@ -62,7 +62,7 @@ public sealed class HostAudioRecorder : IDisposable
     /// Pause length counted in 16 kHz output samples. Start recomputes it from the clamped seconds,
     /// so 0.4 s gives 6400 samples and the range is 3200 to 24000.
     /// </summary>
-    private int _silenceBreakSamples = (int)(0.4 * 16000); // 400ms 物理静音门限
+    private int _silenceBreakSamples = (int)(0.4 * AudioNormalizer.TargetRate); // 400ms 物理静音门限
     /// <summary>
     /// Fractional position of the nearest-sample decimator, kept across callbacks so buffer edges
     /// neither drop nor repeat output samples. Start resets it to zero.
@@ -193,7 +193,7 @@ public sealed class HostAudioRecorder : IDisposable
             _sliceSeconds = Math.Clamp(sliceSeconds, 15, 330); // 底层物理绝对硬性防线，坚如磐石
             _silenceBreakSeconds = Math.Clamp(silenceBreakSeconds, 0.2, 1.5);
             // Must be derived after clamping. The range 0.2 to 1.5 s gives 3200 to 24000 samples.
-            _silenceBreakSamples = (int)(_silenceBreakSeconds * 16000);
+            _silenceBreakSamples = (int)(_silenceBreakSeconds * AudioNormalizer.TargetRate);
             _voiceSamples = 0;
             _hotwords = hotwords ?? new List<string>();
             _language = language;
@@ -297,7 +297,7 @@ public sealed class HostAudioRecorder : IDisposable
             // Nearest-sample decimation with no low-pass filter. At 48 kHz the ratio is 3, so
             // every third mono frame is kept. At 44.1 kHz the ratio is 2.75625 and the phase
             // carries the fraction.
-            double ratio = (double)sampleRate / 16000.0;
+            double ratio = (double)sampleRate / AudioNormalizer.TargetRate;
             double sumSquares = 0;
             int newSamplesCount = 0;
 
@@ -354,7 +354,7 @@ public sealed class HostAudioRecorder : IDisposable
                 _voiceSamples += newSamplesCount;
             }
 
-            var elapsedSeconds = _chunkBuffer.Count / 16000.0;
+            var elapsedSeconds = _chunkBuffer.Count / (double)AudioNormalizer.TargetRate;
             bool thresholdMet = elapsedSeconds >= _sliceSeconds;
             // A pause-based cut happens only after the target length is reached and the trailing
             // silence has lasted at least the break length.
@@ -387,7 +387,7 @@ public sealed class HostAudioRecorder : IDisposable
         _isWaitingForBreak = false;
         _consecutiveSilenceSamples = 0;
         // 有效语音时长不足 MinVoiceSeconds 的分片直接丢弃
-        var voiceSecs = _voiceSamples / 16000.0;
+        var voiceSecs = _voiceSamples / (double)AudioNormalizer.TargetRate;
         _voiceSamples = 0; // 重置，防止累积影响下段
         if (voiceSecs < MinVoiceSeconds)
         {
@@ -397,7 +397,7 @@ public sealed class HostAudioRecorder : IDisposable
         }
         // Reached only from Stop (force false). Forced cuts always hold at least the slice length,
         // so this never applies to them.
-        if (_chunkBuffer.Count < 16000 && !force) // 少于 1 秒废弃
+        if (_chunkBuffer.Count < AudioNormalizer.TargetRate && !force) // 少于 1 秒废弃
         {
             _chunkBuffer.Clear();
             return;
@@ -414,7 +414,7 @@ public sealed class HostAudioRecorder : IDisposable
         {
             // The buffer is cleared only after a successful write. If the write throws, the
             // samples stay and are joined onto the next chunk.
-            WriteWavFile(filePath, _chunkBuffer, 16000);
+            WriteWavFile(filePath, _chunkBuffer, AudioNormalizer.TargetRate);
             _chunkBuffer.Clear();
             _lastSliceTime = now;
 
@@ -544,7 +544,7 @@ public sealed class HostAudioRecorder : IDisposable
             _meetingBw.Write(16);
             _meetingBw.Write((short)1);
             _meetingBw.Write((short)1);
-            _meetingBw.Write(16000);
+            _meetingBw.Write(AudioNormalizer.TargetRate);
             // Byte rate is 16000 Hz × 1 channel × 2 bytes.
             _meetingBw.Write(32000);
             _meetingBw.Write((short)2);
@@ -626,7 +626,7 @@ public sealed class HostAudioRecorder : IDisposable
 
             if (frameCount <= 0) return;
 
-            double ratio = (double)sampleRate / 16000.0;
+            double ratio = (double)sampleRate / AudioNormalizer.TargetRate;
             double sumSquares = 0;
             // The capacity uses the input frame count, which is an upper bound whenever the device
             // rate is at least 16 kHz.
