@@ -93,10 +93,10 @@ public sealed class MossCppCliBackend : IBackend
                 try
                 {
                     var s = line.Trim();
-                    if (s.StartsWith("progress:") && double.TryParse(s[9..], NumberStyles.Float, CultureInfo.InvariantCulture, out var f))
+                    if (s.StartsWith("progress:") && double.TryParse(s[9..], NumberStyles.Float, CultureInfo.InvariantCulture, out var fraction))
                     {
-                        f = Math.Clamp(f, 0, 1);
-                        req.OnProgress?.Invoke(f, $"转写中（{f * 100:F0}%）");
+                        fraction = Math.Clamp(fraction, 0, 1);
+                        req.OnProgress?.Invoke(fraction, $"转写中（{fraction * 100:F0}%）");
                         continue;
                     }
                     if (s.StartsWith("metrics:"))
