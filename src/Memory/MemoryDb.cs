@@ -319,7 +319,7 @@ public sealed class MemoryDb
             cmd.ExecuteNonQuery();
         } catch {}
         
-        // ── v1.2.3+ 智能长连续切片与纪要图谱迁移 ────────────────
+        // ── 智能长连续切片与纪要图谱迁移 ────────────────
         MigrateAddColumn(cmd, "recordings", "parent_meeting_id TEXT");
         MigrateAddColumn(cmd, "recordings", "slice_index INTEGER DEFAULT 0");
         MigrateAddColumn(cmd, "recordings", "slice_offset_ms INTEGER DEFAULT 0");

@@ -153,7 +153,7 @@ public sealed class MemoryRepository
     }
 
     // =============================================
-    // Duplex Dual-Track Lazy Refinement (V1.2)
+    // Duplex Dual-Track Lazy Refinement
     // =============================================
 
     public async Task SetRecordingRefineStatusAsync(string recordingId, string status)
@@ -1255,7 +1255,7 @@ public sealed class MemoryRepository
         await cmd.ExecuteNonQueryAsync();
     }
 
-    // ========== 需求 Spec 8 结构化落库 ==========
+    // ========== 需求 Spec 结构化落库 ==========
 
     public async Task SaveRequirementSpecAsync(string recordingId, RequirementSpec spec)
     {
@@ -1302,7 +1302,7 @@ public sealed class MemoryRepository
     /// </summary>
     private static RecordingRecord ReadRecording(System.Data.IDataRecord r)
     {
-        // V1.2: requirements_json / refine_status 列索引为 20/21；
+        // requirements_json / refine_status 列索引为 20/21；
         // 列值为 NULL 时（老数据）按缺省值处理。
         var hasRequirements = false;
         string? requirementsJson = null;

@@ -28,7 +28,7 @@ public static class SpeakerAnchorResolver
         }
 
         // Union-find over the observed pairs; an accepted anchor attaches the later
-        // representative under the earlier one (§4.2).
+        // representative under the earlier one.
         var parent = new Dictionary<(int Slice, string Speaker), (int Slice, string Speaker)>();
         // Every observed pair becomes its own root before voting, so a pair with no anchor still
         // gets a class and a label.
@@ -43,7 +43,7 @@ public static class SpeakerAnchorResolver
         {
             if (string.IsNullOrWhiteSpace(a.EarlierSpeaker) || string.IsNullOrWhiteSpace(a.LaterSpeaker))
             {
-                continue; // malformed pair is ignored, never a hard error (§9)
+                continue; // malformed pair is ignored, never a hard error
             }
 
             AddVote(votes,
@@ -79,7 +79,7 @@ public static class SpeakerAnchorResolver
                     .ToList();
                 if (ranked[0].Value == ranked[1].Value)
                 {
-                    rejected++; // genuine conflict in the negotiation data: no edge (§4.7)
+                    rejected++; // genuine conflict in the negotiation data: no edge
                     continue;
                 }
                 best = ranked[0].Key;

@@ -22,7 +22,7 @@ public static class TextUtil
 
     /// <summary>
     /// Concatenate parts with a single ASCII space, except when both sides are CJK (no space).
-    /// This is the "subword-aware join" (§6): English parts get a space; CJK parts pack.
+    /// This is the "subword-aware join": English parts get a space; CJK parts pack.
     /// </summary>
     public static string JoinTexts(IReadOnlyList<string> parts)
     {
@@ -53,7 +53,7 @@ public static class TextUtil
         return sb.ToString();
     }
 
-    /// <summary>Millisecond-granular monotonic time base (§6); rounds half-away-from-zero.</summary>
+    /// <summary>Millisecond-granular monotonic time base; rounds half-away-from-zero.</summary>
     public static long Ms(double sec) =>
         double.IsNaN(sec) || double.IsInfinity(sec)
             ? 0L
