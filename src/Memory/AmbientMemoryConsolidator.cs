@@ -202,8 +202,8 @@ public sealed class AmbientMemoryConsolidator
                 {
                     var projs = await _repo.ListProjectsAsync();
                     var digests = await _repo.ListDailyDigestsAsync(null, 14);
-                    var allRecs = await _repo.ListRecordingsAsync(null, "meeting", 10, 0);
-                    await _files.RebuildIndexAsync(projs, digests, allRecs);
+                    var recentMeetings = await _repo.ListRecordingsAsync(null, "meeting", 10, 0);
+                    await _files.RebuildIndexAsync(projs, digests, recentMeetings);
                 }
                 catch { }
             });

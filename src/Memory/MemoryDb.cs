@@ -543,23 +543,23 @@ public sealed class MemoryDb
 
     public static void UpgradeDefaultDocRulesIfOutdated(SqliteConnection conn)
     {
-        using var checkCmd1 = conn.CreateCommand();
-        checkCmd1.CommandText = "SELECT COUNT(*) FROM doc_rules WHERE id = 'rule_daily_event';";
+        using var dailyRuleCmd = conn.CreateCommand();
+        dailyRuleCmd.CommandText = "SELECT COUNT(*) FROM doc_rules WHERE id = 'rule_daily_event';";
         // A missing daily-event rule also counts as outdated, since it is one of the seeded
         // defaults.
-        var hasDaily = (long)(checkCmd1.ExecuteScalar() ?? 0L) > 0L;
+        var hasDaily = (long)(dailyRuleCmd.ExecuteScalar() ?? 0L) > 0L;
 
-        using var checkCmd2 = conn.CreateCommand();
+        using var techRuleCmd = conn.CreateCommand();
         // Detects the older tech-review prompt by phrases it contained; once reset, the new prompt
         // no longer matches, so the upgrade does not repeat on every start.
-        checkCmd2.CommandText = "SELECT COUNT(*) FROM doc_rules WHERE id = 'rule_tech_review' AND (system_prompt LIKE '%伪代码%' OR system_prompt LIKE '%技术选型决策%');";
-        var isOutdatedTech = (long)(checkCmd2.ExecuteScalar() ?? 0L) > 0L;
+        techRuleCmd.CommandText = "SELECT COUNT(*) FROM doc_rules WHERE id = 'rule_tech_review' AND (system_prompt LIKE '%伪代码%' OR system_prompt LIKE '%技术选型决策%');";
+        var isOutdatedTech = (long)(techRuleCmd.ExecuteScalar() ?? 0L) > 0L;
 
-        using var checkCmd3 = conn.CreateCommand();
+        using var generalRuleCmd = conn.CreateCommand();
         // A general rule with action-item or topic wording, or filed under the older category,
         // marks the defaults as stale.
-        checkCmd3.CommandText = "SELECT COUNT(*) FROM doc_rules WHERE id = 'rule_general_summary' AND (system_prompt LIKE '%行动项%' OR system_prompt LIKE '%核心议题%' OR system_prompt LIKE '%核心讨论主题%' OR target_category LIKE '%经验提炼%');";
-        var isOutdatedGeneral = (long)(checkCmd3.ExecuteScalar() ?? 0L) > 0L;
+        generalRuleCmd.CommandText = "SELECT COUNT(*) FROM doc_rules WHERE id = 'rule_general_summary' AND (system_prompt LIKE '%行动项%' OR system_prompt LIKE '%核心议题%' OR system_prompt LIKE '%核心讨论主题%' OR target_category LIKE '%经验提炼%');";
+        var isOutdatedGeneral = (long)(generalRuleCmd.ExecuteScalar() ?? 0L) > 0L;
 
         // Any one signal triggers a full reset, which overwrites all five default rules by id,
         // including user edits to rules that were not outdated; rows with other ids are left

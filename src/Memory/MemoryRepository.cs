@@ -371,10 +371,10 @@ public sealed class MemoryRepository
                 var rawText = i < existingSegs.Count ? existingSegs[i].Text : seg.Text;
                 // Refined times are converted to milliseconds by TextUtil.Ms before they are
                 // compared against the stored start_ms and end_ms.
-                var ms = TextUtil.Ms(seg.Start);
-                var me = TextUtil.Ms(seg.End);
+                var startMs = TextUtil.Ms(seg.Start);
+                var endMs = TextUtil.Ms(seg.End);
 
-                var best = FindBestOverlap(existingSegs, ms, me);
+                var best = FindBestOverlap(existingSegs, startMs, endMs);
                 // A speaker from the best overlapping old segment wins over the one the refiner
                 // supplied. If neither is present, "S01" is used.
                 var spk = !string.IsNullOrWhiteSpace(best?.Spk) ? best!.Value.Spk : (string.IsNullOrWhiteSpace(seg.Speaker) ? "S01" : seg.Speaker);
@@ -390,8 +390,8 @@ public sealed class MemoryRepository
                 """;
                 insCmd.Parameters.AddWithValue("$rec_id", recordingId);
                 insCmd.Parameters.AddWithValue("$spk", spk);
-                insCmd.Parameters.AddWithValue("$start_ms", ms);
-                insCmd.Parameters.AddWithValue("$end_ms", me);
+                insCmd.Parameters.AddWithValue("$start_ms", startMs);
+                insCmd.Parameters.AddWithValue("$end_ms", endMs);
                 insCmd.Parameters.AddWithValue("$text", seg.Text ?? "");
                 insCmd.Parameters.AddWithValue("$raw_text", rawText);
                 insCmd.Parameters.AddWithValue("$spk_conf", confidence);
@@ -464,7 +464,7 @@ public sealed class MemoryRepository
     {
         using var conn = _db.CreateConnection();
         using var cmd = conn.CreateCommand();
-        var whereClause = """
+        var query = """
             SELECT r.id, r.filename, r.title, r.audio_path, r.duration_sec, r.size_bytes,
                    r.status, r.stage, r.error, r.is_audio_deleted, r.created_at, r.finished_at,
                    CASE WHEN s.recording_id IS NOT NULL THEN 1 ELSE 0 END AS has_summary,
@@ -479,7 +479,7 @@ public sealed class MemoryRepository
         // below.
         if (!string.IsNullOrWhiteSpace(userId) && userId != "all")
         {
-            whereClause += " AND r.user_id = $uid ";
+            query += " AND r.user_id = $uid ";
             cmd.Parameters.AddWithValue("$uid", userId.Trim());
         }
 
@@ -490,33 +490,33 @@ public sealed class MemoryRepository
             {
                 // The call filter also matches recordings whose location, title or filename
                 // contains the call-recording marker, even when record_mode says otherwise.
-                whereClause += " AND (r.record_mode = 'call' OR r.location LIKE '%通话录音%' OR r.title LIKE '%通话录音%' OR r.filename LIKE '%通话录音%') ";
+                query += " AND (r.record_mode = 'call' OR r.location LIKE '%通话录音%' OR r.title LIKE '%通话录音%' OR r.filename LIKE '%通话录音%') ";
             }
             else if (normalizedMode == "ambient")
             {
                 // The ambient filter includes a null or empty record_mode, and it excludes
                 // anything the call filter would match by location or title. Filename is not
                 // checked here.
-                whereClause += " AND (r.record_mode = 'ambient' OR r.record_mode IS NULL OR r.record_mode = '') AND (r.location NOT LIKE '%通话录音%' OR r.location IS NULL) AND (r.title NOT LIKE '%通话录音%' OR r.title IS NULL) ";
+                query += " AND (r.record_mode = 'ambient' OR r.record_mode IS NULL OR r.record_mode = '') AND (r.location NOT LIKE '%通话录音%' OR r.location IS NULL) AND (r.title NOT LIKE '%通话录音%' OR r.title IS NULL) ";
             }
             else
             {
                 // Any other mode is compared after it is trimmed and lowercased, so stored modes
                 // must be lowercase to match.
-                whereClause += " AND r.record_mode = $mode ";
+                query += " AND r.record_mode = $mode ";
                 cmd.Parameters.AddWithValue("$mode", normalizedMode);
             }
         }
 
         if (!string.IsNullOrWhiteSpace(project) && project != "all")
         {
-            whereClause += " AND r.project = $project ";
+            query += " AND r.project = $project ";
             cmd.Parameters.AddWithValue("$project", project.Trim());
         }
 
         if (!string.IsNullOrWhiteSpace(keyword))
         {
-            whereClause += " AND (r.filename LIKE $kw OR r.title LIKE $kw OR r.meeting_topic LIKE $kw OR r.project LIKE $kw) ";
+            query += " AND (r.filename LIKE $kw OR r.title LIKE $kw OR r.meeting_topic LIKE $kw OR r.project LIKE $kw) ";
             // The keyword is wrapped in % for a substring LIKE. Any % or _ typed by the user acts
             // as a wildcard.
             cmd.Parameters.AddWithValue("$kw", $"%{keyword.Trim()}%");
@@ -524,9 +524,9 @@ public sealed class MemoryRepository
 
         // Rows are sorted by the created_at string. This gives time order because rows are written
         // in ISO 8601 "o" format.
-        whereClause += " ORDER BY r.created_at DESC LIMIT $limit OFFSET $offset;";
+        query += " ORDER BY r.created_at DESC LIMIT $limit OFFSET $offset;";
         
-        cmd.CommandText = whereClause;
+        cmd.CommandText = query;
         cmd.Parameters.AddWithValue("$limit", limit);
         cmd.Parameters.AddWithValue("$offset", offset);
 
@@ -548,11 +548,11 @@ public sealed class MemoryRepository
         using var cmd = conn.CreateCommand();
         // These filters must stay identical to the ones in ListRecordingsAsync, so the count
         // matches the paged list.
-        var whereClause = "SELECT COUNT(*) FROM recordings r WHERE 1=1";
+        var query = "SELECT COUNT(*) FROM recordings r WHERE 1=1";
 
         if (!string.IsNullOrWhiteSpace(userId) && userId != "all")
         {
-            whereClause += " AND r.user_id = $uid ";
+            query += " AND r.user_id = $uid ";
             cmd.Parameters.AddWithValue("$uid", userId.Trim());
         }
 
@@ -561,32 +561,32 @@ public sealed class MemoryRepository
             var normalizedMode = mode.Trim().ToLowerInvariant();
             if (normalizedMode == "call")
             {
-                whereClause += " AND (r.record_mode = 'call' OR r.location LIKE '%通话录音%' OR r.title LIKE '%通话录音%' OR r.filename LIKE '%通话录音%') ";
+                query += " AND (r.record_mode = 'call' OR r.location LIKE '%通话录音%' OR r.title LIKE '%通话录音%' OR r.filename LIKE '%通话录音%') ";
             }
             else if (normalizedMode == "ambient")
             {
-                whereClause += " AND (r.record_mode = 'ambient' OR r.record_mode IS NULL OR r.record_mode = '') AND (r.location NOT LIKE '%通话录音%' OR r.location IS NULL) AND (r.title NOT LIKE '%通话录音%' OR r.title IS NULL) ";
+                query += " AND (r.record_mode = 'ambient' OR r.record_mode IS NULL OR r.record_mode = '') AND (r.location NOT LIKE '%通话录音%' OR r.location IS NULL) AND (r.title NOT LIKE '%通话录音%' OR r.title IS NULL) ";
             }
             else
             {
-                whereClause += " AND r.record_mode = $mode ";
+                query += " AND r.record_mode = $mode ";
                 cmd.Parameters.AddWithValue("$mode", normalizedMode);
             }
         }
 
         if (!string.IsNullOrWhiteSpace(project) && project != "all")
         {
-            whereClause += " AND r.project = $project ";
+            query += " AND r.project = $project ";
             cmd.Parameters.AddWithValue("$project", project.Trim());
         }
 
         if (!string.IsNullOrWhiteSpace(keyword))
         {
-            whereClause += " AND (r.filename LIKE $kw OR r.title LIKE $kw OR r.meeting_topic LIKE $kw OR r.project LIKE $kw) ";
+            query += " AND (r.filename LIKE $kw OR r.title LIKE $kw OR r.meeting_topic LIKE $kw OR r.project LIKE $kw) ";
             cmd.Parameters.AddWithValue("$kw", $"%{keyword.Trim()}%");
         }
 
-        cmd.CommandText = whereClause;
+        cmd.CommandText = query;
         return Convert.ToInt32(await cmd.ExecuteScalarAsync());
     }
 
@@ -1617,7 +1617,7 @@ public sealed class MemoryRepository
         using var conn = _db.CreateConnection();
         using var cmd = conn.CreateCommand();
         
-        var whereClause = """
+        var query = """
             SELECT d.id, d.title, d.category_path, d.tags_json, d.content_md, d.file_path,
                    d.source_recording_id, d.rule_id, d.status, d.created_at, d.updated_at,
                    r.title AS source_title, rl.name AS rule_name, d.user_id
@@ -1629,18 +1629,18 @@ public sealed class MemoryRepository
 
         if (!string.IsNullOrWhiteSpace(userId) && userId != "all")
         {
-            whereClause += " AND d.user_id = $uid";
+            query += " AND d.user_id = $uid";
             cmd.Parameters.AddWithValue("$uid", userId.Trim());
         }
 
         if (!string.IsNullOrWhiteSpace(status))
         {
-            whereClause += " AND d.status = $status";
+            query += " AND d.status = $status";
             cmd.Parameters.AddWithValue("$status", status);
         }
         if (!string.IsNullOrWhiteSpace(category))
         {
-            whereClause += " AND (d.category_path = $cat OR d.category_path LIKE $cat_prefix)";
+            query += " AND (d.category_path = $cat OR d.category_path LIKE $cat_prefix)";
             cmd.Parameters.AddWithValue("$cat", category);
             // The category matches exactly or as any descendant path. For example, "work/" gives
             // the prefix "work/%" and matches "work/a/b" but not "workshop".
@@ -1648,16 +1648,16 @@ public sealed class MemoryRepository
         }
         if (!string.IsNullOrWhiteSpace(tag))
         {
-            whereClause += " AND d.tags_json LIKE $tag";
+            query += " AND d.tags_json LIKE $tag";
             // A tag matches as a quoted JSON string inside tags_json. This depends on the compact
             // serialization, which writes tags without escapes.
             cmd.Parameters.AddWithValue("$tag", "%\"" + tag + "\"%");
         }
 
-        whereClause += " ORDER BY d.updated_at DESC LIMIT $limit OFFSET $offset;";
+        query += " ORDER BY d.updated_at DESC LIMIT $limit OFFSET $offset;";
         cmd.Parameters.AddWithValue("$limit", limit);
         cmd.Parameters.AddWithValue("$offset", offset);
-        cmd.CommandText = whereClause;
+        cmd.CommandText = query;
 
         var list = new List<KnowledgeDoc>();
         using var r = await cmd.ExecuteReaderAsync();
@@ -1673,31 +1673,31 @@ public sealed class MemoryRepository
         using var conn = _db.CreateConnection();
         using var cmd = conn.CreateCommand();
         
-        var whereClause = "SELECT COUNT(*) FROM docs d WHERE 1=1";
+        var query = "SELECT COUNT(*) FROM docs d WHERE 1=1";
 
         if (!string.IsNullOrWhiteSpace(userId) && userId != "all")
         {
-            whereClause += " AND d.user_id = $uid";
+            query += " AND d.user_id = $uid";
             cmd.Parameters.AddWithValue("$uid", userId.Trim());
         }
 
         if (!string.IsNullOrWhiteSpace(status))
         {
-            whereClause += " AND d.status = $status";
+            query += " AND d.status = $status";
             cmd.Parameters.AddWithValue("$status", status);
         }
         if (!string.IsNullOrWhiteSpace(category))
         {
-            whereClause += " AND (d.category_path = $cat OR d.category_path LIKE $cat_prefix)";
+            query += " AND (d.category_path = $cat OR d.category_path LIKE $cat_prefix)";
             cmd.Parameters.AddWithValue("$cat", category);
             cmd.Parameters.AddWithValue("$cat_prefix", category.TrimEnd('/') + "/%");
         }
         if (!string.IsNullOrWhiteSpace(tag))
         {
-            whereClause += " AND d.tags_json LIKE $tag";
+            query += " AND d.tags_json LIKE $tag";
             cmd.Parameters.AddWithValue("$tag", "%\"" + tag + "\"%");
         }
-        cmd.CommandText = whereClause;
+        cmd.CommandText = query;
         // COUNT(*) always returns a value; the ?? 0 only satisfies the nullable type.
         return Convert.ToInt32(await cmd.ExecuteScalarAsync() ?? 0);
     }
@@ -1999,10 +1999,10 @@ public sealed class MemoryRepository
             fbCmd.Parameters.AddWithValue("$like", $"%{q}%");
             fbCmd.Parameters.AddWithValue("$limit", limit);
 
-            using var r2 = await fbCmd.ExecuteReaderAsync();
-            while (await r2.ReadAsync())
+            using var fallbackReader = await fbCmd.ExecuteReaderAsync();
+            while (await fallbackReader.ReadAsync())
             {
-                var hit = ReadDocSearchHit(r2);
+                var hit = ReadDocSearchHit(fallbackReader);
                 // 手动高亮关键词
                 hit.Snippet = hit.Snippet.Replace(q, $"<mark>{q}</mark>", StringComparison.OrdinalIgnoreCase);
                 list.Add(hit);
