@@ -229,8 +229,8 @@ namespace ValneRo.Llm
             {
                 // If the endpoint is not configured, a fixed placeholder is reported instead of an
                 // empty string.
-                var studiedUrl = string.IsNullOrWhiteSpace(conf.BaseUrl) ? "未配置端点" : conf.BaseUrl;
-                return (false, $"连接失败 [{studiedUrl}]: {ex.Message}");
+                var endpoint = string.IsNullOrWhiteSpace(conf.BaseUrl) ? "未配置端点" : conf.BaseUrl;
+                return (false, $"连接失败 [{endpoint}]: {ex.Message}");
             }
         }
 
@@ -310,7 +310,6 @@ namespace ValneRo.Llm
         public async Task<SummaryRecord> GenerateSummaryAsync(RecordingDetail detail, LlmConfig? customConfig = null)
         {
             var conf = customConfig ?? _cfg.Llm;
-            var url = CombineUrl(conf.BaseUrl, "chat/completions");
             var transcriptText = FormatTranscriptForPrompt(detail.Segments);
 
             // A recording counts as a meeting if its mode is "meeting", case-insensitively, or if
@@ -544,8 +543,7 @@ namespace ValneRo.Llm
             var content = parsed?.Choices?.FirstOrDefault()?.Message?.Content ?? "";
 
             // 提炼独立的经验文档草稿，不走原始摘要 Schema
-            var doc = ParseDocDraft(content, detail, rule);
-            return doc;
+            return ParseDocDraft(content, detail, rule);
         }
 
         /// <summary>
@@ -618,7 +616,6 @@ namespace ValneRo.Llm
         public async Task<RequirementSpec> ExtractRequirementSpecAsync(RecordingDetail detail, LlmConfig? customConfig = null)
         {
             var conf = customConfig ?? _cfg.Llm;
-            var url = CombineUrl(conf.BaseUrl, "chat/completions");
             var transcriptText = FormatTranscriptForPrompt(detail.Segments);
 
             string systemPrompt = @"    你是资深架构师与需求分析专家。请根据需求澄清或技术评审的转写稿，提炼高浓度的结构化需求规约，供后续开发与编程智能体（Codex/Cursor/Dify）查阅。
@@ -952,7 +949,7 @@ namespace ValneRo.Llm
 
                 string timelineJson = root.TryGetProperty("timeline", out var tEl) ? tEl.GetRawText() : "[]";
                 string factsJson = root.TryGetProperty("key_facts", out var fEl) ? fEl.GetRawText() : "[]";
-                string todosJson = root.TryGetProperty("todos", out var oEl) ? oEl.GetRawText() : "[]";
+                string todosJson = root.TryGetProperty("todos", out var todosEl) ? todosEl.GetRawText() : "[]";
                 string? contentMd = root.TryGetProperty("summary_md", out var sEl) ? sEl.GetString() : null;
                 // A blank summary_md falls back to the title heading plus the whole reply text.
                 if (string.IsNullOrWhiteSpace(contentMd)) contentMd = $"# {title}\n\n{content}";
@@ -1308,7 +1305,7 @@ namespace ValneRo.Llm
                     {
                         if (ins.ValueKind == JsonValueKind.Object)
                         {
-                            string spk = ins.TryGetProperty("speaker", out var sEl2) ? (sEl2.GetString() ?? "") : "";
+                            string spk = ins.TryGetProperty("speaker", out var speakerEl) ? (speakerEl.GetString() ?? "") : "";
                             string? role = ins.TryGetProperty("role", out var rEl) && rEl.ValueKind == JsonValueKind.String ? rEl.GetString() : null;
                             var views = ReadStringArray(ins, "views");
                             var quotes = ReadStringArray(ins, "quotes");
@@ -1402,16 +1399,16 @@ namespace ValneRo.Llm
             // A blank base URL argument falls back to the configured one. The API key falls back
             // only when it is null, so passing an empty key deliberately sends no Authorization
             // header.
-            var studiedBaseUrl = !string.IsNullOrWhiteSpace(baseUrl) ? baseUrl!.Trim() : _cfg.Llm.BaseUrl;
-            var studiedApiKey = apiKey ?? _cfg.Llm.ApiKey;
+            var effectiveBaseUrl = !string.IsNullOrWhiteSpace(baseUrl) ? baseUrl!.Trim() : _cfg.Llm.BaseUrl;
+            var effectiveApiKey = apiKey ?? _cfg.Llm.ApiKey;
 
             try
             {
-                var url = CombineUrl(studiedBaseUrl, "models");
+                var url = CombineUrl(effectiveBaseUrl, "models");
                 using var req = new HttpRequestMessage(HttpMethod.Get, url);
-                if (!string.IsNullOrWhiteSpace(studiedApiKey))
+                if (!string.IsNullOrWhiteSpace(effectiveApiKey))
                 {
-                    req.Headers.Authorization = new AuthenticationHeaderValue("Bearer", studiedApiKey.Trim());
+                    req.Headers.Authorization = new AuthenticationHeaderValue("Bearer", effectiveApiKey.Trim());
                 }
 
                 var resp = await HttpClient.SendAsync(req);
@@ -1535,9 +1532,9 @@ namespace ValneRo.Llm
                 // locale is. Two decimals matches the "[数字.两位小数]" tag shape that the retry warning
                 // asks the model to keep. For example, a start of 3.5 and an end of 12 become
                 // "[3.50][S01]…[12.00]".
-                var s = seg.Start.ToString("0.00", System.Globalization.CultureInfo.InvariantCulture);
-                var e = seg.End.ToString("0.00", System.Globalization.CultureInfo.InvariantCulture);
-                var seq = $"[{s}][{seg.Speaker}]{seg.Text}[{e}]";
+                var start = seg.Start.ToString("0.00", System.Globalization.CultureInfo.InvariantCulture);
+                var end = seg.End.ToString("0.00", System.Globalization.CultureInfo.InvariantCulture);
+                var seq = $"[{start}][{seg.Speaker}]{seg.Text}[{end}]";
 
                 // A segment never splits across chunks. A new chunk starts only when the current
                 // one is non-empty and adding this segment would exceed the budget. A single
