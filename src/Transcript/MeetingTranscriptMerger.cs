@@ -145,7 +145,7 @@ public static class MeetingTranscriptMerger
                 // below, so they never create anchors.
                 if (discardTails.Contains((slice, index))) continue;
                 var seg = segments[index];
-                bool removedByContainment = false;
+                bool isDuplicate = false;
 
                 // Each segment is compared with every earlier slice, not just the previous one,
                 // and every match adds an anchor, so one segment can yield several anchors.
@@ -164,7 +164,7 @@ public static class MeetingTranscriptMerger
                             // dropped, linking the two slices' local speakers.
                             anchors.Add(new SpeakerAnchor(
                                 earlier, prior.LocalSpeaker, slice, seg.LocalSpeaker));
-                            removedByContainment = true;
+                            isDuplicate = true;
                         }
                         else if (IsSameUtteranceByText(prior, seg, textSimilarityThreshold))
                         {
@@ -174,12 +174,12 @@ public static class MeetingTranscriptMerger
                             // text is no longer; a longer later version is kept alongside the
                             // earlier one.
                             if (NormalizeText(seg.Text).Length <= NormalizeText(prior.Text).Length)
-                                removedByContainment = true;
+                                isDuplicate = true;
                         }
                     }
                 }
 
-                if (!removedByContainment) retained.Add(seg);
+                if (!isDuplicate) retained.Add(seg);
             }
         }
 
