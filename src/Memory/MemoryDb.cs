@@ -333,9 +333,9 @@ public sealed class MemoryDb
         // A separate command keeps this script from reusing cmd, whose CommandText
         // MigrateAddColumn keeps overwriting; this must run after parent_meeting_id and spk_source
         // exist, or the index creation fails.
-        using (var sc = conn.CreateCommand())
+        using (var speakersCmd = conn.CreateCommand())
         {
-            sc.CommandText = @"
+            speakersCmd.CommandText = @"
     CREATE TABLE IF NOT EXISTS speakers (
         id          TEXT PRIMARY KEY,
         name        TEXT NOT NULL,
@@ -344,7 +344,7 @@ public sealed class MemoryDb
 
     CREATE INDEX IF NOT EXISTS idx_recordings_parent_meeting ON recordings(parent_meeting_id);
     CREATE INDEX IF NOT EXISTS idx_segments_spk_source ON segments(spk_source);";
-            sc.ExecuteNonQuery();
+            speakersCmd.ExecuteNonQuery();
         }
 
         MigrateAddColumn(cmd, "summaries", "background TEXT");
@@ -355,14 +355,14 @@ public sealed class MemoryDb
         MigrateAddColumn(cmd, "summaries", "chapters_json TEXT DEFAULT '[]'");
 
         // 旧库的 daily_digests 仅以 date 为主键（同日只能有一位用户的日结）：按 (user_id, date) 主键重建，保留已有日结
-        using (var dc = conn.CreateCommand())
+        using (var digestsCmd = conn.CreateCommand())
         {
-            dc.CommandText = "SELECT pk FROM pragma_table_info('daily_digests') WHERE name = 'user_id';";
-            if ((long)(dc.ExecuteScalar() ?? 0L) == 0L)
+            digestsCmd.CommandText = "SELECT pk FROM pragma_table_info('daily_digests') WHERE name = 'user_id';";
+            if ((long)(digestsCmd.ExecuteScalar() ?? 0L) == 0L)
             {
                 using var tx = conn.BeginTransaction();
-                dc.Transaction = tx;
-                dc.CommandText = @"
+                digestsCmd.Transaction = tx;
+                digestsCmd.CommandText = @"
     CREATE TABLE daily_digests_new (
         date TEXT NOT NULL,
         user_id TEXT DEFAULT 'user_default',
@@ -382,7 +382,7 @@ public sealed class MemoryDb
     DROP TABLE daily_digests;
     ALTER TABLE daily_digests_new RENAME TO daily_digests;
     CREATE INDEX IF NOT EXISTS idx_daily_digests_user ON daily_digests(user_id);";
-                dc.ExecuteNonQuery();
+                digestsCmd.ExecuteNonQuery();
                 tx.Commit();
             }
         }
