@@ -168,10 +168,10 @@ public sealed class AmbientMemoryConsolidator
                                 // the digest or the day.
                                 try
                                 {
-                                    var docFile = await _llm.ExtractExperienceDocFromCombinedTextAsync(chunk.TimeRange, chunk.CombinedText, rule, curUserId, chunk.RecordingIds.FirstOrDefault(), null, ct);
-                                    await _repo.SaveDocAsync(docFile);
+                                    var doc = await _llm.ExtractExperienceDocFromCombinedTextAsync(chunk.TimeRange, chunk.CombinedText, rule, curUserId, chunk.RecordingIds.FirstOrDefault(), null, ct);
+                                    await _repo.SaveDocAsync(doc);
                                     result.GeneratedDocs++;
-                                    AppLog.Log($"[AmbientConsolidator] 日期 {date} 提炼随身记忆文档《{docFile.Title}》存入等待区 (规则: {rule.Name})");
+                                    AppLog.Log($"[AmbientConsolidator] 日期 {date} 提炼随身记忆文档《{doc.Title}》存入等待区 (规则: {rule.Name})");
                                 }
                                 catch (Exception exDoc)
                                 {

@@ -56,23 +56,23 @@ public static class SpeakerAnchorResolver
         var anchored = new HashSet<(int Slice, string Speaker)>();
         // Each anchor source takes its most-voted target. A tie at the top count adds no edge and
         // counts as rejected, so conflicting data never merges speakers.
-        foreach (var (from, target) in votes)
+        foreach (var (from, targetVotes) in votes)
         {
-            if (target.Count == 0)
+            if (targetVotes.Count == 0)
             {
                 continue;
             }
 
             (int Slice, string Speaker) best;
-            if (target.Count == 1)
+            if (targetVotes.Count == 1)
             {
-                best = target.Keys.First();
+                best = targetVotes.Keys.First();
             }
             else
             {
                 // The slice and ordinal speaker tie-breaks only make the ranking deterministic. A
                 // tie on the vote count is still rejected below.
-                var ranked = target
+                var ranked = targetVotes
                     .OrderByDescending(kv => kv.Value)
                     .ThenBy(kv => kv.Key.Slice)
                     .ThenBy(kv => kv.Key.Speaker, StringComparer.Ordinal)
@@ -188,12 +188,12 @@ public static class SpeakerAnchorResolver
         (int Slice, string Speaker) from,
         (int Slice, string Speaker) to)
     {
-        if (!votes.TryGetValue(from, out Dictionary<(int Slice, string Speaker), int>? t))
+        if (!votes.TryGetValue(from, out Dictionary<(int Slice, string Speaker), int>? targetVotes))
         {
-            votes[from] = t = [];
+            votes[from] = targetVotes = [];
         }
 
         // Repeated identical anchors add up, so the same pair reported twice counts as two votes.
-        t[to] = t.TryGetValue(to, out int n) ? n + 1 : 1;
+        targetVotes[to] = targetVotes.TryGetValue(to, out int n) ? n + 1 : 1;
     }
 }
