@@ -319,7 +319,7 @@ public sealed class MemoryDb
             cmd.ExecuteNonQuery();
         } catch {}
         
-        // ── v1.2.3+ 智能长连续切片与纪要图谱迁移 ────────────────
+        // ── 智能长连续切片与纪要图谱迁移 ────────────────
         MigrateAddColumn(cmd, "recordings", "parent_meeting_id TEXT");
         MigrateAddColumn(cmd, "recordings", "slice_index INTEGER DEFAULT 0");
         MigrateAddColumn(cmd, "recordings", "slice_offset_ms INTEGER DEFAULT 0");
@@ -333,9 +333,9 @@ public sealed class MemoryDb
         // A separate command keeps this script from reusing cmd, whose CommandText
         // MigrateAddColumn keeps overwriting; this must run after parent_meeting_id and spk_source
         // exist, or the index creation fails.
-        using (var sc = conn.CreateCommand())
+        using (var speakersCmd = conn.CreateCommand())
         {
-            sc.CommandText = @"
+            speakersCmd.CommandText = @"
     CREATE TABLE IF NOT EXISTS speakers (
         id          TEXT PRIMARY KEY,
         name        TEXT NOT NULL,
@@ -344,7 +344,7 @@ public sealed class MemoryDb
 
     CREATE INDEX IF NOT EXISTS idx_recordings_parent_meeting ON recordings(parent_meeting_id);
     CREATE INDEX IF NOT EXISTS idx_segments_spk_source ON segments(spk_source);";
-            sc.ExecuteNonQuery();
+            speakersCmd.ExecuteNonQuery();
         }
 
         MigrateAddColumn(cmd, "summaries", "background TEXT");
@@ -355,14 +355,14 @@ public sealed class MemoryDb
         MigrateAddColumn(cmd, "summaries", "chapters_json TEXT DEFAULT '[]'");
 
         // 旧库的 daily_digests 仅以 date 为主键（同日只能有一位用户的日结）：按 (user_id, date) 主键重建，保留已有日结
-        using (var dc = conn.CreateCommand())
+        using (var digestsCmd = conn.CreateCommand())
         {
-            dc.CommandText = "SELECT pk FROM pragma_table_info('daily_digests') WHERE name = 'user_id';";
-            if ((long)(dc.ExecuteScalar() ?? 0L) == 0L)
+            digestsCmd.CommandText = "SELECT pk FROM pragma_table_info('daily_digests') WHERE name = 'user_id';";
+            if ((long)(digestsCmd.ExecuteScalar() ?? 0L) == 0L)
             {
                 using var tx = conn.BeginTransaction();
-                dc.Transaction = tx;
-                dc.CommandText = @"
+                digestsCmd.Transaction = tx;
+                digestsCmd.CommandText = @"
     CREATE TABLE daily_digests_new (
         date TEXT NOT NULL,
         user_id TEXT DEFAULT 'user_default',
@@ -382,7 +382,7 @@ public sealed class MemoryDb
     DROP TABLE daily_digests;
     ALTER TABLE daily_digests_new RENAME TO daily_digests;
     CREATE INDEX IF NOT EXISTS idx_daily_digests_user ON daily_digests(user_id);";
-                dc.ExecuteNonQuery();
+                digestsCmd.ExecuteNonQuery();
                 tx.Commit();
             }
         }
@@ -543,23 +543,23 @@ public sealed class MemoryDb
 
     public static void UpgradeDefaultDocRulesIfOutdated(SqliteConnection conn)
     {
-        using var checkCmd1 = conn.CreateCommand();
-        checkCmd1.CommandText = "SELECT COUNT(*) FROM doc_rules WHERE id = 'rule_daily_event';";
+        using var dailyRuleCmd = conn.CreateCommand();
+        dailyRuleCmd.CommandText = "SELECT COUNT(*) FROM doc_rules WHERE id = 'rule_daily_event';";
         // A missing daily-event rule also counts as outdated, since it is one of the seeded
         // defaults.
-        var hasDaily = (long)(checkCmd1.ExecuteScalar() ?? 0L) > 0L;
+        var hasDaily = (long)(dailyRuleCmd.ExecuteScalar() ?? 0L) > 0L;
 
-        using var checkCmd2 = conn.CreateCommand();
+        using var techRuleCmd = conn.CreateCommand();
         // Detects the older tech-review prompt by phrases it contained; once reset, the new prompt
         // no longer matches, so the upgrade does not repeat on every start.
-        checkCmd2.CommandText = "SELECT COUNT(*) FROM doc_rules WHERE id = 'rule_tech_review' AND (system_prompt LIKE '%伪代码%' OR system_prompt LIKE '%技术选型决策%');";
-        var isOutdatedTech = (long)(checkCmd2.ExecuteScalar() ?? 0L) > 0L;
+        techRuleCmd.CommandText = "SELECT COUNT(*) FROM doc_rules WHERE id = 'rule_tech_review' AND (system_prompt LIKE '%伪代码%' OR system_prompt LIKE '%技术选型决策%');";
+        var isOutdatedTech = (long)(techRuleCmd.ExecuteScalar() ?? 0L) > 0L;
 
-        using var checkCmd3 = conn.CreateCommand();
+        using var generalRuleCmd = conn.CreateCommand();
         // A general rule with action-item or topic wording, or filed under the older category,
         // marks the defaults as stale.
-        checkCmd3.CommandText = "SELECT COUNT(*) FROM doc_rules WHERE id = 'rule_general_summary' AND (system_prompt LIKE '%行动项%' OR system_prompt LIKE '%核心议题%' OR system_prompt LIKE '%核心讨论主题%' OR target_category LIKE '%经验提炼%');";
-        var isOutdatedGeneral = (long)(checkCmd3.ExecuteScalar() ?? 0L) > 0L;
+        generalRuleCmd.CommandText = "SELECT COUNT(*) FROM doc_rules WHERE id = 'rule_general_summary' AND (system_prompt LIKE '%行动项%' OR system_prompt LIKE '%核心议题%' OR system_prompt LIKE '%核心讨论主题%' OR target_category LIKE '%经验提炼%');";
+        var isOutdatedGeneral = (long)(generalRuleCmd.ExecuteScalar() ?? 0L) > 0L;
 
         // Any one signal triggers a full reset, which overwrites all five default rules by id,
         // including user edits to rules that were not outdated; rows with other ids are left

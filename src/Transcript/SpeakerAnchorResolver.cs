@@ -28,7 +28,7 @@ public static class SpeakerAnchorResolver
         }
 
         // Union-find over the observed pairs; an accepted anchor attaches the later
-        // representative under the earlier one (§4.2).
+        // representative under the earlier one.
         var parent = new Dictionary<(int Slice, string Speaker), (int Slice, string Speaker)>();
         // Every observed pair becomes its own root before voting, so a pair with no anchor still
         // gets a class and a label.
@@ -43,7 +43,7 @@ public static class SpeakerAnchorResolver
         {
             if (string.IsNullOrWhiteSpace(a.EarlierSpeaker) || string.IsNullOrWhiteSpace(a.LaterSpeaker))
             {
-                continue; // malformed pair is ignored, never a hard error (§9)
+                continue; // malformed pair is ignored, never a hard error
             }
 
             AddVote(votes,
@@ -56,30 +56,30 @@ public static class SpeakerAnchorResolver
         var anchored = new HashSet<(int Slice, string Speaker)>();
         // Each anchor source takes its most-voted target. A tie at the top count adds no edge and
         // counts as rejected, so conflicting data never merges speakers.
-        foreach (var (from, target) in votes)
+        foreach (var (from, targetVotes) in votes)
         {
-            if (target.Count == 0)
+            if (targetVotes.Count == 0)
             {
                 continue;
             }
 
             (int Slice, string Speaker) best;
-            if (target.Count == 1)
+            if (targetVotes.Count == 1)
             {
-                best = target.Keys.First();
+                best = targetVotes.Keys.First();
             }
             else
             {
                 // The slice and ordinal speaker tie-breaks only make the ranking deterministic. A
                 // tie on the vote count is still rejected below.
-                var ranked = target
+                var ranked = targetVotes
                     .OrderByDescending(kv => kv.Value)
                     .ThenBy(kv => kv.Key.Slice)
                     .ThenBy(kv => kv.Key.Speaker, StringComparer.Ordinal)
                     .ToList();
                 if (ranked[0].Value == ranked[1].Value)
                 {
-                    rejected++; // genuine conflict in the negotiation data: no edge (§4.7)
+                    rejected++; // genuine conflict in the negotiation data: no edge
                     continue;
                 }
                 best = ranked[0].Key;
@@ -188,12 +188,12 @@ public static class SpeakerAnchorResolver
         (int Slice, string Speaker) from,
         (int Slice, string Speaker) to)
     {
-        if (!votes.TryGetValue(from, out Dictionary<(int Slice, string Speaker), int>? t))
+        if (!votes.TryGetValue(from, out Dictionary<(int Slice, string Speaker), int>? targetVotes))
         {
-            votes[from] = t = [];
+            votes[from] = targetVotes = [];
         }
 
         // Repeated identical anchors add up, so the same pair reported twice counts as two votes.
-        t[to] = t.TryGetValue(to, out int n) ? n + 1 : 1;
+        targetVotes[to] = targetVotes.TryGetValue(to, out int n) ? n + 1 : 1;
     }
 }
