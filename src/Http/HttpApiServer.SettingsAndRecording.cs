@@ -10,7 +10,7 @@ namespace ValneRo.Http;
 /// </summary>
 public sealed partial class HttpApiServer
 {
-    private async Task HandleApiConfigDirsGet(Microsoft.AspNetCore.Http.HttpContext ctx)
+    private async Task HandleApiConfigDirsGet(HttpContext ctx)
     {
         string resolvedData = Path.GetFullPath(PathResolver.Resolve(_cfg.DataDir ?? "data"));
 
@@ -62,7 +62,7 @@ public sealed partial class HttpApiServer
         });
     }
 
-    private async Task HandleApiConfigDirsUpdate(Microsoft.AspNetCore.Http.HttpContext ctx)
+    private async Task HandleApiConfigDirsUpdate(HttpContext ctx)
     {
         using var sr = new StreamReader(ctx.Request.Body, System.Text.Encoding.UTF8);
         var body = await sr.ReadToEndAsync(ctx.RequestAborted);
@@ -116,16 +116,16 @@ public sealed partial class HttpApiServer
                 _cfg.DocsDir = string.IsNullOrWhiteSpace(reqD) ? null : PathResolver.NormalizeSeparators(reqD);
             }
 
-            string? m = !string.IsNullOrWhiteSpace(_cfg.MeetingsDir) ? Path.GetFullPath(PathResolver.Resolve(_cfg.MeetingsDir)) : null;
-            string? c = !string.IsNullOrWhiteSpace(_cfg.CallsDir) ? Path.GetFullPath(PathResolver.Resolve(_cfg.CallsDir)) : null;
-            string? o = !string.IsNullOrWhiteSpace(_cfg.OutDir) ? Path.GetFullPath(PathResolver.Resolve(_cfg.OutDir)) : null;
-            string d = !string.IsNullOrWhiteSpace(_cfg.DocsDir)
+            string? meetingsDir = !string.IsNullOrWhiteSpace(_cfg.MeetingsDir) ? Path.GetFullPath(PathResolver.Resolve(_cfg.MeetingsDir)) : null;
+            string? callsDir = !string.IsNullOrWhiteSpace(_cfg.CallsDir) ? Path.GetFullPath(PathResolver.Resolve(_cfg.CallsDir)) : null;
+            string? outDir = !string.IsNullOrWhiteSpace(_cfg.OutDir) ? Path.GetFullPath(PathResolver.Resolve(_cfg.OutDir)) : null;
+            string docsDir = !string.IsNullOrWhiteSpace(_cfg.DocsDir)
                 ? Path.GetFullPath(PathResolver.Resolve(_cfg.DocsDir))
                 : Path.GetFullPath(Path.Combine(PathResolver.Resolve(_cfg.DataDir ?? "data"), "docs"));
 
             // Apply runtime destinations
-            _store.UpdateCustomDirs(m, o, c);
-            _docFiles.UpdateBaseDirectory(d);
+            _store.UpdateCustomDirs(meetingsDir, outDir, callsDir);
+            _docFiles.UpdateBaseDirectory(docsDir);
 
             if (!string.IsNullOrWhiteSpace(_configPath) && File.Exists(_configPath))
             {
@@ -141,17 +141,16 @@ public sealed partial class HttpApiServer
 
             string resolvedData = Path.GetFullPath(PathResolver.Resolve(_cfg.DataDir ?? "data"));
 
-            string effM = m ?? Path.GetFullPath(Path.Combine(resolvedData, "meetings"));
-            string effC = c ?? Path.GetFullPath(Path.Combine(resolvedData, "calls"));
-            string effO = o ?? Path.GetFullPath(Path.Combine(resolvedData, "out"));
-            string effD = d;
+            string effM = meetingsDir ?? Path.GetFullPath(Path.Combine(resolvedData, "meetings"));
+            string effC = callsDir ?? Path.GetFullPath(Path.Combine(resolvedData, "calls"));
+            string effO = outDir ?? Path.GetFullPath(Path.Combine(resolvedData, "out"));
 
             long dataTotal = GetDiskSpace(resolvedData, out long dataFree);
 
             long meetingsTotal = GetDiskSpace(effM, out long meetingsFree);
             long callsTotal = GetDiskSpace(effC, out long callsFree);
             long outTotal = GetDiskSpace(effO, out long outFree);
-            long docsTotal = GetDiskSpace(effD, out long docsFree);
+            long docsTotal = GetDiskSpace(docsDir, out long docsFree);
 
             await WriteJson(ctx, 200, new
             {
@@ -174,19 +173,19 @@ public sealed partial class HttpApiServer
                 out_free_bytes = outFree,
                 out_total_bytes = outTotal,
                 docs_dir = PathResolver.NormalizeSeparators(_cfg.DocsDir ?? ""),
-                docs_full_path = effD,
+                docs_full_path = docsDir,
                 docs_free_bytes = docsFree,
                 docs_total_bytes = docsTotal
             });
         }
     }
 
-    private async Task HandleApiLlmConfigGet(Microsoft.AspNetCore.Http.HttpContext ctx)
+    private async Task HandleApiLlmConfigGet(HttpContext ctx)
     {
         await WriteJson(ctx, 200, _cfg.Llm);
     }
 
-    private async Task HandleApiLlmConfigUpdate(Microsoft.AspNetCore.Http.HttpContext ctx)
+    private async Task HandleApiLlmConfigUpdate(HttpContext ctx)
     {
         using var sr = new StreamReader(ctx.Request.Body, System.Text.Encoding.UTF8);
         var body = await sr.ReadToEndAsync(ctx.RequestAborted);
@@ -238,20 +237,20 @@ public sealed partial class HttpApiServer
         catch (Exception ex) { ValneRo.App.AppLog.Log($"[Config] 保存{what}至 server.json 失败: " + ex.Message); }
     }
 
-    private async Task HandleApiTranscriptionConfigGet(Microsoft.AspNetCore.Http.HttpContext ctx)
+    private async Task HandleApiTranscriptionConfigGet(HttpContext ctx)
     {
         _cfg.Transcription.EnsureDefaultProfiles();
         await WriteJson(ctx, 200, _cfg.Transcription);
     }
 
-    private async Task HandleApiTranscriptionConfigUpdate(Microsoft.AspNetCore.Http.HttpContext ctx)
+    private async Task HandleApiTranscriptionConfigUpdate(HttpContext ctx)
     {
         using var sr = new StreamReader(ctx.Request.Body, System.Text.Encoding.UTF8);
         var body = await sr.ReadToEndAsync(ctx.RequestAborted);
-        ValneRo.Config.TranscriptionConfig? newConf = null;
+        TranscriptionConfig? newConf = null;
         try
         {
-            newConf = JsonSerializer.Deserialize<ValneRo.Config.TranscriptionConfig>(body, JsonOptions.Compact);
+            newConf = JsonSerializer.Deserialize<TranscriptionConfig>(body, JsonOptions.Compact);
         }
         catch (JsonException ex)
         {
@@ -295,7 +294,7 @@ public sealed partial class HttpApiServer
         await WriteJson(ctx, 200, new { success = true, config = _cfg.Transcription });
     }
 
-    private async Task HandleApiLlmTest(Microsoft.AspNetCore.Http.HttpContext ctx)
+    private async Task HandleApiLlmTest(HttpContext ctx)
     {
         if (_llm == null)
         {
@@ -341,7 +340,7 @@ public sealed partial class HttpApiServer
         }
     }
 
-    private async Task HandleApiLlmModels(Microsoft.AspNetCore.Http.HttpContext ctx)
+    private async Task HandleApiLlmModels(HttpContext ctx)
     {
         if (_llm == null)
         {
@@ -374,19 +373,19 @@ public sealed partial class HttpApiServer
         }
     }
 
-    private async Task HandleAutoRecordDevices(Microsoft.AspNetCore.Http.HttpContext ctx)
+    private async Task HandleAutoRecordDevices(HttpContext ctx)
     {
         var devices = ValneRo.Audio.HostAudioRecorder.GetInputDevices();
         await WriteJson(ctx, 200, new { devices = devices });
     }
 
-    private async Task HandleAutoRecordStatus(Microsoft.AspNetCore.Http.HttpContext ctx)
+    private async Task HandleAutoRecordStatus(HttpContext ctx)
     {
         var status = _autoRecorder?.GetStatus() ?? new ValneRo.Audio.AutoRecordStatus();
         await WriteJson(ctx, 200, status);
     }
 
-    private async Task HandleAutoRecordStart(Microsoft.AspNetCore.Http.HttpContext ctx)
+    private async Task HandleAutoRecordStart(HttpContext ctx)
     {
         if (_autoRecorder == null)
         {
@@ -486,7 +485,7 @@ public sealed partial class HttpApiServer
         }
     }
 
-    private async Task HandleAutoRecordStop(Microsoft.AspNetCore.Http.HttpContext ctx)
+    private async Task HandleAutoRecordStop(HttpContext ctx)
     {
         if (_autoRecorder == null)
         {
@@ -505,13 +504,13 @@ public sealed partial class HttpApiServer
         }
     }
 
-    private async Task HandleMeetingRecordStatus(Microsoft.AspNetCore.Http.HttpContext ctx)
+    private async Task HandleMeetingRecordStatus(HttpContext ctx)
     {
         var status = _autoRecorder?.GetMeetingStatus() ?? new ValneRo.Audio.MeetingRecordStatus();
         await WriteJson(ctx, 200, status);
     }
 
-    private async Task HandleMeetingRecordStart(Microsoft.AspNetCore.Http.HttpContext ctx)
+    private async Task HandleMeetingRecordStart(HttpContext ctx)
     {
         if (_autoRecorder == null)
         {
@@ -550,7 +549,7 @@ public sealed partial class HttpApiServer
                     var hwStr = hwEl.GetString();
                     if (!string.IsNullOrWhiteSpace(hwStr))
                     {
-                        hotwords = hwStr.Split(new[] { ',', ';', '，', '；', '\n', '\r' }, System.StringSplitOptions.RemoveEmptyEntries)
+                        hotwords = hwStr.Split(new[] { ',', ';', '，', '；', '\n', '\r' }, StringSplitOptions.RemoveEmptyEntries)
                                         .Select(w => w.Trim())
                                         .Where(w => w.Length > 0)
                                         .ToList();
@@ -604,7 +603,7 @@ public sealed partial class HttpApiServer
         }
     }
 
-    private async Task HandleMeetingRecordStop(Microsoft.AspNetCore.Http.HttpContext ctx)
+    private async Task HandleMeetingRecordStop(HttpContext ctx)
     {
         if (_autoRecorder == null)
         {
@@ -623,7 +622,7 @@ public sealed partial class HttpApiServer
         }
     }
 
-    private async Task HandleMeetingRecordCancel(Microsoft.AspNetCore.Http.HttpContext ctx)
+    private async Task HandleMeetingRecordCancel(HttpContext ctx)
     {
         if (_autoRecorder == null)
         {
@@ -642,7 +641,7 @@ public sealed partial class HttpApiServer
         }
     }
 
-    private async Task HandleApiDocsList(Microsoft.AspNetCore.Http.HttpContext ctx)
+    private async Task HandleApiDocsList(HttpContext ctx)
     {
         if (_repo == null)
         {
