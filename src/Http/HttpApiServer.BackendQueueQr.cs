@@ -149,15 +149,15 @@ public sealed partial class HttpApiServer
 
             var boundary = HeaderUtilities.RemoveQuotes(
                 MediaTypeHeaderValue.Parse(ctx.Request.ContentType!).Boundary).Value;
-            var reader2 = new MultipartReader(boundary!, ctx.Request.Body);
+            var multipartReader = new MultipartReader(boundary!, ctx.Request.Body);
             MultipartSection? section;
             Dictionary<string, string> form = new();
             long written = 0;
-            ValneRo.Queue.TaskEntry? entry = null;
+            TaskEntry? entry = null;
             string ip = ctx.Connection.RemoteIpAddress?.ToString() ?? "unknown";
             string user_agent = ctx.Request.Headers.UserAgent.ToString();
 
-            while ((section = await reader2.ReadNextSectionAsync(ctx.RequestAborted)) is not null)
+            while ((section = await multipartReader.ReadNextSectionAsync(ctx.RequestAborted)) is not null)
             {
                 var disp=section.GetContentDispositionHeader();
                 var name = disp?.Name.Value?.Trim('"') ?? "";
@@ -222,7 +222,7 @@ public sealed partial class HttpApiServer
         });
     }
 
-    private async Task MapDownloadApi()
+    private async Task MapConnectQrCodeApi()
     {
         _app!.MapGet("/api/qr.svg", HandleApiSystemConnectQrCode);
     }
@@ -268,7 +268,7 @@ public sealed partial class HttpApiServer
             await ctx.Response.WriteAsync(svg, Encoding.UTF8);
     }
 
-    private async Task MapApkApi()
+    private async Task MapDownloadQrCodeApi()
     {
         _app!.MapGet("/api/apk-qr.svg", HandleApiSystemDownloadQrCode);
     }
@@ -279,10 +279,10 @@ public sealed partial class HttpApiServer
             var port = ResolvePort();
             if (string.IsNullOrWhiteSpace(explicit_ip))
             {
-                var h = ctx.Request.Host.Host;
-                if (!string.IsNullOrWhiteSpace(h) && h != "localhost" && h != "0.0.0.0" && !h.StartsWith("127."))
+                var host = ctx.Request.Host.Host;
+                if (!string.IsNullOrWhiteSpace(host) && host != "localhost" && host != "0.0.0.0" && !host.StartsWith("127."))
                 {
-                    explicit_ip = h;
+                    explicit_ip = host;
                 }
                 else
                 {

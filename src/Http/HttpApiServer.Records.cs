@@ -57,18 +57,18 @@ public sealed partial class HttpApiServer {
 		return map.TryGetValue(ct, out var ext) ? ext : ".wav";
 	}
 
-	private static (System.Net.IPAddress Address, int Port) ParseListen(string listen) {
+	private static (IPAddress Address, int Port) ParseListen(string listen) {
 		var idx = listen.LastIndexOf(':');
 		var hostPart = idx < 0 ? "127.0.0.1" : listen[..idx];
 		var portPart = idx < 0 ? listen : listen[(idx + 1)..];
 		var port = int.TryParse(portPart, out var p) && p is >= 0 and <= 65535 ? p : 8765;
-		var ip = System.Net.IPAddress.TryParse(hostPart, out var parsed)
+		var ip = IPAddress.TryParse(hostPart, out var parsed)
 			? parsed
 			: hostPart is "*" or "0.0.0.0"
-				? System.Net.IPAddress.Any
+				? IPAddress.Any
 				: hostPart.Equals("localhost", StringComparison.OrdinalIgnoreCase)
-					? System.Net.IPAddress.Loopback
-					: System.Net.IPAddress.Loopback;
+					? IPAddress.Loopback
+					: IPAddress.Loopback;
 		return (ip, port);
 	}
 
@@ -242,7 +242,7 @@ public sealed partial class HttpApiServer {
 			return;
 		}
 
-		using var sr = new StreamReader(ctx.Request.Body, System.Text.Encoding.UTF8);
+		using var sr = new StreamReader(ctx.Request.Body, Encoding.UTF8);
 		var json = await sr.ReadToEndAsync(ctx.RequestAborted);
 		using var doc = JsonDocument.Parse(string.IsNullOrWhiteSpace(json) ? "{}" : json);
 
@@ -253,19 +253,19 @@ public sealed partial class HttpApiServer {
 		string spk = "";
 		if (root.TryGetProperty("spk", out var spkProp) && spkProp.ValueKind == JsonValueKind.String) {
 			spk = spkProp.GetString() ?? "";
-		} else if (root.TryGetProperty("speaker", out var spkProp2) && spkProp2.ValueKind == JsonValueKind.String) {
-			spk = spkProp2.GetString() ?? "";
-		} else if (root.TryGetProperty("speaker_id", out var spkProp3) && spkProp3.ValueKind == JsonValueKind.String) {
-			spk = spkProp3.GetString() ?? "";
+		} else if (root.TryGetProperty("speaker", out var speakerProp) && speakerProp.ValueKind == JsonValueKind.String) {
+			spk = speakerProp.GetString() ?? "";
+		} else if (root.TryGetProperty("speaker_id", out var speakerIdProp) && speakerIdProp.ValueKind == JsonValueKind.String) {
+			spk = speakerIdProp.GetString() ?? "";
 		}
 
 		string name = "";
-		if (root.TryGetProperty("real_name", out var nameProp) && nameProp.ValueKind == JsonValueKind.String) {
+		if (root.TryGetProperty("real_name", out var realNameProp) && realNameProp.ValueKind == JsonValueKind.String) {
+			name = realNameProp.GetString() ?? "";
+		} else if (root.TryGetProperty("alias", out var aliasProp) && aliasProp.ValueKind == JsonValueKind.String) {
+			name = aliasProp.GetString() ?? "";
+		} else if (root.TryGetProperty("name", out var nameProp) && nameProp.ValueKind == JsonValueKind.String) {
 			name = nameProp.GetString() ?? "";
-		} else if (root.TryGetProperty("alias", out var nameProp2) && nameProp2.ValueKind == JsonValueKind.String) {
-			name = nameProp2.GetString() ?? "";
-		} else if (root.TryGetProperty("name", out var nameProp3) && nameProp3.ValueKind == JsonValueKind.String) {
-			name = nameProp3.GetString() ?? "";
 		}
 
 		if (!string.IsNullOrWhiteSpace(spk)) {
@@ -323,13 +323,13 @@ public sealed partial class HttpApiServer {
 			return;
 		}
 		var audioPath = PathResolver.Resolve(detail.Recording!.AudioPath!);
-		if (!System.IO.File.Exists(audioPath)) {
+		if (!File.Exists(audioPath)) {
 			await WriteError(ctx, 404, "audio_not_found", "音频文件已被清理或不存在");
 			return;
 		}
 
 		// 根据后缀自动选择正确 MIME type，确保浏览器 <audio> 能正确解码
-		var ext = System.IO.Path.GetExtension(audioPath).ToLowerInvariant();
+		var ext = Path.GetExtension(audioPath).ToLowerInvariant();
 		var mimeType = ext switch {
 			".mp3"  => "audio/mpeg",
 			".m4a"  => "audio/mp4",
@@ -526,15 +526,15 @@ public sealed partial class HttpApiServer {
 			return;
 		}
 
-		using var sr = new StreamReader(ctx.Request.Body, System.Text.Encoding.UTF8);
+		using var sr = new StreamReader(ctx.Request.Body, Encoding.UTF8);
 		var json = await sr.ReadToEndAsync(ctx.RequestAborted);
 		using var doc = JsonDocument.Parse(string.IsNullOrWhiteSpace(json) ? "{}" : json);
 
 		int maxMb = _cfg.MaxAudioStorageMB;
-		if (doc.RootElement.TryGetProperty("max_audio_storage_mb", out var maxProp) && maxProp.TryGetInt32(out var mv) && mv > 0) {
-			maxMb = mv;
-		} else if (doc.RootElement.TryGetProperty("max_storage_mb", out var maxProp2) && maxProp2.TryGetInt32(out var mv2) && mv2 > 0) {
-			maxMb = mv2;
+		if (doc.RootElement.TryGetProperty("max_audio_storage_mb", out var maxAudioProp) && maxAudioProp.TryGetInt32(out var maxAudioMb) && maxAudioMb > 0) {
+			maxMb = maxAudioMb;
+		} else if (doc.RootElement.TryGetProperty("max_storage_mb", out var maxStorageProp) && maxStorageProp.TryGetInt32(out var maxStorageMb) && maxStorageMb > 0) {
+			maxMb = maxStorageMb;
 		}
 
 		bool delDone = _cfg.DeleteAudioAfterDone;
@@ -569,7 +569,7 @@ public sealed partial class HttpApiServer {
 		string? cleanType = ctx.Request.Query["type"].ToString();
 		if (string.IsNullOrWhiteSpace(cleanType) && ctx.Request.HasJsonContentType()) {
 			try {
-				using var sr = new StreamReader(ctx.Request.Body, System.Text.Encoding.UTF8);
+				using var sr = new StreamReader(ctx.Request.Body, Encoding.UTF8);
 				var body = await sr.ReadToEndAsync(ctx.RequestAborted);
 				if (!string.IsNullOrWhiteSpace(body)) {
 					using var doc = JsonDocument.Parse(body);

@@ -376,7 +376,7 @@ public sealed partial class HttpApiServer
         _store.Persist(task);
         task.Done.TrySetResult();
 
-        ValneRo.App.AppLog.Log($"[TaskCancel] 任务 {id} 已手动停止");
+        AppLog.Log($"[TaskCancel] 任务 {id} 已手动停止");
         await WriteJson(ctx, StatusCodes.Status200OK, new { ok = true, id, status = task.Snapshot().Status });
     }
 
@@ -545,7 +545,7 @@ public sealed partial class HttpApiServer
             if (_queue.Submit(task))
             {
                 resubmitted++;
-                ValneRo.App.AppLog.Log($"[BatchRetry] 任务 {task.ID} 已重新入队: {info.Filename}");
+                AppLog.Log($"[BatchRetry] 任务 {task.ID} 已重新入队: {info.Filename}");
             }
             else
             {

@@ -326,7 +326,7 @@ public sealed partial class HttpApiServer
                 var drivesList = new List<object>();
                 try
                 {
-                    foreach (var drive in System.IO.DriveInfo.GetDrives())
+                    foreach (var drive in DriveInfo.GetDrives())
                     {
                         if (drive.IsReady)
                         {

@@ -35,17 +35,17 @@ public sealed partial class HttpApiServer
     private readonly TaskStore _store;
     private readonly TaskQueue _queue;
     private readonly string _modelId;
-    private readonly ValneRo.Memory.MemoryRepository? _repo;
+    private readonly MemoryRepository? _repo;
     private readonly StorageManager? _storage;
     private readonly LlmClient? _llm;
     private readonly HostAudioRecorder? _autoRecorder;
     private readonly DocFileManager _docFiles;
     private readonly MemoryFileManager _memoryFiles;
-    private readonly ValneRo.Memory.AmbientMemoryConsolidator? _ambientConsolidator;
+    private readonly AmbientMemoryConsolidator? _ambientConsolidator;
     private readonly ValneRo.License.LicenseManager _license;
     private readonly string? _configPath;
     private readonly DateTime _startAt;
-    private readonly Func<ValneRo.Util.ModelStatusInfo>? _modelStatusProvider;
+    private readonly Func<ModelStatusInfo>? _modelStatusProvider;
     private readonly Func<Task>? _retryDownloadAction;
     private WebApplication? _app;
 
@@ -60,7 +60,7 @@ public sealed partial class HttpApiServer
     private readonly ConcurrentDictionary<string, string> _extractingReqErrors = new();
 
     public HttpApiServer(ServerConfig cfg, IBackend backend, TaskStore store, TaskQueue queue, string modelId,
-        ValneRo.Memory.MemoryRepository? repo = null,
+        MemoryRepository? repo = null,
         StorageManager? storage = null,
         LlmClient? llm = null,
         HostAudioRecorder? autoRecorder = null,
@@ -69,7 +69,7 @@ public sealed partial class HttpApiServer
         LicenseManager? license = null,
         MemoryFileManager? memoryFiles = null,
         AmbientMemoryConsolidator? ambientConsolidator = null,
-        Func<ValneRo.Util.ModelStatusInfo>? modelStatusProvider = null,
+        Func<ModelStatusInfo>? modelStatusProvider = null,
         Func<Task>? retryDownloadAction = null)
     {
         _cfg = cfg;
@@ -108,8 +108,8 @@ public sealed partial class HttpApiServer
         MapRoutes(_app);
         await MapBackendSettingsApi();
         await MapQueueApi();
-        await MapDownloadApi();
-        await MapApkApi();
+        await MapConnectQrCodeApi();
+        await MapDownloadQrCodeApi();
         await _app.StartAsync(ct);
         var addresses = _app.Services.GetRequiredService<IServer>().Features.Get<IServerAddressesFeature>()?.Addresses;
         BoundAddress = NormalizeLoopbackUrl(addresses?.FirstOrDefault());
