@@ -30,7 +30,7 @@ public sealed class ValneRoService
     public ValneRo.License.LicenseManager? License { get; private set; } = null!;
     public ValneRo.Meeting.MeetingPipeline MeetingPipelineRunner { get; private set; } = null!;
 
-    private AudioNormalizer _normal = null!;
+    private AudioNormalizer _normalizer = null!;
     private HttpApiServer _http = null!;
     private CancellationTokenSource? _cts;
     private Task? _downloadLoop;
@@ -153,7 +153,7 @@ public sealed class ValneRoService
         svc.DocFiles = new DocFileManager(docsDir);
         svc.MemoryFiles = new MemoryFileManager(Path.Combine(dataDir, "memory"));
         svc.AmbientConsolidator = new AmbientMemoryConsolidator(svc.MemoryRepo, svc.MemoryFiles, svc.Llm, cfg);
-        svc._normal = new AudioNormalizer(cfg.FFmpeg ?? "", svc.Store.TmpDir);
+        svc._normalizer = new AudioNormalizer(cfg.FFmpeg ?? "", svc.Store.TmpDir);
         svc.Queue = new TaskQueue(svc.Store, cfg.MaxConcurrency, svc.RunTask);
         svc.AutoRecorder = new HostAudioRecorder(svc.Store, svc.Queue, svc.Store.UploadsDir, cfg.Backend);
 
@@ -249,7 +249,7 @@ public sealed class ValneRoService
         // The file is copied into the store, so the caller's original is never moved or deleted by
         // later cleanup.
         var destPath = Path.Combine((isMeeting || isRequirement) ? Store.MeetingsDir : (isCall ? Store.CallsDir : Store.UploadsDir), entry.StoredName());
-        System.IO.File.Copy(filePath, destPath, true);
+        File.Copy(filePath, destPath, true);
         entry.Request.SrcPath = destPath;
         entry.Request.Mode = isCall ? "call" : (isRequirement ? "requirement" : (isMeeting ? "meeting" : "ambient"));
         entry.Request.Topic = topic;
@@ -382,7 +382,7 @@ public sealed class ValneRoService
         }
         finally
         {
-            // 铁律 #7 兜底：TaskQueue.WaitForCompletionAsync 通过 TaskEntry.Done 等本方法返回。
+            // 兜底：TaskQueue.WaitForCompletionAsync 通过 TaskEntry.Done 等本方法返回。
             // RunTaskCore 内任一早退路径漏调 Done.SetResult 会让 batch 永久挂起，
             // 这里统一在 finally 兜底，TrySetResult 幂等（已 set 不重置）。
             e.Done.TrySetResult();
@@ -414,7 +414,7 @@ public sealed class ValneRoService
         AudioInfo audio;
         try
         {
-            audio = await _normal.NormalizeAsync(req.SrcPath ?? "", e.ID, ct);
+            audio = await _normalizer.NormalizeAsync(req.SrcPath ?? "", e.ID, ct);
         }
         catch (OperationCanceledException)
         {
@@ -607,7 +607,7 @@ public sealed class ValneRoService
             return;
         }
 
-        // 铁律 #7：转写完成后取消复核 —— 推理期间可能已被用户取消，必须在写入结果前检查
+        // 转写完成后取消复核 —— 推理期间可能已被用户取消，必须在写入结果前检查
         if (e.IsDeleted || ct.IsCancellationRequested || e.Snapshot().Status == "canceled")
         {
             HandleTaskCanceledOrDeleted(e);
@@ -802,7 +802,7 @@ public sealed class ValneRoService
         try
         {
             // 清理 AudioNormalizer 产出的临时 WAV 标准化文件
-            System.IO.File.Delete(audio.Path);
+            File.Delete(audio.Path);
         }
         catch { }
 
@@ -822,10 +822,10 @@ public sealed class ValneRoService
         var req = e.Request;
         var authToken = License?.GenerateEngineAuthToken();
 
-        Meeting.MeetingPipelineResult pr;
+        Meeting.MeetingPipelineResult pipelineResult;
         try
         {
-            pr = await MeetingPipelineRunner.RunAsync(
+            pipelineResult = await MeetingPipelineRunner.RunAsync(
                 audio.Path,
                 taskId: e.ID,
                 modelId: ModelId,
@@ -869,21 +869,21 @@ public sealed class ValneRoService
             return;
         }
 
-        var trans = pr.Transcription;
+        var trans = pipelineResult.Transcription;
         var hasText = !string.IsNullOrWhiteSpace(trans.Text);
 
         // 不完整兜底：任一切片被 token 上限截断 → warning 进 TaskInfo 终态
         var warnings = new List<string>();
         // Warnings are combined into one string, so truncation and speaker fallback can both
         // appear in the terminal state.
-        if (pr.TruncatedSliceIndexes.Count > 0)
+        if (pipelineResult.TruncatedSliceIndexes.Count > 0)
         {
-            warnings.Add($"转写内容不完整：切片 {string.Join("、", pr.TruncatedSliceIndexes.Select(x => $"#{x}"))} 达到输出 token 上限，这些切片的尾部未被转写。建议裁剪音频后重新上传。");
+            warnings.Add($"转写内容不完整：切片 {string.Join("、", pipelineResult.TruncatedSliceIndexes.Select(x => $"#{x}"))} 达到输出 token 上限，这些切片的尾部未被转写。建议裁剪音频后重新上传。");
         }
         // 声纹分群回退时说话人可能错配，经 warning 进终态显式告知
-        if (pr.SpeakerFallbackReason != null)
+        if (pipelineResult.SpeakerFallbackReason != null)
         {
-            warnings.Add($"说话人可能不够准确：{pr.SpeakerFallbackReason}");
+            warnings.Add($"说话人可能不够准确：{pipelineResult.SpeakerFallbackReason}");
         }
         var sliceWarning = warnings.Count == 0 ? null : string.Join(" ", warnings);
         if (sliceWarning != null)
@@ -907,8 +907,8 @@ public sealed class ValneRoService
 
         // 日志标签按 Mode 区分：ambient 为随身录切片，其余为长会议切片
         var runUnitLabel = string.Equals(e.Request.Mode, "ambient", StringComparison.OrdinalIgnoreCase) ? "随身录切片" : "长会议切片";
-        AppLog.Log($"任务 {e.ID}（{runUnitLabel}）完成: {audio.Seconds:F0}s / {pr.Slices.Count} 片 / {trans.DecodeSeconds:F1}s 推理 (RTF {trans.RTF:F2})");
-        foreach (var s in pr.Slices)
+        AppLog.Log($"任务 {e.ID}（{runUnitLabel}）完成: {audio.Seconds:F0}s / {pipelineResult.Slices.Count} 片 / {trans.DecodeSeconds:F1}s 推理 (RTF {trans.RTF:F2})");
+        foreach (var s in pipelineResult.Slices)
         {
             if (s.Oversized)
             {
@@ -939,10 +939,10 @@ public sealed class ValneRoService
             // still runs and tries to store the result again.
             await MemoryRepo.SaveTaskResultAsync(e);
             // 切片指标入库
-            await MemoryRepo.SetMeetingSliceInfoAsync(e.ID, pr.Slices.Count,
-                System.Text.Json.JsonSerializer.Serialize(pr.Boundaries),
-                pr.UnifiedSpeakerCount is int n ? $"sample({n}人/样本{pr.SampleCount}个/拼接{(pr.Slices.Count > 0 ? pr.Slices.Average(s => s.PackSeconds) : 0):F1}s/片)" : null,
-                pr.SpeakerFallbackReason);
+            await MemoryRepo.SetMeetingSliceInfoAsync(e.ID, pipelineResult.Slices.Count,
+                System.Text.Json.JsonSerializer.Serialize(pipelineResult.Boundaries),
+                pipelineResult.UnifiedSpeakerCount is int n ? $"sample({n}人/样本{pipelineResult.SampleCount}个/拼接{(pipelineResult.Slices.Count > 0 ? pipelineResult.Slices.Average(s => s.PackSeconds) : 0):F1}s/片)" : null,
+                pipelineResult.SpeakerFallbackReason);
         }
         catch (Exception memEx)
         {
@@ -1183,10 +1183,10 @@ public sealed class ValneRoService
         {
             if (AmbientConsolidator != null)
             {
-                var p = await MemoryRepo.GetPendingAmbientStatsAsync();
-                if (p.PendingCount > 0)
+                var pending = await MemoryRepo.GetPendingAmbientStatsAsync();
+                if (pending.PendingCount > 0)
                 {
-                    AppLog.Log($"[DailyScheduler] 启动对账检查：检测到 {p.PendingCount} 个未聚合随身切片，开始补偿聚合...");
+                    AppLog.Log($"[DailyScheduler] 启动对账检查：检测到 {pending.PendingCount} 个未聚合随身切片，开始补偿聚合...");
                     await AmbientConsolidator.ConsolidatePendingAsync(ct: ct);
                 }
             }
@@ -1329,7 +1329,7 @@ public sealed class ValneRoService
     }
 
     // 快速能量预检的窗口采样点数
-    private const int EnergyPreCheckMinSamples = 320;   // 16kHz × 20ms
+    private const int EnergyPreCheckWindowSamples = 320;   // 16kHz × 20ms
 
     // 活跃能量扫描器：按 20ms（320 采样点）步长快速预检切片中处于「活跃发声」状态的时间长度
     // RMS 值 >= silenceRms 时判定该窗口为活跃并进入累计。
@@ -1352,14 +1352,13 @@ public sealed class ValneRoService
             var avail = Math.Min(hdr.DataSize, fileAvail);
             if (avail <= 0) return 0;
 
-            var buf = new byte[EnergyPreCheckMinSamples * 2];    // 640B
-            var totalBytes = avail;
-            var samplesLeft = totalBytes / 2;
+            var buf = new byte[EnergyPreCheckWindowSamples * 2];    // 640B
+            var samplesLeft = avail / 2;
             long activeWindows = 0;
 
             while (samplesLeft > 0)
             {
-                var n = (int)Math.Min(EnergyPreCheckMinSamples, samplesLeft);
+                var n = (int)Math.Min(EnergyPreCheckWindowSamples, samplesLeft);
                 fs.ReadExactly(buf, 0, n * 2);
 
                 double sum = 0;
