@@ -99,8 +99,8 @@ namespace ValneRo.App
             {
                 // A zero or negative limit gives an empty list; the copy is taken under the lock
                 // so callers can enumerate it while other threads keep logging.
-                int startCount = Math.Min(limit, _recentLogs.Count);
-                return _recentLogs.TakeLast(startCount).ToList();
+                int takeCount = Math.Min(limit, _recentLogs.Count);
+                return _recentLogs.TakeLast(takeCount).ToList();
             }
         }
     }

@@ -25,7 +25,7 @@ public class LlmProfile
 /// Holds the LLM profiles and also accepts the older flat fields (base_url, api_key, model,
 /// temperature), folding them into the active profile after deserialization.
 /// </summary>
-public class LlmConfig : System.Text.Json.Serialization.IJsonOnDeserialized
+public class LlmConfig : IJsonOnDeserialized
 {
     /// <summary>
     /// Set only when JSON supplies "profiles"; then the flat legacy fields must not overwrite a
@@ -147,7 +147,7 @@ public class LlmConfig : System.Text.Json.Serialization.IJsonOnDeserialized
         }
     }
 
-    void System.Text.Json.Serialization.IJsonOnDeserialized.OnDeserialized()
+    void IJsonOnDeserialized.OnDeserialized()
     {
         EnsureDefaultProfiles();
         if (string.IsNullOrWhiteSpace(ActiveProfileId) || Profiles.All(p => p.Id != ActiveProfileId))

@@ -183,8 +183,8 @@ public sealed partial class HttpApiServer
         {
             foreach (var t in hwRaw.Split(new[] { ',', ';', '\n' }, StringSplitOptions.RemoveEmptyEntries))
             {
-                var x = t.Trim();
-                if (x.Length > 0) hotwords.Add(x);
+                var word = t.Trim();
+                if (word.Length > 0) hotwords.Add(word);
             }
         }
         if (hotwords.Count > 0 && !_backend.Capabilities.Hotwords)

@@ -244,13 +244,13 @@ public sealed partial class HttpApiServer
 
     private async Task HandleGetModelStatus(HttpContext ctx)
     {
-        var s = _modelStatusProvider != null ? _modelStatusProvider() : new ModelStatusInfo
+        var status = _modelStatusProvider != null ? _modelStatusProvider() : new ModelStatusInfo
         {
             State = "ready",
             Progress = 1.0,
             StatusText = "模型就绪"
         };
-        await WriteJson(ctx, 200, s);
+        await WriteJson(ctx, 200, status);
     }
 
     private async Task HandleRetryModelDownload(HttpContext ctx)
@@ -515,8 +515,8 @@ public sealed partial class HttpApiServer
         }
         if (!File.Exists(logFile))
         {
-            string? d = Path.GetDirectoryName(logFile);
-            if (!string.IsNullOrEmpty(d) && !Directory.Exists(d)) Directory.CreateDirectory(d);
+            string? logDir = Path.GetDirectoryName(logFile);
+            if (!string.IsNullOrEmpty(logDir) && !Directory.Exists(logDir)) Directory.CreateDirectory(logDir);
             await File.WriteAllTextAsync(logFile, $"[{DateTime.Now:yyyy-MM-dd HH:mm:ss}] 随声记忆运行日志初始化\r\n", ctx.RequestAborted);
         }
 

@@ -219,8 +219,7 @@ public sealed class TaskStore
             others = _entries.Values.Select(t => t.Snapshot()).Select(t => (t.Status, t.CreatedAt)).ToList();
         }
         if (target == null) return 0;
-        int ahead = others.Count(o => o.Status == "queued" && o.CreatedAt < target.CreatedAt);
-        return ahead;
+        return others.Count(o => o.Status == "queued" && o.CreatedAt < target.CreatedAt);
     }
 
     /// <summary>优先级 title > filename+size，仅匹配进行中（queued/running）的任务。</summary>
