@@ -500,7 +500,7 @@ public sealed class ValneRoService
             // This energy pre-check runs before inference, so a silent ambient clip is deleted
             // without spending a model run. A read failure returns double.MaxValue and lets the
             // clip through.
-            double activeSpeechSeconds = ScanActiveSpeechDuration(audio.Path, 0.018);
+            double activeSpeechSeconds = ScanActiveSpeechDuration(audio.Path, Meeting.MeetingSlicePolicy.SilenceRmsThreshold);
             if (activeSpeechSeconds < minEffectiveSpeechSeconds)
             {
                 AppLog.Log($"[Ambient] 任务 {e.ID} 快速能量预检判定为无效切片 (活跃能量 {activeSpeechSeconds:F1}s < {minEffectiveSpeechSeconds:F1}s)，直接物理清理音频文件并跳过入库");
@@ -536,7 +536,7 @@ public sealed class ValneRoService
                 var sliceOptions = new Meeting.MeetingSliceOptions(
                     TargetSeconds: capSec,
                     MaxSeconds: capSec + 60,
-                    SilenceBreakSeconds: 0.8	
+                    SilenceBreakSeconds: Meeting.MeetingSlicePolicy.DefaultSilenceBreakSeconds	
                 );
                 AppLog.Log($"[Meeting] 任务 {e.ID} 自适应分流至切片管线" +
                     $"（音频 {audio.Seconds / 60.0:F1} 分钟 > 单片上限 {policy.SliceCapMinutes} 分钟，" +
@@ -1152,7 +1152,7 @@ public sealed class ValneRoService
         var recommended = Math.Max(512, (int)Math.Ceiling(audioSeconds * defaultRecommended));
 
         // 单次推理最大 token 封顶，防止长音频爆显存
-        var hardMaxTokens = 56172;
+        var hardMaxTokens = Meeting.MeetingSlicePolicy.FullAnalysisMaxOutputTokens;
 
         var effectiveMax = Math.Min(Math.Min(safeMax, hardMaxTokens), recommended);
 
