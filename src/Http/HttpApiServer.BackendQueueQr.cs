@@ -154,8 +154,6 @@ public sealed partial class HttpApiServer
             Dictionary<string, string> form = new();
             long written = 0;
             TaskEntry? entry = null;
-            string ip = ctx.Connection.RemoteIpAddress?.ToString() ?? "unknown";
-            string user_agent = ctx.Request.Headers.UserAgent.ToString();
 
             while ((section = await multipartReader.ReadNextSectionAsync(ctx.RequestAborted)) is not null)
             {
@@ -201,8 +199,6 @@ public sealed partial class HttpApiServer
                 using var sr = new StreamReader(section.Body, Encoding.UTF8);
                 form[name] = await sr.ReadToEndAsync(ctx.RequestAborted);
             }
-
-            string Field(string key) => form.TryGetValue(key, out var v) ? v : ctx.Request.Query[key].ToString();
 
             if (entry is null)
             {
